@@ -1,0 +1,248 @@
+using System;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Collections.Generic;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Filters;
+using Microsoft.AspNetCore.Http;
+using Models = App.Models;
+using Wlniao.i;
+using Wlniao;
+
+namespace App.Controllers
+{
+    public class ajaxController : iController
+    {
+        protected Models.MyContext db = new Models.MyContext();  
+        public override void OnActionExecuting(ActionExecutingContext filterContext)
+        {
+            base.OnActionExecuting(filterContext);
+        }
+        public IActionResult select()
+        {
+            if (Request.Query.ContainsKey("tree"))
+            {
+                Response.Cookies.Append("select_tree", Request.Query["tree"].ToString());
+            }
+            else if (Request.Query.ContainsKey("organ"))
+            {
+                Response.Cookies.Append("select_organ", Request.Query["organ"].ToString());
+            }
+            else if (Request.Query.ContainsKey("classes"))
+            {
+                Response.Cookies.Append("select_classes", Request.Query["classes"].ToString());
+            }
+            return Json(new { istrue = true });
+        }
+        public IActionResult tree()
+        {
+            string term = GetRequest("term", "");
+            string select_term = GetCookies("select_tree");
+            bool termSelected = false;
+            List<object> termList = new List<object>();
+            foreach (var m in db.Term.Where(a => a.wkey == _wkey && a.state >= 0).OrderByDescending(c => c.term).OrderByDescending(c => c.year))
+            {
+                if (m.state == 1 && string.IsNullOrEmpty(term))
+                {
+                    term = m.id;
+                }
+                termList.Add(new { id = m.id, text = m.name, year = m.year, term = m.term, remark = m.remarks });
+            }
+            List<object> titles = new List<object>();
+            var grades = Wlniao.i.Enum.GetList(icommon, "Grade");
+            if (grades != null && grades.Count > 0 && !string.IsNullOrEmpty(term))
+            {
+                string organ = GetRequest("organ", "");
+                List<Organ> organlist = new List<Organ>();
+                if (string.IsNullOrEmpty(organ))
+                {
+                    organlist = Organ.GetList(icommon, _sid);
+                }
+                else
+                {
+                    var current = Organ.Get(icommon, organ);
+                    if (current != null)
+                    {
+                        organlist.Add(current);
+                    }
+                }
+                foreach (var school in organlist)
+                {
+                    var schools = db.Classes.Where(a => a.wkey == _wkey && a.organ == school.id && a.state == 1).ToList();
+                    if (schools.Count > 0)
+                    {
+                        List<object> infos = new List<object>();
+                        var classids = schools.Select(a => { return a.id; });
+                        foreach (var grade in grades)
+                        {
+                            List<object> items = new List<object>();
+                            foreach (var i in db.Grade.Where(a => classids.Contains(a.classes) && a.term == term && a.grade == grade.key))
+                            {
+                                string name = schools.Where(a => a.id == i.classes).Select(a => a.name).FirstOrDefault();
+                                items.Add(new { id = i.id, text = name, c1 = school.name + "/" + grade.label + "/" + name, level = new string[] { school.id, school.id + "-" + grade.key, i.id } });
+                                if (i.id == select_term)
+                                {
+                                    termSelected = true;
+                                }
+                            }
+                            if (items.Count > 0)
+                            {
+                                infos.Add(new { id = school.id + "-" + grade.key, text = grade.label, items = items, level = new string[] { school.id, school.id + "-" + grade.key } });
+                            }
+                        }
+                        if (infos.Count > 0)
+                        {
+                            titles.Add(new { id = school.id, text = school.name, c1 = school.name, items = infos, level = new string[] { school.id } });
+                        }
+                    }
+                }
+            }
+            return Json(new { success = true, errmsg = "success", term = term, terms = termList, titles = titles, select = termSelected ? select_term : "" });
+        }
+        public IActionResult classes()
+        {
+            string term = GetRequest("term", "");
+            string select_organ = GetCookies("select_organ");
+            string select_classes = GetCookies("select_classes");
+            bool classesSelected = false;
+            List<object> termList = new List<object>();
+            foreach (var m in db.Term.Where(a => a.wkey == _wkey && a.state >= 0).OrderByDescending(c => c.term).OrderByDescending(c => c.year))
+            {
+                if (m.state == 1 && string.IsNullOrEmpty(term))
+                {
+                    term = m.id;
+                }
+                termList.Add(new { id = m.id, text = m.name, year = m.year, term = m.term, remark = m.remarks });
+            }
+            string organ = GetRequest("organ", "");
+            List<Organ> organlist = new List<Organ>();
+            if (string.IsNullOrEmpty(organ))
+            {
+                organlist = Organ.GetList(icommon, _sid);
+            }
+            else
+            {
+                var current = Organ.Get(icommon, organ);
+                if (current != null)
+                {
+                    organlist.Add(current);
+                }
+            }
+            List<object> titles = new List<object>();
+            foreach (var school in organlist)
+            {
+                var schools = db.Classes.Where(a => a.wkey == _wkey && a.organ == school.id && a.state == 1).ToList();
+                if (schools.Count > 0)
+                {
+                    List<object> items = new List<object>();
+                    foreach (var grade in schools)
+                    {
+                        items.Add(new { id = grade.id, text = grade.name, c1 = school.name + "/" + grade.name, level = new string[] { school.id, grade.id } });
+                        if (grade.id == select_classes)
+                        {
+                            classesSelected = true;
+                        }
+                    }
+                    if (items.Count > 0)
+                    {
+                        if (string.IsNullOrEmpty(select_organ))
+                        {
+                            select_organ = school.id;
+                        }
+                        titles.Add(new { id = school.id, text = school.name, c1 = school.name, items = items, level = new string[] { school.id } });
+                    }
+                }
+            }
+            return Json(new { success = true, errmsg = "success", term = term, terms = termList, select = select_organ, titles = titles, classes = classesSelected ? select_classes : "" });
+        }
+        public IActionResult students()
+        {
+            string key = GetRequest("key", "");
+            string organ = GetRequest("organ", "");
+            string classes = GetRequest("classes", "");
+            bool balance = GetRequest("balance", "") == "true";
+            if (string.IsNullOrEmpty(organ) && string.IsNullOrEmpty(classes))
+            {
+                return Json(new { errmsg = "未指定要获取的Organ" });
+            }
+            var pager = new Wlniao.Data.Pager<object>() { page = GetRequestInt("page"), size = GetRequestInt("rows") };
+            if (GetRequestInt("rows") == 0)
+            {
+                pager.size = 100000;
+            }
+            if (string.IsNullOrEmpty(classes))
+            {
+                Expression<Func<Models.Student, bool>> pwhere = a => a.wkey == _wkey && a.organ == organ && a.state < 2 && a.del == 0;
+                if (!string.IsNullOrEmpty(key))
+                {
+                    pwhere = ExpressionExtend.And(pwhere, a => a.name.Contains(key));
+                }
+                var students = db.Student.Where(pwhere);
+                var rows = students.OrderByDescending(c => c.classes).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
+                pager.total = students.Count();
+                string[] _classids = rows.Where(a => !string.IsNullOrEmpty(a.classes)).Select(a => a.classes).ToArray();
+                var classess = db.Classes.Where(a => a.wkey == _wkey && _classids.Contains(a.id)).Select(a => new { id = a.id, name = a.name }).ToList();
+                foreach (var row in rows)
+                {
+                    string amount = balance == false ? "" : db.RetainerFee.Where(a => a.wkey == _wkey && a.student == row.id && a.ispay == 1).Sum(a => a.amount).ToString("F2");
+                    pager.rows.Add(new { id = row.id, text = row.name, c1 = row.name, x1 = row.pinying, c2 = row.studentid, c3 = classess.Where(a => a.id == row.classes).Select(a => a.name).FirstOrDefault(), c4 = amount });
+                }
+            }
+            else
+            {
+                var cls = db.Classes.Where(a => a.wkey == _wkey && a.id == classes).FirstOrDefault();
+                IQueryable<Models.Entrance> rs;
+                if (string.IsNullOrEmpty(key))
+                {
+                    rs = db.Entrance.Where(a => a.wkey == _wkey && a.classes == classes).Join(db.Student, e => e.student, s => s.id, (e, s) => new { e = e, s = s }).Where(a => a.s.del == 0).Select(a => a.e);
+                }
+                else
+                {
+                    rs = db.Entrance.Where(a => a.wkey == _wkey && a.classes == classes).Join(db.Student, e => e.student, s => s.id, (e, s) => new { e = e, s = s }).Where(a => a.s.del == 0 && a.s.name.Contains(key)).Select(a => a.e);
+                }
+                pager.total = rs.Count();
+                var rows = rs.OrderByDescending(c => c.create).Skip(pager.skip).Take(pager.size).ToList();
+                foreach (var row in rows)
+                {
+                    var stu = db.Student.Where(a => a.wkey == _wkey && a.id == row.student).FirstOrDefault();
+                    if (stu == null)
+                    {
+                        stu = new Models.Student() { id = row.student, name = "", studentid = "" };
+                    }
+                    string amount = balance == false ? "" : db.RetainerFee.Where(a => a.wkey == _wkey && a.student == row.student && a.ispay == 1).Sum(a => a.amount).ToString("F2");
+                    pager.rows.Add(new { id = stu.id, text = stu.name, c1 = stu.name, x1 = stu.pinying, c2 = stu.studentid, c3 = cls == null ? "" : cls.name, c4 = amount });
+                }
+            }
+            return Json(pager);
+        }
+        public IActionResult query()
+        {
+            string organ = GetRequest("organ", "");
+            List<object> rows = new List<object>();
+            if (!string.IsNullOrEmpty(organ))
+            {
+                Expression<Func<Models.Student, bool>> pwhere = c => c.wkey == _wkey && c.del == 0 && c.state < 2 && c.organ == organ;
+                string key = GetRequest("key", "");
+                if (string.IsNullOrEmpty(key))
+                {
+                    if (db.Student.Where(pwhere).Count() < 200)
+                    {
+                        foreach (var row in db.Student.Where(pwhere).ToList())
+                        {
+                            rows.Add(new { id = row.id, c1 = row.name, x1 = row.pinying, c2 = row.studentid });
+                        }
+                    }
+                }
+                else
+                {
+                    pwhere = ExpressionExtend.And(pwhere, c => c.name.Contains(key) || c.studentid.Contains(key) || c.pinying.Replace(" ", "").Contains(key.ToUpper()));
+                    foreach (var row in db.Student.Where(pwhere).Take(20).ToList())
+                    {
+                        rows.Add(new { id = row.id, c1 = row.name, x1 = row.pinying, c2 = row.studentid });
+                    }
+                }
+            }
+            return Json(rows);
+        }
+    }
+}

@@ -1,0 +1,153 @@
+using System;
+using System.Linq;
+using System.Linq.Expressions;
+using Wlniao;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.AspNetCore.Mvc;
+using io = System.IO;
+using App.Models;
+
+namespace App.Controllers
+{
+    /// <summary>
+    /// 报表输出
+    /// </summary>
+    public partial class chartController : Wlniao.i.iController
+    {
+        /// <summary>
+        /// 收退款明细表
+        /// </summary>
+        /// <returns></returns>
+        public IActionResult stkmx()
+        {
+            int iLength = 13;
+            string sHTML = "";
+            string sFee = string.Concat(HtmlText(Wlniao.i.Organ.GetFullName(icommon, organ)), "收退款明细表");
+            sHTML += "<tr><td colspan=\"" + iLength + "\" style=\"font-weight:bolder;font-size:18pt;line-height:30pt;border:" + borderStyle + "\">" + sFee + "</td></tr>";
+            sFee = "日期：" + start.ToString("yyyy-MM-dd");
+            if (start.ToString("yyyy-MM-dd") != end.ToString("yyyy-MM-dd"))
+            {
+                if (start.AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd") == end.ToString("yyyy-MM-dd"))
+                {
+                    sFee = "时间：" + start.ToString("yyyy-MM") + "月";
+                }
+                else if (start.AddYears(1).AddDays(-1).ToString("yyyy-MM-dd") == end.ToString("yyyy-MM-dd"))
+                {
+                    sFee = "时间：" + start.ToString("yyyy") + "年";
+                }
+                else
+                {
+                    sFee = "时间：" + start.ToString("yyyy-MM-dd") + " 至 " + end.ToString("yyyy-MM-dd");
+                }
+            }
+            sHTML += "<tr><td colspan=\"" + iLength + "\" style=\"text-align:left;border:" + borderStyle + "\">&nbsp;" + sFee + "</td></tr>";
+            sFee = "<tr style=\"\">";
+            sFee += "<td style=\"font-weight:bolder;width:30pt;border:" + borderStyle + "\">序号</td>";
+            sFee += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">" + icommon.GetLabel("feenumber", "缴费代码") + "</td>";
+            sFee += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">费用名称</td>";
+            sFee += "<td style=\"font-weight:bolder;width:63pt;border:" + borderStyle + "\">缴款人姓名</td>";
+            sFee += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">" + icommon.GetLabel("studentid", "学号") + "</td>";
+            sFee += "<td style=\"font-weight:bolder;width:145pt;border:" + borderStyle + "\">缴费期间</td>";
+            sFee += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">单价（元）</td>";
+            sFee += "<td style=\"font-weight:bolder;width:40pt;border:" + borderStyle + "\">数量</td>";
+            sFee += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">优惠（元）</td>";
+            sFee += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">实收（元）</td>";
+            sFee += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">缴费方式</td>";
+            sFee += "<td style=\"font-weight:bolder;width:68pt;border:" + borderStyle + "\">缴费日期</td>";
+            sFee += "<td style=\"font-weight:bolder;width:78pt;border:" + borderStyle + "\">备注</td>";
+            sFee += "</tr>";
+            sHTML += sFee;
+            Expression<Func<FeeOrderDetail, bool>> ExpFod = c => c.wkey == _wkey;
+            if (!string.IsNullOrEmpty(organ))
+            {
+                ExpFod = ExpFod.And(a => a.organ == organ);
+            }
+            int index = 0;
+            var scalels = db.FeeScale.Where(a => a.wkey == _wkey).ToList();
+            var pays = db.FeeOrderDetail.Where(ExpFod).Join(db.FeeOrder, l => l.feeorder, r => r.id, (l, r) => new { l.feescale, l.feeorder, l.count, l.amount, l.discount, l.begintime, l.endtime, r.ispay, r.payid }).Where(a => a.ispay == 1).Join(db.FeeOrder, l => l.feeorder, r => r.id, (l, r) => new { l.feeorder, l.feescale, l.count, l.amount, l.discount, l.begintime, l.endtime, l.payid, r.student }).Join(db.Pay, l => l.payid, r => r.id, (l, r) => new { l.feescale, l.count, l.amount, l.discount, l.begintime, l.endtime, l.student, r.paytime, r.payway }).Where(a => a.paytime >= DateTools.GetUnix(start) && a.paytime <= DateTools.GetUnix(end)).ToList<dynamic>();
+            //退款明细
+            Expression<Func<Refund, bool>> ExpRef = c => c.wkey == _wkey && c.state == 3 && c.create >= DateTools.GetUnix(start) && c.create <= DateTools.GetUnix(end);
+            if (!string.IsNullOrEmpty(organ))
+            {
+                ExpRef = ExpRef.And(a => a.organ == organ);
+            }
+            var refunds = db.Refund.Where(ExpRef).ToList();
+            foreach (var item in refunds)
+            {
+                pays.Add(new { item.student, item.feescale, item.count, amount = (0 - item.amount), discount = 0.0, begintime = "", endtime = "", paytime = item.create, payway = -1 });
+            }
+            foreach (var item in pays.OrderBy(a => a.paytime))
+            {
+                string payway = "";
+                Wlniao.SwithCaseExtend.Default(((int)item.payway).Switch<int, string>(v => payway = v).Case<int, string>(1, "现金").Case<int, string>(2, "刷卡").Case<int, string>(3, "微信").Case<int, string>(4, "支付宝").Case<int, string>(5, "转账代扣").Case<int, string>(6, "预缴抵扣").Case<int, string>(-1, "退费"), "其他");
+                string sid = (string)item.student;
+                Student stu = db.Student.Where(a => a.wkey == _wkey && a.id == sid).FirstOrDefault();
+                FeeScale fee = scalels.Where(a => a.id == (string)item.feescale).FirstOrDefault();
+                if (fee == null)
+                {
+                    fee = new FeeScale { name = "其他", feenumber = "", price = 0 };
+                }
+                sFee = "<tr>";
+                sFee += "<td style=\"border:" + borderStyle + "\">" + (++index) + "</td>";
+                sFee += "<td style=\"border:" + borderStyle + "\">" + HtmlText(fee.feenumber) + "</td>";
+                sFee += "<td style=\"border:" + borderStyle + "\">" + HtmlText(fee.name) + "</td>";
+                sFee += "<td style=\"border:" + borderStyle + "\">" + HtmlText(stu.name) + "</td>";
+                sFee += "<td style=\"border:" + borderStyle + "\">" + HtmlText(stu.studentid) + "</td>";
+                sFee += "<td style=\"border:" + borderStyle + "\">" + HtmlText((object)item.begintime) + " - " + HtmlText((object)item.endtime) + "</td>";
+                sFee += "<td style=\"text-align:right;border:" + borderStyle + "\">" + ((fee.price > 0) ? fee.price.ToString("F2") : "") + "</td>";
+                sFee += "<td style=\"border:" + borderStyle + "\">" + ((double)item.count).ToString("F2").Replace(".00", "") + "</td>";
+                sFee += "<td style=\"text-align:right;border:" + borderStyle + "\">" + ((double)item.discount).ToString("F2") + "</td>";
+                sFee += "<td style=\"text-align:right;border:" + borderStyle + "\">" + (((double)item.amount) - ((double)item.discount)).ToString("F2") + "</td>";
+                sFee += "<td style=\"border:" + borderStyle + "\">" + payway + "</td>";
+                sFee += "<td style=\"border:" + borderStyle + "\">" + DateTools.FormatUnix(item.paytime, "yyyy-MM-dd") + "</td>";
+                sFee += "<td style=\"border:" + borderStyle + "\"></td>";
+                sFee += "</tr>";
+                sHTML += sFee.Replace(">0.00</td>", "></td>");
+            }
+            if (index > 0)
+            {
+                sFee = "<tr>";
+                sFee += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                sFee += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                sFee += "<td style=\"" + summarStyle + "border:" + borderStyle + "\">合计</td>";
+                sFee += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                sFee += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                sFee += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                sFee += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                sFee += "<td style=\"" + summarStyle + "border:" + borderStyle + "\">" + pays.Sum(a => (double)a.count).ToString("F2").Replace(".00", "") + "</td>";
+                sFee += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + pays.Sum(a => (double)a.discount).ToString("F2") + "</td>";
+                sFee += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + pays.Sum(a => ((double)a.amount - (double)a.discount)).ToString("F2") + "</td>";
+                sFee += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                sFee += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                sFee += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                sFee += "</tr>";
+                sHTML += sFee.Replace(">0.00</td>", "></td>");
+            }
+            sFee = "<tr>";
+            sFee += "<td style=\"border:0\"></td>";
+            sFee += "<td style=\"border:0;text-align:left;\">制表：</td>";
+            sFee += "<td style=\"border:0\"></td>";
+            sFee += "<td style=\"border:0\"></td>";
+
+            sFee += "<td style=\"border:0\"></td>";
+            sFee += "<td style=\"border:0\"></td>";
+            sFee += "<td style=\"border:0\"></td>";
+            sFee += "<td style=\"border:0;text-align:left;\">审核：</td>";
+            sFee += "<td style=\"border:0\"></td>";
+            sFee += "<td style=\"border:0\"></td>";
+            sFee += "<td style=\"border:0;text-align:left;\">财务：</td>";
+            sFee += "<td style=\"border:0\"></td>";
+            sFee += "<td style=\"border:0\"></td>";
+            sFee += "</tr>";
+            sHTML += sFee;
+            ViewBag.Table = sHTML;
+            return View("~/Views/_chart.cshtml");
+        }
+
+        private static string HtmlText(object value)
+        {
+            return System.Net.WebUtility.HtmlEncode(Convert.ToString(value)) ?? "";
+        }
+    }
+
+}

@@ -1,0 +1,35 @@
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+using Wlniao;
+using Microsoft.EntityFrameworkCore;
+using System.Linq.Expressions;
+
+namespace Models
+{
+    public class Grade 
+    {
+        [Key]
+        [Required]
+        [StringLength(50)]
+        public string id { get; set; }
+        
+        [Required]
+        [StringLength(50)]
+        public string wkey { get; set; }
+        
+        [Required]
+        [StringLength(50)]
+        public string term { get; set; }
+
+        [StringLength(50)]
+        public string grade { get; set; }
+        
+        [StringLength(50)]
+        public string organ { get; set; }
+
+        [StringLength(50)]
+        public string classes { get; set; }
+
+        public long create { get; set; }
+    }
+}
