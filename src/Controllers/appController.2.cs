@@ -12,11 +12,9 @@ using Microsoft.Extensions.DependencyInjection;
 using Wlniao;
 using Wlniao.Data;
 using Wlniao.i;
-using Wlniao.i.Common;
-using Wlniao.Produce;
 using System.Xml.Serialization;
 using Microsoft.Extensions.Primitives;
-using App.Models;
+using Models;
 
 /// <summary>
 /// 学校管理-退费操作

@@ -1,6 +1,6 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using App.Models;
+using Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -5,7 +5,7 @@ using System.Net;
 using Microsoft.AspNetCore.Mvc;
 using Wlniao;
 using Wlniao.i;
-using App.Models;
+using Models;
 
 namespace App.Controllers
 {

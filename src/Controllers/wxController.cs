@@ -1,9 +1,7 @@
 using Wlniao;
 using Wlniao.Log;
-using Wlniao.Mvc;
 using Wlniao.Data;
 using Wlniao.i;
-using Wlniao.OpenApi;
 using Wlniao.Text;
 using Models;
 using System;

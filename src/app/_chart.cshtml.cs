@@ -3,32 +3,19 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Text;
 using Wlniao;
-using Wlniao.Text;
-using Wlniao.WeChat;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Newtonsoft.Json;
 using System.Data;
 using Pomelo.EntityFrameworkCore.MySql;
 using Microsoft.EntityFrameworkCore;
-using iServer.Toolkit.Entities;
-using Wlniao.Json;
 using Wlniao.i;
 using Microsoft.Extensions.Primitives;
 
 namespace App.Controllers
 {
-    public class chartController : iController
+    public partial class chartController : iController
     {
-        //时间
-        private DateTime start;
-        private DateTime end;
-        private string organ;
-
-        protected Models.MyContext db;
-        static string exportCache;
-        static string borderStyle = "1px solid #cccccc;";
-        static string summarStyle = "font-weight:bolder;border:1px solid #cccccc;";
 
         /// <summary>
         /// 操作过滤器

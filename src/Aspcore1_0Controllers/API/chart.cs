@@ -1,7 +1,6 @@
 using System;
 using Microsoft.AspNetCore.Mvc;
 using System.Linq;
-using App.Data;
 using Models;
 using Wlniao;
 using System.IO.Compression;

@@ -4,7 +4,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using Wlniao;
 using Wlniao.i;
-using Wlniao.XCore;
 
 namespace Models
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Wlniao;
-using Wlniao.mySql;
 using Microsoft.AspNetCore.Mvc;
 using Wlniao.i;
 using Models;

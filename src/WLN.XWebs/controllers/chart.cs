@@ -5,7 +5,7 @@ using Wlniao;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Mvc;
 using io = System.IO;
-using App.Models;
+using Models;
 
 namespace App.Controllers
 {
@@ -146,7 +146,7 @@ namespace App.Controllers
 
         private static string HtmlText(object value)
         {
-            return System.Net.WebUtility.HtmlEncode(Convert.ToString(value)) ?? "";
+            return System.Net.WebUtility.HtmlEncode(System.Convert.ToString(value)) ?? "";
         }
     }
 

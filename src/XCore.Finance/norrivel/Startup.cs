@@ -9,7 +9,7 @@ public class Startup
     }
     public void ConfigureServices(IServiceCollection services)
     {
-        services.AddEntityFrameworkMySql().AddDbContext<Models.MyContext>().AddMvc();
+        services.AddEntityFrameworkMySql().AddDbContext<Models.MyContext>().AddMvc(o => o.EnableEndpointRouting = false);
     }
     public void Configure(IApplicationBuilder app)
     {

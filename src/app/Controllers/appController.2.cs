@@ -1,7 +1,6 @@
 using Wlniao;
 using Wlniao.Data;
 using Wlniao.Text;
-using Wlniao.Http;
 using Wlniao.i;
 using Wlniao.Log;
 using Microsoft.AspNetCore.Mvc;
@@ -9,7 +8,7 @@ using System;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Collections.Generic;
-using App.Models;
+using Models;
 
 namespace App.Controllers
 {
@@ -221,7 +220,7 @@ namespace App.Controllers
                         }
                         if (!string.IsNullOrEmpty(type))
                         {
-                            expr = expr.And(c => c.type == Convert.ToInt32(type));
+                            expr = expr.And(c => c.type == System.Convert.ToInt32(type));
                         }
                         if (!string.IsNullOrEmpty(key))
                         {

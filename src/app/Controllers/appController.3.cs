@@ -1,29 +1,20 @@
 using Microsoft.AspNetCore.Mvc;
 using Wlniao;
 using Wlniao.Log;
-using Wlniao.Json;
 using Wlniao.Data;
-using Wlniao.Mvc;
 using Wlniao.Text;
-using Wlniao.Auth;
-using Wlniao.IO;
-using Wlniao.Config;
-using Wlniao.Net;
-using App.Models;
+using Models;
 using System;
 using System.Linq;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web;
-using Wlniao.Cache;
-using Wlniao.Xml;
 
 namespace App.Controllers
 {
-    public class appController : Wlniao.i.iController
+    public partial class appController : Wlniao.i.iController
     {
-        protected MyContext db;
 
         /// <summary>
         /// 学校优惠

@@ -2,15 +2,11 @@ using Microsoft.AspNetCore.Mvc;
 using System;
 using System.Linq;
 using System.Text;
-using iServer.Foundation;
 using Wlniao;
 using Wlniao.i;
-using Wlniao.IO;
 using Wlniao.Text;
-using Wlniao.xSpec;
-using Wlniao.Extras.Herlper.WeChat;
 using Microsoft.EntityFrameworkCore;
-using App.Models;
+using Models;
 using Microsoft.AspNetCore.Http;
 
 namespace App.Controllers

@@ -11,13 +11,8 @@ using System.Data;
 
 namespace App.Controllers
 {
-    public class appController : Wlniao.i.iController
+    public partial class appController : Wlniao.i.iController
     {
-        /// <summary>
-        /// 数据库对象
-        /// </summary>
-        protected Models.MyContext db;
-
         /// <summary>
         /// 跳转到安装页面
         /// </summary>
@@ -465,7 +460,7 @@ namespace App.Controllers
                     curr.name = name;
                     curr.position = position;
                     curr.avatar = avatar;
-                    curr.sex = Convert.ToInt32(sex);
+                    curr.sex = System.Convert.ToInt32(sex);
                     curr.type = type;
                     curr.organ = organ;
                     if (string.IsNullOrEmpty(curr.id))

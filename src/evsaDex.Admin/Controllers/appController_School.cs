@@ -7,8 +7,6 @@ using System.Linq.Expressions;
 using Wlniao;
 using Wlniao.i;
 using Wlniao.Log;
-using Wlniao.Open;
-using Wlniao.OpenData;
 using Models;
 
 namespace App.Controllers

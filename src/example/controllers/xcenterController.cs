@@ -4,9 +4,8 @@ using System.Linq;
 using Microsoft.AspNetCore.Mvc;
 using Wlniao;
 using Wlniao.i;
-using Wlniao.Mvc;
 using Wlniao.Text;
-using App.Models;
+using Models;
 using Newtonsoft.Json;
 using Enum = Wlniao.i.Enum;
 

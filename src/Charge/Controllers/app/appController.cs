@@ -6,7 +6,7 @@ using Wlniao.Text;
 using System.Linq;
 using Wlniao.i;
 
-using App.Models;
+using Models;
 namespace App.Controllers
 {
     public partial class appController : Wlniao.i.iController

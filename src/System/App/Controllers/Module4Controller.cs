@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using Microsoft.AspNetCore.Mvc;
-using App.Models;
+using Models;
 using Wlniao;
 using Wlniao.i;
 using Wlniao.Data;
@@ -157,7 +157,7 @@ namespace App.Controllers
                     }
                     row.name = name;
                     row.feenumber = feenumber;
-                    row.price = Convert.ToDouble(price);
+                    row.price = System.Convert.ToDouble(price);
                     row.organ = organ;
                     if (string.IsNullOrEmpty(row.id))
                     {

@@ -15,7 +15,7 @@ namespace Models
         }
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
-            optionsBuilder.UseMySql(DbConnectInfo.WLN_CONNSTR_MYSQL);
+            optionsBuilder.UseMySql(DbConnectInfo.WLN_CONNSTR_MYSQL, new MariaDbServerVersion(new Version(10, 11)));
         }
     }
 }

@@ -1,6 +1,6 @@
 namespace App.Controllers
 {
-    using App.Models;
+    using Models;
     using System;
     using System.Linq;
     using Microsoft.AspNetCore.Mvc;

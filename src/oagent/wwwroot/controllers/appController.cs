@@ -7,7 +7,7 @@ using Wlniao.i;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Builder;
 using Newtonsoft.Json;
-using App.Models;
+using Models;
 using Pomelo.EntityFrameworkCore.MySql;
 using Microsoft.EntityFrameworkCore;
 namespace App.Controllers

@@ -7,7 +7,6 @@ using System.Linq;
 using Wlniao;
 using Wlniao.i;
 using Wlniao.Text;
-using Wlniao.XCore;
 
 namespace Models
 {

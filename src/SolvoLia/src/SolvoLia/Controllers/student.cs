@@ -95,13 +95,13 @@ namespace App.Controllers
                         }
                         catch { }
                         model.name = name;
-                        model.sex = Convert.ToInt32(sex);
+                        model.sex = System.Convert.ToInt32(sex);
                         model.idnumber = idnumber;
                         if (idnumber.Length == 18 && Wlniao.Text.StringUtil.IsNumber(idnumber.Substring(0, 17)))
                         {
-                            model.birthdayyear = Convert.ToInt32(idnumber.Substring(6, 4));
-                            model.birthdaymonth = Convert.ToInt32(idnumber.Substring(10, 2));
-                            model.birthdayday = Convert.ToInt32(idnumber.Substring(12, 2));
+                            model.birthdayyear = System.Convert.ToInt32(idnumber.Substring(6, 4));
+                            model.birthdaymonth = System.Convert.ToInt32(idnumber.Substring(10, 2));
+                            model.birthdayday = System.Convert.ToInt32(idnumber.Substring(12, 2));
                         }
                         model.relationship1 = relationship1;
                         model.parentname1 = parentname1;

@@ -7,7 +7,6 @@ using Wlniao.Log;
 using Wlniao;
 using Wlniao.i;
 using Wlniao.Data;
-using iServerTools;
 using Models;
 namespace App.Controllers
 {

@@ -1,16 +1,10 @@
 using System;
 using System.Text;
 using Wlniao;
-using Wlniao.i.WeChat;
 using Wlniao.Text;
-using Wlniao.WeChat;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Http;
-using App.Image;
-using Aly.OssOpen;
-using App.Control;
 using Newtonsoft.Json;
-using Wlniao.open;
 
 namespace App.Controllers
 {
