@@ -100,6 +100,18 @@ public class AppFixture
         using var db = Db();
         return db.FeeScale.Single(a => a.name == name).id;
     }
+
+    /// <summary>A new fee order of the current term for the student: count of the fee item; its id.</summary>
+    public string NewFeeOrder(string student, string feescale, double count = 1)
+    {
+        var result = Call("/newfeeorder", "create", new()
+        {
+            ["organ"] = School, ["student"] = student, ["students"] = student,
+            ["data"] = feescale + "#" + count + "#2100-09-01 - 2101-01-31"
+        });
+        Assert.True((bool?)result["success"] == true, result.ToString());
+        return (string)result["url"];
+    }
 }
 
 [CollectionDefinition("app")]
