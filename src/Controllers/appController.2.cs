@@ -152,7 +152,7 @@ namespace App.Controllers
                     foreach (var row in db.Refund.Where(row_Expression).
                         OrderByDescending(c => c.create).
                         Skip(((page.index - 1) * page.size)).
-                        Take(page.size))
+                        Take(page.size).ToList())
                     {
                         var ot = db.Student.Where(a => a.wkey == _wkey && a.id == row.student).FirstOrDefault();
                         page.rows.Add(new
@@ -314,7 +314,7 @@ namespace App.Controllers
                     foreach (var row in db.Refund.Where(row_Expression).
                         OrderByDescending(c => c.create).
                         Skip(((page.index - 1) * page.size)).
-                        Take(page.size))
+                        Take(page.size).ToList())
                     {
                         var ot = db.Student.Where(a => a.wkey == _wkey && a.id == row.student).FirstOrDefault();
                         page.rows.Add(new

@@ -99,7 +99,7 @@ namespace App.Controllers
                         }
                         //查询缴费订单
                         pager.total = db.FeeOrder.Count(e);
-                        var orderlist = db.FeeOrder.Where(e).OrderByDescending(c => c.create).OrderBy(c => c.ispay).Skip((pager.index - 1) * pager.size).Take(pager.size);
+                        var orderlist = db.FeeOrder.Where(e).OrderByDescending(c => c.create).OrderBy(c => c.ispay).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
                         foreach (var row in orderlist)
                         {
                             string status = "";

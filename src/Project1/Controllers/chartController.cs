@@ -117,7 +117,7 @@ namespace App.Controllers
                 }
                 tr += "<td style=\"text-align:right;border:" + borderStyle + "\">" + Scales.Where(a => a.payway == 3 || a.payway == 4).Sum(a => a.amount - a.discount).ToString("F2") + "</td>";
                 tr += "<td style=\"text-align:right;border:" + borderStyle + "\">" + Scales.Where(a => a.payway == 6).Sum(a => a.amount - a.discount).ToString("F2") + "</td>";
-                tr += "<td style=\"text-align:right;border:" + borderStyle + "\">" + Scales.Where(a => a.payway == 3 || a.payway == 7).Sum(a => a.amount - a.discount).ToString("F2") + "</td>";
+                tr += "<td style=\"text-align:right;border:" + borderStyle + "\">" + Scales.Where(a => a.payway == 5 || a.payway == 7).Sum(a => a.amount - a.discount).ToString("F2") + "</td>";
                 tr += "<td style=\"text-align:right;border:" + borderStyle + "\">" + Scales.Sum(a => a.amount - a.discount).ToString("F2") + "</td>";
                 tr += "<td style=\"border:" + borderStyle + "\"></td>";
                 tr += "</tr>";
@@ -143,7 +143,7 @@ namespace App.Controllers
                 }
                 tr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + list.Where(a => a.payway == 3 || a.payway == 4).Sum(a => a.amount - a.discount).ToString("F2") + "</td>";
                 tr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + list.Where(a => a.payway == 6).Sum(a => a.amount - a.discount).ToString("F2") + "</td>";
-                tr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + list.Where(a => a.payway == 3 || a.payway == 7).Sum(a => a.amount - a.discount).ToString("F2") + "</td>";
+                tr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + list.Where(a => a.payway == 5 || a.payway == 7).Sum(a => a.amount - a.discount).ToString("F2") + "</td>";
                 tr += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + list.Sum(a => a.amount - a.discount).ToString("F2") + "</td>";
                 tr += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
                 tr += "</tr>";

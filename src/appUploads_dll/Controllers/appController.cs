@@ -313,7 +313,7 @@ namespace App.Controllers
                         }
                         else
                         {
-                            foreach (var row in db.Classes.Where(c => c.wkey == _wkey && c.organ == school && c.state == 1).OrderByDescending(c => c.sort))
+                            foreach (var row in db.Classes.Where(c => c.wkey == _wkey && c.organ == school && c.state == 1).OrderByDescending(c => c.sort).ToList())
                             {
                                 var items = new List<Hashtable>();
                                 var item = new Hashtable();

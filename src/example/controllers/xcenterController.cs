@@ -217,7 +217,7 @@ namespace App.Controllers
             if (!string.IsNullOrEmpty(id))
             {
                 MyContext mc = new MyContext();
-                var item = mc.Pay.Where(e => e.id == id).LastOrDefault();
+                var item = mc.Pay.Where(e => e.id == id).OrderBy(e => e.create).LastOrDefault();
                 if (null != item)
                 {
                     ApiResult<string> payRes = item.PayCheck(iCommon.Create(Token.GetHost(item.wkey, mc), true));

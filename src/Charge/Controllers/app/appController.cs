@@ -29,7 +29,7 @@ namespace App.Controllers
                         //请求来自新打开的详情页，此时需要先根据标准和优惠情况更新缴费单
                         row.fullprice = 0;
                         row.discount = 0;
-                        foreach (var detail in rows)
+                        foreach (var detail in rows.ToList())
                         {
                             detail.amount = detail.price * detail.count;
                             detail.discountid = "";

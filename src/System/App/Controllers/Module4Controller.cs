@@ -253,7 +253,7 @@ namespace App.Controllers
                     db.Update(row);
                     if (db.SaveChanges() > 0)
                     {
-                        return Json(new n<string>("提交成功，缴费项目已删除"));
+                        return Json(new u<bool, string>(true, "提交成功，缴费项目已删除"));
                     }
                     else
                     {
