@@ -53,6 +53,26 @@ public class AppFixture
         return JObject.Parse(Send(path, sid, form));
     }
 
+    /// <summary>A page's text as a person reads it (the views encode non-ASCII text).</summary>
+    public string Page(string path, string sid = Admin) => WebUtility.HtmlDecode(Send(path, sid));
+
+    /// <summary>Starts the payment of a fee order or a prepayment (from "feeorder" or "retainer"); the payment's id.</summary>
+    public string ToPay(string from, string fromid)
+    {
+        var result = JObject.Parse(Send("/topay?from=" + from + "&fromid=" + fromid, Admin));
+        Assert.True((bool)result["success"], result.ToString());
+        return (string)result["id"];
+    }
+
+    /// <summary>Pays at the desk as the admin: topay, then pay method=confirm with the payway (1 cash); the payment's id.</summary>
+    public string PayAtDesk(string from, string fromid, int payway, double amount)
+    {
+        var pay = ToPay(from, fromid);
+        var result = Call("/pay", "confirm", new() { ["id"] = pay, ["payway"] = payway.ToString(), ["payamount"] = amount.ToString() });
+        Assert.True((bool)result["success"], result.ToString());
+        return pay;
+    }
+
     public static Models.MyContext Db() => new Models.MyContext();
 
     /// <summary>A number no other call of this run has had, for unique names.</summary>
