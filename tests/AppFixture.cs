@@ -73,6 +73,9 @@ public class AppFixture
         return pay;
     }
 
+    /// <summary>Whether a JSON answer says success.</summary>
+    public static bool Ok(JObject r) => (bool?)r["success"] == true;
+
     public static Models.MyContext Db() => new Models.MyContext();
 
     /// <summary>A number no other call of this run has had, for unique names.</summary>

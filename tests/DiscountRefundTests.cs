@@ -1,6 +1,7 @@
 using System.Net;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static AppFixture;
 
 /// <summary>Discounts (/discount, /discountall) and refunds (/refund, /refundall).</summary>
 [Collection("app")]
@@ -10,7 +11,6 @@ public class DiscountRefundTests
     readonly AppFixture app;
     public DiscountRefundTests(AppFixture app) { this.app = app; }
 
-    static bool Ok(JObject r) => (bool?)r["success"] == true;
 
 
     static string StudentName(string student)

@@ -1,6 +1,7 @@
 using System.Net;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static AppFixture;
 
 /// <summary>Installing into iCenter, and the school's records: terms, classes, grades, staff, students, enrolment, fee items.</summary>
 [Collection("app")]
@@ -10,7 +11,6 @@ public class SchoolTests
     public SchoolTests(AppFixture app) { this.app = app; }
 
     const string Denied = "您暂无进行当前操作的权限";
-    static bool Ok(JObject r) => (bool?)r["success"] == true;
     static string Msg(JObject r) => (string)r["message"];
     HttpStatusCode Status(string path, string sid) => app.Answer(path, sid).StatusCode;
     JObject Clerk(string path, string method, Dictionary<string, string> form) => app.Call(path, method, form, AppFixture.Clerk);
