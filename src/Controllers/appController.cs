@@ -69,7 +69,7 @@ namespace App.Controllers
                         _row.total = models.Count(expr);
                         _row.rows = new List<object>();
 
-                        foreach (var row in models.OrderByDescending(c => c.create).OrderBy(c => c.ispay).Skip((_row.index - 1) * _row.size).Take(_row.size).ToList())
+                        foreach (var row in models.OrderBy(c => c.ispay).ThenByDescending(c => c.create).Skip((_row.index - 1) * _row.size).Take(_row.size).ToList())
                         {
                             var student_model = db.Student.Where(a => a.wkey == row.wkey && a.id == row.student).FirstOrDefault();
                             double had_paid = row.ispay > 0 && row.monthly > 0 ? db.FeeOrderMonthly.Where(a => a.wkey == _wkey && a.orderid == row.id).Sum(a => a.amount) : 0;

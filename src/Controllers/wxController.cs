@@ -99,7 +99,7 @@ namespace App.Controllers
                         }
                         //查询缴费订单
                         pager.total = db.FeeOrder.Count(e);
-                        var orderlist = db.FeeOrder.Where(e).OrderByDescending(c => c.create).OrderBy(c => c.ispay).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
+                        var orderlist = db.FeeOrder.Where(e).OrderBy(c => c.ispay).ThenByDescending(c => c.create).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
                         foreach (var row in orderlist)
                         {
                             string status = "";
@@ -256,7 +256,7 @@ namespace App.Controllers
                     this.ViewBag.Create = DateTools.FormatUnix(row.create, "yyyy-MM-dd HH:mm:ss");
                 }
 
-                var list = db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == id).OrderBy(a => a.feescale).OrderByDescending(a => a.count).ToList();
+                var list = db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == id).OrderByDescending(a => a.count).ThenBy(a => a.feescale).ToList();
                 if (list.Count > 0)
                 {
                     string html = "";

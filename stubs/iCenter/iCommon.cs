@@ -128,6 +128,12 @@ namespace Wlniao.i
         public string Setting(string key, string defaultValue) =>
             T != null && T.settings.TryGetValue(key, out var v) ? v : defaultValue;
 
+        /// <summary>Saves a tenant setting for the life of the process.</summary>
+        public void SetSetting(string key, string value)
+        {
+            if (T != null) lock (T.settings) T.settings[key] = value;
+        }
+
         public string GetLabel(string key, string defaultValue) =>
             T != null && T.labels.TryGetValue(key, out var v) && !string.IsNullOrEmpty(v) ? v : defaultValue;
 

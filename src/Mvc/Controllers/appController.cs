@@ -32,7 +32,7 @@ namespace App.Controllers
                 if (method == "list")
                 {
                     List <object> result = new List<object>();
-                    List<FeeOrderMonthly> monthlys = db.FeeOrderMonthly.Where(a => a.wkey == _wkey && a.orderid == _id).OrderBy(a => a.month).OrderBy(a => a.year).OrderBy(a => a.create).ToList();
+                    List<FeeOrderMonthly> monthlys = db.FeeOrderMonthly.Where(a => a.wkey == _wkey && a.orderid == _id).OrderBy(a => a.create).ThenBy(a => a.year).ThenBy(a => a.month).ToList();
                     var details = db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == _id).Select(a => new ap<string, string, string, double, double>(a.id, a.feescale, a.feescalename, a.amount, a.discount)).ToList();
                     var lefts = new Dictionary<string, double>();
                     foreach (var detail in details)

@@ -228,7 +228,7 @@ namespace App.Controllers
                         }
                         result.total = db.RetainerFee.Count(expr);
                         result.rows = new List<object>();
-                        foreach (var row in db.RetainerFee.Where(expr).OrderByDescending(c => c.create).OrderByDescending(c => c.paytime).OrderBy(c => c.ispay).Skip((result.index - 1) * result.size).Take(result.size).ToList())
+                        foreach (var row in db.RetainerFee.Where(expr).OrderBy(c => c.ispay).ThenByDescending(c => c.paytime).ThenByDescending(c => c.create).Skip((result.index - 1) * result.size).Take(result.size).ToList())
                         {
                             string type_name = "";
                             if (row.type == -1) { type_name = "余额"; }

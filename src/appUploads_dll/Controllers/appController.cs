@@ -98,7 +98,7 @@ namespace App.Controllers
                     }
                     pager.total = db.Term.Where(where).Count();
                     pager.rows = new List<object>();
-                    foreach (var row in db.Term.Where(where).OrderByDescending(c => c.term).OrderByDescending(c => c.year).Skip((pager.index - 1) * pager.size).Take(pager.size))
+                    foreach (var row in db.Term.Where(where).OrderByDescending(c => c.year).ThenByDescending(c => c.term).Skip((pager.index - 1) * pager.size).Take(pager.size))
                     {
                         pager.rows.Add(new { id = row.id, year = row.year, term = row.term, state = row.state, remarks = row.remarks, create = Wlniao.DateTools.FormatUnix(row.create, "yyyy年MM月dd日") });
                     }
@@ -206,7 +206,7 @@ namespace App.Controllers
             {
                 var select = "";
                 var terms = new List<object>();
-                foreach (var cur in db.Term.Where(a => a.wkey == _wkey && a.state >= 0).OrderByDescending(c => c.term).OrderByDescending(c => c.year))
+                foreach (var cur in db.Term.Where(a => a.wkey == _wkey && a.state >= 0).OrderByDescending(c => c.year).ThenByDescending(c => c.term))
                 {
                     if (cur.state == 1)
                     {

@@ -50,7 +50,7 @@ namespace App.Controllers
                     }
                     pager.total = db.Classes.Where(expression).Count();
                     pager.rows = new List<object>();
-                    var list = db.Classes.Where(expression).OrderBy(c => c.name).OrderByDescending(c => c.sort).OrderBy(c => c.state).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
+                    var list = db.Classes.Where(expression).OrderBy(c => c.state).ThenByDescending(c => c.sort).ThenBy(c => c.name).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
                     foreach (var row in list)
                     {
                         pager.rows.Add(new
@@ -193,7 +193,7 @@ namespace App.Controllers
             {
                 if (PermissionOrgan("organs", "School_Student_Entrance", ""))
                 {
-                    string[] _ids = GetRequest("ids").Split(',');
+                    string[] _ids = GetRequest("ids").SplitBy(",");
                     string _term = GetRequest("term");
                     string _classes = GetRequest("classes");
                     string _entertime = GetRequest("entertime");
@@ -394,7 +394,7 @@ namespace App.Controllers
 
                         pager.total = obj.Count();
 
-                        var list = obj.OrderByDescending(c => c.entertime).OrderBy(c => c.state).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
+                        var list = obj.OrderBy(c => c.state).ThenByDescending(c => c.entertime).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
                         foreach (var row in list)
                         {
                             pager.rows.Add(new { row.id, row.name, row.studentid, row.entertime, row.state, row.islock });

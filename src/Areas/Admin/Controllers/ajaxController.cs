@@ -39,7 +39,7 @@ namespace App.Controllers
             string select_term = GetCookies("select_tree");
             bool termSelected = false;
             List<object> termList = new List<object>();
-            foreach (var m in db.Term.Where(a => a.wkey == _wkey && a.state >= 0).OrderByDescending(c => c.term).OrderByDescending(c => c.year))
+            foreach (var m in db.Term.Where(a => a.wkey == _wkey && a.state >= 0).OrderByDescending(c => c.year).ThenByDescending(c => c.term))
             {
                 if (m.state == 1 && string.IsNullOrEmpty(term))
                 {
@@ -105,7 +105,7 @@ namespace App.Controllers
             string select_classes = GetCookies("select_classes");
             bool classesSelected = false;
             List<object> termList = new List<object>();
-            foreach (var m in db.Term.Where(a => a.wkey == _wkey && a.state >= 0).OrderByDescending(c => c.term).OrderByDescending(c => c.year))
+            foreach (var m in db.Term.Where(a => a.wkey == _wkey && a.state >= 0).OrderByDescending(c => c.year).ThenByDescending(c => c.term))
             {
                 if (m.state == 1 && string.IsNullOrEmpty(term))
                 {

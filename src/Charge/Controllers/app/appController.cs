@@ -322,7 +322,7 @@ namespace App.Controllers
                     ViewBag.Classes = row.classes;
                     ViewBag.StudentId = student.studentid;
                     ViewBag.StudentName = student.name;
-                    var entrance = db.Entrance.Where(a => a.wkey == _wkey && a.id == row.classes).OrderByDescending(c => c.entertime).FirstOrDefault();
+                    var entrance = db.Entrance.Where(a => a.wkey == _wkey && a.term == row.term && a.student == row.student).OrderByDescending(c => c.entertime).FirstOrDefault();
                     if (entrance != null && !string.IsNullOrEmpty(entrance.entertime))
                     {
                         var period = entrance.entertime.SplitBy(" - ", " 至 ");

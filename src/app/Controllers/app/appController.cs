@@ -60,7 +60,7 @@ namespace App.Controllers
                         {
                             var stu = db.Student.Where(a => a.wkey == order.wkey && a.id == order.student).FirstOrDefault();
                             name = stu.name;
-                            foreach (var detail in db.FeeOrderDetail.Where(a => a.wkey == pay.wkey && a.feeorder == pay.fromid).OrderBy(a => a.feescale).OrderByDescending(a => a.count))
+                            foreach (var detail in db.FeeOrderDetail.Where(a => a.wkey == pay.wkey && a.feeorder == pay.fromid).OrderByDescending(a => a.count).ThenBy(a => a.feescale))
                             {
                                 var datestr = "";
                                 if (detail.begintime.Length == 10 && detail.endtime.Length == 10)

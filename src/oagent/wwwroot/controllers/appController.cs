@@ -24,7 +24,7 @@ namespace App.Controllers
             {
                 if (Permission("School_FeeOrder_Create", ""))
                 {
-                    var term = db.Term.Where(a => a.wkey == _wkey && a.state == 1).OrderByDescending(c => c.year).OrderByDescending(c => c.term).FirstOrDefault();
+                    var term = db.Term.Where(a => a.wkey == _wkey && a.state == 1).OrderByDescending(c => c.term).ThenByDescending(c => c.year).FirstOrDefault();
                     if (term == null || string.IsNullOrEmpty(term.name))
                     {
                         return Json(new { error = "暂未设置当前学期，请先设置" });
@@ -171,7 +171,7 @@ namespace App.Controllers
             {
                 if (Permission("School_FeeOrder_Create", ""))
                 {
-                    var term = db.Term.Where(a => a.wkey == _wkey && a.state == 1).OrderByDescending(c => c.year).OrderByDescending(c => c.term).FirstOrDefault();
+                    var term = db.Term.Where(a => a.wkey == _wkey && a.state == 1).OrderByDescending(c => c.term).ThenByDescending(c => c.year).FirstOrDefault();
                     if (term == null || string.IsNullOrEmpty(term.name))
                     {
                         errorMsg = "暂未设置当前学期 <a href=\"/term\" style=\"color:#03A9F4;text-decoration:none\">立即设置</a>";

@@ -141,7 +141,7 @@ namespace App.Controllers
             {
                 if (PermissionOrgan("organs", "School_Student_Entrance", ""))
                 {
-                    var ids = GetRequest("ids", "").Split(',');
+                    var ids = GetRequest("ids", "").SplitBy(",");
                     var term = db.Term.Where(a => a.wkey == _wkey && a.state == 1).Select(a => a.id).FirstOrDefault();
                     var classes = GetRequest("classes", "");
                     var entertime = GetRequest("entertime", "");

@@ -85,7 +85,7 @@ namespace App.Controllers
             {
                 if (icommon.Setting("SuperId", "") == _sid)
                 {
-                    icommon.Setting("DiscountVerify","false");
+                    icommon.SetSetting("DiscountVerify","false");
                     return Json(new { success = true });
                 }
                 return Json(new { message = "您暂无进行当前操作的权限" });
@@ -94,7 +94,7 @@ namespace App.Controllers
             {
                 if (icommon.Setting("SuperId", "") == _sid)
                 {
-                    icommon.Setting("DiscountVerify","true");
+                    icommon.SetSetting("DiscountVerify","true");
                     return Json(new { success = true });
                 }
                 return Json(new { message = "您暂无进行当前操作的权限" });
