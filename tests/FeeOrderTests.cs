@@ -134,8 +134,12 @@ public class FeeOrderTests
     [Fact]
     public void ViewerEditsDetailsAndKeepsTotals()
     {
-        var (_, scale, order) = Order(100);
-        Assert.Contains("学号", app.Page("/viewer?id=" + order));
+        var (student, scale, order) = Order(100);
+        Assert.True((bool)app.Call("/student", "entrance", new() { ["ids"] = student, ["classes"] = app.NewClasses(), ["entertime"] = "2100-09-01 - 2101-01-31" })["success"]);
+        var page = app.Page("/viewer?id=" + order);
+        Assert.Contains("学号", page);
+        Assert.Contains("name=\"begintime\" value=\"2100-09-01\"", page);
+        Assert.Contains("name=\"endtime\" value=\"2101-01-31\"", page);
         var extra = app.NewFeeScale(40);
         Assert.True((bool)app.Call("/viewer", "append", new() { ["id"] = order, ["feescale"] = extra, ["begintime"] = "2100-09-01", ["endtime"] = "2100-09-30" })["success"]);
         Assert.Equal("收费项目已存在，请直接编辑数量", (string)app.Call("/viewer", "append", new() { ["id"] = order, ["feescale"] = extra })["message"]);

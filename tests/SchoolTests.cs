@@ -43,6 +43,10 @@ public class SchoolTests
         Assert.Equal(2099, (int)got["year"]);
         Assert.Equal(1, (int)got["state"]);
         Assert.Contains(app.Call("/term", "pager", new() { ["key"] = "春季" })["rows"], r => (string)r["id"] == other);
+        var tag = "学期序" + AppFixture.Next();
+        foreach (var t in new[] { "2", "3", "1" })
+            Assert.True(Ok(app.Call("/term", "set", new() { ["year"] = "2098", ["term"] = t, ["remarks"] = tag })));
+        Assert.Equal(new[] { 3, 2, 1 }, app.Call("/term", "pager", new() { ["key"] = tag })["rows"].Select(r => (int)r["term"]));
         Assert.True(Ok(app.Call("/term", "use", new() { ["id"] = current })));
         var list = app.Call("/term", "list");
         Assert.Equal(current, (string)list["select"]);
@@ -63,6 +67,10 @@ public class SchoolTests
         Assert.True(Ok(app.Call("/classes", "set", new() { ["id"] = id, ["name"] = "大一班", ["organ"] = AppFixture.School, ["state"] = "1", ["sort"] = "5" })));
         Assert.Equal("5", (string)app.Call("/classes", "get", new() { ["id"] = id })["sort"]);
         Assert.Contains(app.Call("/classes", "pager", new() { ["school"] = AppFixture.School, ["key"] = "大一班" })["rows"], r => (string)r["id"] == id);
+        var tag = "排序班" + AppFixture.Next();
+        foreach (var (name, sort) in new[] { ("甲", "2"), ("乙", "9"), ("丙", "5") })
+            Assert.True(Ok(app.Call("/classes", "set", new() { ["name"] = tag + name, ["organ"] = AppFixture.School, ["state"] = "1", ["sort"] = sort })));
+        Assert.Equal(new[] { "9", "5", "2" }, app.Call("/classes", "pager", new() { ["school"] = AppFixture.School, ["key"] = tag })["rows"].Select(r => (string)r["sort"]));
         Assert.True(Ok(app.Call("/classes", "del", new() { ["id"] = id })));
         using var db = AppFixture.Db();
         Assert.Equal(-1, db.Classes.Single(a => a.id == id).state);
@@ -127,6 +135,7 @@ public class SchoolTests
         Assert.True(Ok(app.Call("/student", "lock", new() { ["Id"] = id })));
         var term = app.NewTerm();
         var classes = app.NewClasses();
+        Assert.Equal("入学人员未选择，请选择", Msg(app.Call("/student", "entrance", new() { ["ids"] = "", ["classes"] = classes, ["entertime"] = "2100-09-01" })));
         Assert.Equal("入学时间未选择，请选择", Msg(app.Call("/student", "entrance", new() { ["ids"] = id, ["classes"] = classes })));
         Assert.True(Ok(app.Call("/student", "entrance", new() { ["ids"] = id, ["classes"] = classes, ["entertime"] = "2100-09-01" })));
         using (var db = AppFixture.Db())
@@ -149,6 +158,7 @@ public class SchoolTests
         var s2 = app.NewStudent();
         var form = new Dictionary<string, string> { ["ids"] = s1 + "," + s2, ["term"] = term, ["classes"] = classes, ["entertime"] = "2100-09-01" };
         Assert.Equal("就读时间未选择，请选择", Msg(app.Call("/entrance", "set", new(form) { ["entertime"] = "" })));
+        Assert.Equal("入学人员未选择，请选择", Msg(app.Call("/entrance", "set", new(form) { ["ids"] = "" })));
         Assert.Equal(HttpStatusCode.Forbidden, app.Answer("/entrance", AppFixture.Clerk, new(form) { ["method"] = "set" }).StatusCode);
         var set = app.Call("/entrance", "set", form);
         Assert.True(Ok(set), set.ToString());
