@@ -78,19 +78,21 @@ public class DiscountRefundTests
         row = (JObject)pager["rows"].Single(r => (string)r["id"] == id);
         Assert.Equal("示例幼儿园", (string)row["organ"]);
         Assert.Equal("8.0折", (string)row["content"]);
+        int SentState()
+        {
+            var sent = NewDiscount(student, app.NewFeeScale(500), "0", "0.9");
+            Assert.True(Ok(app.Call("/discount", "sendto", new() { ["id"] = sent })));
+            return State(sent);
+        }
         try
         {
             Assert.True(Ok(app.Call("/discountall", "stop")));
             Assert.Contains("需要审核：False", app.Page("/discountall"));
-            var direct = NewDiscount(student, app.NewFeeScale(500), "0", "0.9");
-            Assert.True(Ok(app.Call("/discount", "sendto", new() { ["id"] = direct })));
-            Assert.Equal(3, State(direct));
+            Assert.Equal(3, SentState());
         }
         finally { Assert.True(Ok(app.Call("/discountall", "open"))); }
         Assert.Contains("需要审核：True", app.Page("/discountall"));
-        var waits = NewDiscount(student, app.NewFeeScale(500), "0", "0.9");
-        Assert.True(Ok(app.Call("/discount", "sendto", new() { ["id"] = waits })));
-        Assert.Equal(2, State(waits));
+        Assert.Equal(2, SentState());
 
         Assert.True(Ok(Do("deleteverify")));
         using var db = AppFixture.Db();

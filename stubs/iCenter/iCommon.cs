@@ -131,7 +131,7 @@ namespace Wlniao.i
         /// <summary>Saves a tenant setting for the life of the process.</summary>
         public void SetSetting(string key, string value)
         {
-            if (T != null) lock (T.settings) T.settings[key] = value;
+            if (T != null) lock (T) T.settings[key] = value;
         }
 
         public string GetLabel(string key, string defaultValue) =>
