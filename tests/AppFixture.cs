@@ -78,6 +78,14 @@ public class AppFixture
 
     public static Models.MyContext Db() => new Models.MyContext();
 
+    /// <summary>Files the student under the second seed school (102), where the seed users hold no rights.</summary>
+    public static void ToSecondSchool(string student)
+    {
+        using var db = Db();
+        db.Student.Single(a => a.id == student).organ = "102";
+        db.SaveChanges();
+    }
+
     /// <summary>A number no other call of this run has had, for unique names.</summary>
     public static int Next() => Interlocked.Increment(ref seq);
 

@@ -112,6 +112,8 @@ public class DiscountRefundTests
         Assert.Equal("您填写的折扣无效", (string)SetDiscount(student, scale, "0", "1")["message"]);
         Assert.Equal("您填写的优惠价格无效", (string)SetDiscount(student, scale, "1", "1000")["message"]);
         Assert.Equal("您选择的收费项目无效，请重新选择", (string)SetDiscount(student, "nosuchscale", "0", "0.8")["message"]);
+        Assert.Equal("您填写的减免金额无效", (string)SetDiscount(student, scale, "2", "-50")["message"]);
+        Assert.Equal("您选择的优惠方式无效，请重新选择", (string)SetDiscount(student, scale, "3", "5")["message"]);
         using var db = AppFixture.Db();
         Assert.False(db.Discount.Any(a => a.student == student));
     }
@@ -122,6 +124,9 @@ public class DiscountRefundTests
         var student = app.NewStudent();
         var scale = app.NewFeeScale(1000);
         Assert.Equal(Denied, (string)SetDiscount(student, scale, "0", "0.8", sid: AppFixture.Clerk)["message"]);
+        var elsewhere = app.NewStudent();
+        AppFixture.ToSecondSchool(elsewhere);
+        Assert.Equal(Denied, (string)SetDiscount(elsewhere, scale, "0", "0.8")["message"]);
         Assert.Equal(HttpStatusCode.Forbidden, app.Answer("/discount", AppFixture.Clerk).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, app.Answer("/discountall", AppFixture.Clerk).StatusCode);
         Assert.Equal(Denied, (string)app.Call("/discountall", "stop", sid: AppFixture.Clerk)["message"]);
@@ -231,8 +236,13 @@ public class DiscountRefundTests
         Assert.Equal(Denied, (string)SetRefund(student, scale, "300", today, "退费", sid: AppFixture.Clerk)["message"]);
         Assert.Equal(HttpStatusCode.Forbidden, app.Answer("/refund", AppFixture.Clerk).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, app.Answer("/refundall", AppFixture.Clerk).StatusCode);
+        Assert.Equal(Denied, (string)app.Call("/refund", "pager", new() { ["school"] = AppFixture.School }, AppFixture.Clerk)["message"]);
+        Assert.Equal(Denied, (string)app.Call("/refundall", "pager", sid: AppFixture.Clerk)["message"]);
+        var elsewhere = app.NewStudent();
+        AppFixture.ToSecondSchool(elsewhere);
+        Assert.Equal(Denied, (string)SetRefund(elsewhere, scale, "300", today, "退费")["message"]);
         using var db = AppFixture.Db();
-        Assert.False(db.Refund.Any(a => a.student == student));
+        Assert.False(db.Refund.Any(a => a.student == student || a.student == elsewhere));
     }
 
     [Fact]

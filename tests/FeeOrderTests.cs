@@ -125,6 +125,7 @@ public class FeeOrderTests
     public void FeeOrderRefusesPushWithoutParentAndPaidOrder()
     {
         var (_, _, order) = Order(30);
+        Assert.Equal("您暂无进行当前操作的权限", (string)app.Call("/feeorder", "wxpush", new() { ["id"] = order }, AppFixture.Parent)["message"]);
         Assert.Equal("推送失败：学员未绑定家长账号", (string)app.Call("/feeorder", "wxpush", new() { ["id"] = order })["message"]);
         app.PayAtDesk("feeorder", order, 1, 30);
         Assert.Equal("禁止推送已缴费的记录", (string)app.Call("/feeorder", "wxpush", new() { ["id"] = order })["message"]);

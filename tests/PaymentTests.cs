@@ -65,6 +65,10 @@ public class PaymentTests
         Assert.Equal("金额格式不对", (string)app.Call("/retainer", "set", new(form) { ["amount"] = "abc" })["message"]);
         Assert.Equal("缴费金额不能小于零", (string)app.Call("/retainer", "set", new(form) { ["amount"] = "-1" })["message"]);
         Assert.Equal("您暂无进行当前操作的权限", (string)app.Call("/retainer", "set", form, AppFixture.Clerk)["message"]);
+        var elsewhere = app.NewStudent();
+        AppFixture.ToSecondSchool(elsewhere);
+        Assert.Equal("您暂无进行当前操作的权限", (string)app.Call("/retainer", "set", new(form) { ["student"] = elsewhere })["message"]);
+        Assert.Equal("您暂无进行当前操作的权限", (string)app.Call("/retainer", "refund", new(form) { ["student"] = elsewhere })["message"]);
         Assert.Equal("退款金额未填写，请填写", (string)app.Call("/retainer", "refund", new(form) { ["amount"] = "" })["message"]);
 
         var prepaid = Prepay(student, 10);
@@ -134,6 +138,20 @@ public class PaymentTests
         Assert.Equal("/ticket?id=" + pay, again.Headers.Location.ToString());
         using (var db = AppFixture.Db()) Assert.Single(db.RetainerFee.Where(a => a.payid == pay && a.type == 0));
         Assert.Contains("支付方式：预缴抵扣", app.Page("/ticket?id=" + pay));
+
+        // confirms that arrive together take the balance in turn, each payment once
+        var other = app.NewStudent();
+        Prepay(other, 100);
+        var scale = app.NewFeeScale(80);
+        var pays = new[] { app.NewFeeOrder(other, scale), app.NewFeeOrder(other, scale), app.NewFeeOrder(other, scale) }.Select(o => app.ToPay("feeorder", o));
+        var confirms = pays.SelectMany(p => new[] { p, p, p }).Select(p => new Thread(() => app.Answer("/pay", AppFixture.Admin, new() { ["method"] = "confirm", ["id"] = p, ["payway"] = "6" }))).ToList();
+        confirms.ForEach(t => t.Start());
+        confirms.ForEach(t => t.Join());
+        using (var db = AppFixture.Db())
+        {
+            Assert.Single(db.RetainerFee.Where(a => a.student == other && a.type == 0));
+            Assert.Equal(20, db.RetainerFee.Where(a => a.student == other && a.ispay == 1).Sum(a => a.amount));
+        }
     }
 
     [Fact]

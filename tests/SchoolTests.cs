@@ -93,6 +93,13 @@ public class SchoolTests
         var row = pager["rows"].Single(r => (string)r["classesid"] == classes);
         Assert.Equal(classes + ":Grade-2", (string)row["value"]);
         Assert.Equal(new[] { "未开班", "小班", "中班", "大班", "托班" }, row["grades"].Select(g => (string)g["label"]));
+        var ids = app.NewStudent() + "," + app.NewStudent();
+        Assert.True(Ok(app.Call("/entrance", "set", new() { ["ids"] = ids, ["term"] = term, ["classes"] = classes, ["entertime"] = "2100-09-01 - 2101-01-31" })));
+        Thread.Sleep(1100);
+        var next = app.NewTerm();
+        Assert.True(Ok(app.Call("/grade", "set", new() { ["term"] = next, ["classes"] = classes, ["grade"] = "Grade-3" })));
+        row = app.Call("/grade", "pager", new() { ["school"] = AppFixture.School, ["term"] = next })["rows"].Single(r => (string)r["classesid"] == classes);
+        Assert.Equal("2", (string)row["prev"]);
     }
 
     [Fact]
@@ -126,6 +133,8 @@ public class SchoolTests
         var row = app.Call("/student", "pager", new() { ["school"] = AppFixture.School, ["state"] = "-1", ["sex"] = "-1", ["key"] = (string)got["b"] })["rows"].Single();
         Assert.Equal("男孩", (string)row["o"]);
         Assert.Equal("13900000001", (string)row["h"]);
+        Assert.Equal(Denied, Msg(app.Call("/student", "pager", new() { ["school"] = AppFixture.School, ["state"] = "-1", ["sex"] = "-1" }, AppFixture.Parent)));
+        Assert.Equal(HttpStatusCode.Forbidden, app.Answer("/student", AppFixture.Parent, new() { ["method"] = "get", ["Id"] = id }).StatusCode);
         Assert.True(Ok(app.Call("/student", "lock", new() { ["Id"] = id })));
         Assert.True(Ok(app.Call("/student", "set", new() { ["Id"] = id, ["name"] = "改名", ["sex"] = "2", ["idnumber"] = "1", ["organ"] = AppFixture.School, ["studentid"] = "1", ["remarks"] = "备注" })));
         got = app.Call("/student", "get", new() { ["Id"] = id });
@@ -171,6 +180,7 @@ public class SchoolTests
             e2 = db.Entrance.Single(a => a.student == s2 && a.term == term).id;
             Assert.Equal(classes, db.Student.Single(a => a.id == s2).classes);
         }
+        Assert.Equal(Denied, Msg(Clerk("/entrance", "lock", new() { ["id"] = e1 })));
         Assert.True(Ok(app.Call("/entrance", "lock", new() { ["id"] = e1 })));
         Assert.Equal("此记录已上锁，请勿重复操作", Msg(app.Call("/entrance", "lock", new() { ["id"] = e1 })));
         Assert.Equal("记录已上锁，禁止移除", Msg(app.Call("/entrance", "remove", new() { ["Id"] = e1 })));

@@ -69,10 +69,6 @@ namespace App.Controllers
                 {
                     return Json(new ApiResult<string>("申请原因未填写，请填写"));
                 }
-                if (!PermissionOrgan(organ, "School_Refund_Editor", _sid))
-                {
-                    return Json(new ApiResult<string>("您暂无进行当前操作的权限"));
-                }
                 if (!Request.Query.ContainsKey("create"))
                 {
                     create = DateTools.Convert(GetRequest("create", ""));
@@ -85,6 +81,10 @@ namespace App.Controllers
                 if (ot == null || string.IsNullOrEmpty(ot.name))
                 {
                     return Json(new ApiResult<string>("提交失败，要编辑的记录无效"));
+                }
+                if (!PermissionOrgan(ot.organ, "School_Refund_Editor", _sid))
+                {
+                    return Json(new ApiResult<string>("您暂无进行当前操作的权限"));
                 }
                 //赋值
                 var row = new Refund { id = MyContext.NewId(), wkey = _wkey, organ = ot.organ, student = student, create = DateTools.GetUnix(), state = 0, createsid = _sid };
@@ -136,6 +136,11 @@ namespace App.Controllers
                 if (string.IsNullOrEmpty(student) && string.IsNullOrEmpty(school))
                 {
                     page.message = "请选择需要管理的校园";
+                    return Json(page);
+                }
+                if (!PermissionOrgan(string.IsNullOrEmpty(school) ? db.Student.Where(a => a.wkey == _wkey && a.id == student).Select(a => a.organ).FirstOrDefault() : school, "School_Refund", _sid))
+                {
+                    page.message = "您暂无进行当前操作的权限";
                     return Json(page);
                 }
                 try
@@ -301,6 +306,11 @@ namespace App.Controllers
                     page = GetRequestInt("page"),
                     size = GetRequestInt("rows"),
                 };
+                if (!Permission("School_Refund_VerifyAll"))
+                {
+                    page.message = "您暂无进行当前操作的权限";
+                    return Json(page);
+                }
                 //增加查询表达式
                 try
                 {

@@ -146,7 +146,7 @@ namespace App.Controllers
             else if (method == "wxpush")
             {
                 var id = GetRequest("id", "");
-                var row = db.FeeOrder.Where(a => a.id == id).FirstOrDefault();
+                var row = db.FeeOrder.Where(a => a.wkey == _wkey && a.id == id).FirstOrDefault();
                 if (row == null)
                 {
                     return Json(new { message = "要推送的记录无效" });
@@ -154,6 +154,10 @@ namespace App.Controllers
                 else if (row.ispay > 0)
                 {
                     return Json(new { message = "禁止推送已缴费的记录" });
+                }
+                else if (PermissionOrgan(row.organ, "School_FeeOrder", _sid) == false)
+                {
+                    return Json(new { message = "您暂无进行当前操作的权限" });
                 }
                 else
                 {

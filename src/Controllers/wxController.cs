@@ -182,7 +182,9 @@ namespace App.Controllers
             }
             else
             {
-                var row = db.FeeOrder.Where(a => a.wkey == _wkey && a.id == id).FirstOrDefault();
+                var user = Wlniao.i.User.Get(icommon, _sid, "sid");
+                string[] students = user == null || string.IsNullOrEmpty(user.mobile) ? new string[0] : db.Student.Where(a => a.wkey == _wkey && a.del == 0 && (a.telnumber1 == user.mobile || a.telnumber2 == user.mobile)).Select(a => a.id).ToArray();
+                var row = db.FeeOrder.Where(a => a.wkey == _wkey && a.id == id && students.Contains(a.student)).FirstOrDefault();
                 if (row == null)
                 {
                     errorMsg = "缴费清单无效";
@@ -283,7 +285,7 @@ namespace App.Controllers
                         }
 
                         html += "<tr>";
-                        html += "  <td align=\"left\"><span class=\"right\">" + detail.price.ToString("F2") + "</span>" + detail.feescalename + "</td>";
+                        html += "  <td align=\"left\"><span class=\"right\">" + detail.price.ToString("F2") + "</span>" + System.Net.WebUtility.HtmlEncode(detail.feescalename) + "</td>";
                         html += "  <td>" + detail.count.ToString("F2").Replace(".00", "") + "</td>";
                         html += "  <td></td>";
                         html += "  <td align=\"right\">" + detail.amount.ToString("F2") + "</td>";
@@ -350,7 +352,7 @@ namespace App.Controllers
                                 html += "<div class=\"student\" onclick=\"Select('" + student.id + "')\">";
                                 html += "  <div class=\"avatar\"><img src=\"" + avatar + "\" /></div>";
                                 html += "  <div>";
-                                html += "      <h3>" + student.name + "<em>" + num_lable + "：" + student.studentid + "</em></h3>";
+                                html += "      <h3>" + System.Net.WebUtility.HtmlEncode(student.name) + "<em>" + num_lable + "：" + System.Net.WebUtility.HtmlEncode(student.studentid) + "</em></h3>";
                                 html += "      <p>" + Organ.GetName(icommon, student.organ) + (_class == null || string.IsNullOrEmpty(_class.name) ? "" : _class.name) + "</p>";
                                 html += "  </div>";
                                 html += "</div>";

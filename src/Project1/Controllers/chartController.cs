@@ -103,8 +103,8 @@ namespace App.Controllers
                     scale = new FeeScale() {name = "其他",feenumber="",price=0};
                 }
                 tr += "<td style=\"border:" + borderStyle + "\">" + (++rows) + "</td>";
-                tr += "<td style=\"border:" + borderStyle + "\">" + scale.feenumber + "</td>";
-                tr += "<td style=\"border:" + borderStyle + "\">" + scale.name + "</td>";
+                tr += "<td style=\"border:" + borderStyle + "\">" + System.Net.WebUtility.HtmlEncode(scale.feenumber) + "</td>";
+                tr += "<td style=\"border:" + borderStyle + "\">" + System.Net.WebUtility.HtmlEncode(scale.name) + "</td>";
                 tr += "<td style=\"text-align:right;border:" + borderStyle + "\">" + (scale.price > 0 ? (scale.price).ToString("F2") : "") + "</td>";
                 tr += "<td style=\"border:" + borderStyle + "\">" + Scales.Sum(a => a.count).ToString("F2").Replace(".00", "") + "</td>";
                 if (payway1)

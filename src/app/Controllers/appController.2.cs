@@ -28,6 +28,7 @@ namespace App.Controllers
                 string purpose = GetRequest("purpose", "");
                 string remarks = GetRequest("remarks", "");
                 double amount = 0;
+                var _s = db.Student.Where(a => a.wkey == _wkey && a.id == student).FirstOrDefault();
                 if (string.IsNullOrEmpty(student))
                 {
                     return Json(new { message = "缴费学员未选择，请选择" });
@@ -56,11 +57,10 @@ namespace App.Controllers
                 {
                     return Json(new { message = "预缴资金用途未选择，请选择 " });
                 }
-                else if (!PermissionOrgan(organ, "School_Retainer_Editor", _sid))
+                else if (!PermissionOrgan(_s == null ? organ : _s.organ, "School_Retainer_Editor", _sid))
                 {
                     return Json(new { message = "您暂无进行当前操作的权限" });
                 }
-                var _s = db.Student.Where(a => a.wkey == _wkey && a.id == student).FirstOrDefault();
                 RetainerFee info = new RetainerFee
                 {
                     id = MyContext.NewId(),
@@ -96,6 +96,7 @@ namespace App.Controllers
                 string bfl = GetRequest("amount", "");
                 string remarks = GetRequest("remarks", "");
                 double amount = 0;
+                var _s = db.Student.Where(a => a.wkey == _wkey && a.id == student).FirstOrDefault();
                 if (string.IsNullOrEmpty(student))
                 {
                     return Json(new { message = "退款学员未选择，请选择" });
@@ -116,11 +117,10 @@ namespace App.Controllers
                 {
                     return Json(new { message = "退款金额不能小于零" });
                 }
-                else if (!PermissionOrgan(organ, "School_Retainer_Editor", _sid))
+                else if (!PermissionOrgan(_s == null ? organ : _s.organ, "School_Retainer_Editor", _sid))
                 {
                     return Json(new { message = "您暂无进行当前操作的权限" });
                 }
-                var _s = db.Student.Where(a => a.wkey == _wkey && a.id == student).FirstOrDefault();
                 RetainerFee info = new RetainerFee
                 {
                     id = MyContext.NewId(),

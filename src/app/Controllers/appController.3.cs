@@ -32,6 +32,7 @@ namespace App.Controllers
                 string reasons = GetRequest("reasons", "");
 
                 double q = 0;
+                var stu = db.Student.Where(a => a.wkey == _wkey && a.id == student).FirstOrDefault();
                 if (string.IsNullOrEmpty(student))
                 {
                     return Json(new { message = "缴费学员未选择，请选择" });
@@ -56,13 +57,12 @@ namespace App.Controllers
                 {
                     return Json(new { message = "申请原因未填写，请填写" });
                 }
-                else if (false == PermissionOrgan(organ, "School_Discount_Editor", _sid))
+                else if (false == PermissionOrgan(stu == null ? organ : stu.organ, "School_Discount_Editor", _sid))
                 {
                     return Json(new { message = "您暂无进行当前操作的权限" });
                 }
                 else
                 {
-                    var stu = db.Student.Where(a => a.wkey == _wkey && a.id == student).FirstOrDefault();
                     if (stu == null || string.IsNullOrEmpty(stu.name))
                     {
                         return Json(new { message = "提交失败，要编辑的记录无效" });
@@ -104,6 +104,17 @@ namespace App.Controllers
                             {
                                 return Json(new { message = "您填写的优惠价格无效" });
                             }
+                        }
+                        if (row.mode == 2)
+                        {
+                            if (q < 0)
+                            {
+                                return Json(new { message = "您填写的减免金额无效" });
+                            }
+                        }
+                        else if (row.mode != 0 && row.mode != 1)
+                        {
+                            return Json(new { message = "您选择的优惠方式无效，请重新选择" });
                         }
                         db.Add(row);
                         if (db.SaveChanges() > 0)

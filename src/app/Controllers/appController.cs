@@ -49,6 +49,7 @@ namespace App.Controllers
                                 row.payway = GetRequestInt("payway");
                                 if (row.payway > 0)
                                 {
+                                    using var tx = db.Database.BeginTransaction(System.Data.IsolationLevel.ReadCommitted);
                                     row.paytime = Wlniao.DateTools.GetUnix();
                                     row.payee = _sid;
                                     if (row.payway == (int)PayInType.转账支付 || row.payway == (int)PayInType.园区预缴)
@@ -79,6 +80,12 @@ namespace App.Controllers
                                     }
                                     else if (row.payway == (int)PayInType.园区预缴)
                                     {
+                                        //锁定学员，同一学员的预缴抵扣依次进行
+                                        db.Database.ExecuteSqlRaw("SELECT id FROM Student WHERE wkey = {0} AND id = {1} FOR UPDATE", _wkey, row.student);
+                                        if (db.Pay.Any(a => a.wkey == _wkey && a.id == row.id && a.paytime > 0))
+                                        {
+                                            return Json(new Wlniao.i.ApiResult<bool, string>(true, "支付成功"));
+                                        }
                                         var name = db.Student.Where(a => a.wkey == _wkey && a.id == row.student).Select(a => a.name).FirstOrDefault();
                                         var rt_balance = db.RetainerFee.Where(a => a.wkey == _wkey && a.student == row.student && a.ispay == 1).Sum(a => a.amount);
                                         if (rt_balance < row.amount)
@@ -106,6 +113,7 @@ namespace App.Controllers
                                     row.updateFrom(db);
                                     if (db.SaveChanges() > 0)
                                     {
+                                        tx.Commit();
                                         return Json(new Wlniao.i.ApiResult<bool, string>(true, "支付成功"));
                                     }
                                     else

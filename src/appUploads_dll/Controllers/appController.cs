@@ -336,7 +336,7 @@ namespace App.Controllers
                                     classes = row.name,
                                     entrance = db.Entrance.Where(a => a.wkey == row.wkey && a.classes == row.id).Count(),
                                     classesid = row.id,
-                                    prev = prev == null || string.IsNullOrEmpty(prev.grade) ? "" : db.Entrance.Where(a => a.wkey == row.wkey && a.classes == prev.id).Count().ToString(),
+                                    prev = prev == null || string.IsNullOrEmpty(prev.grade) ? "" : db.Entrance.Where(a => a.wkey == row.wkey && a.classes == prev.classes && a.term == prev.term).Count().ToString(),
                                     previd = prev == null || string.IsNullOrEmpty(prev.grade) ? "" : prev.id,
                                     grades = items,
                                     remarks = row.remarks

@@ -323,6 +323,10 @@ namespace App.Controllers
                 {
                     return Json(new FailResult("此记录已上锁，请勿重复操作"));
                 }
+                else if (!PermissionOrgan(row.organ, "School_Student_Entrance", _sid))
+                {
+                    return Json(new FailResult("您暂无进行当前操作的权限"));
+                }
                 row.islock = 1;
                 db.Update<Entrance>(row);
                 if (db.SaveChanges() > 0)

@@ -94,7 +94,7 @@ namespace App.Controllers
             else if (icenter.iRegister > DateTime.Now && !string.IsNullOrEmpty(icenter.wKey) && StringUtil.IsNumber(icenter.wKey))
             {
                 Token.Set(icenter.Host, icenter.wKey, icenter.iToken, icenter.Https ? 1 : 0, false);
-                ViewBag.SuccessMessage = "此应用已安装，如需重新安装，请前往 <a href=\"" + (icenter.Host.IndexOf("://") > 0 ? icenter.Host : ("http://" + icenter.Host)) + "\">" + icenter.Host + "</a> 移除" + iCommon.iApp + "模块";
+                ViewBag.SuccessMessage = "此应用已安装，如需重新安装，请前往 <a href=\"" + System.Net.WebUtility.HtmlEncode(icenter.Host.IndexOf("://") > 0 ? icenter.Host : ("http://" + icenter.Host)) + "\">" + System.Net.WebUtility.HtmlEncode(icenter.Host) + "</a> 移除" + iCommon.iApp + "模块";
             }
             else if (!string.IsNullOrEmpty(icenter.wKey) && StringUtil.IsNumber(icenter.wKey))
             {
@@ -189,7 +189,7 @@ namespace App.Controllers
                 {
                     Token.Set(icenter.Host, icenter.wKey, icenter.iToken, icenter.Https ? 1 : 0, true);
                     icenter.iRegister = DateTime.Now.AddMinutes(30);
-                    ViewBag.SuccessMessage = "应用部署成功，请返回 <a href=\"" + (icenter.Https ? "https://" : "http://") + icenter.Host + "\">" + icenter.Host + "</a> 使用";
+                    ViewBag.SuccessMessage = "应用部署成功，请返回 <a href=\"" + (icenter.Https ? "https://" : "http://") + System.Net.WebUtility.HtmlEncode(icenter.Host) + "\">" + System.Net.WebUtility.HtmlEncode(icenter.Host) + "</a> 使用";
                     if (GetRequest("wln", "") == "true")
                     {
                         return Content("success");

@@ -73,7 +73,7 @@ namespace App.Controllers
                                 index++;
                                 list += "<tr>";
                                 list += "  <td style=\"border:" + lnc + ";border-top:none\">" + index + "</td>";
-                                list += "  <td style=\"border:" + lnc + ";border-top:none;border-left:none\">" + detail.feescalename + "</td>";
+                                list += "  <td style=\"border:" + lnc + ";border-top:none;border-left:none\">" + System.Net.WebUtility.HtmlEncode(detail.feescalename) + "</td>";
                                 list += "  <td style=\"border:" + lnc + ";border-top:none;border-left:none\">" + datestr + "</td>";
                                 list += "  <td style=\"border:" + lnc + ";border-top:none;border-left:none\">" + detail.price.ToString("F2") + "</td>";
                                 list += "  <td style=\"border:" + lnc + ";border-top:none;border-left:none\">" + detail.count.ToString("F2").Replace(".00", "") + "</td>";

@@ -56,7 +56,7 @@ namespace Models
             {
                 db = new MyContext();
             }
-            if (from == "feeorder")
+            if (from == "feeorder" && db.FeeOrder.Any(a => a.wkey == wkey && a.id == fromid && a.ispay == 0))
             {
                 string[] discountIds = db.FeeOrderDetail.Where(a => a.wkey == wkey && a.feeorder == fromid && !String.IsNullOrEmpty(a.discountid)).Select(a => a.discountid).ToArray();
                 if (discountIds.Length > 0)

@@ -299,6 +299,10 @@ namespace App.Controllers
                 {
                     pager.message = "请选择需要管理的校园";
                 }
+                else if (!PermissionOrgan(school, "School_Student", _sid))
+                {
+                    pager.message = "您暂无进行当前操作的权限";
+                }
                 else
                 {
                     try
@@ -355,6 +359,10 @@ namespace App.Controllers
                 if (model == null)
                 {
                     return JsonStr("");
+                }
+                else if (!PermissionOrgan(model.organ, "School_Student", _sid))
+                {
+                    return NoPermission(false);
                 }
                 else
                 {
