@@ -1,205 +1,552 @@
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Mvc;
-using Models;
 using System;
-using System.Collections.Generic;
 using System.Linq;
+using Microsoft.AspNetCore.Mvc;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq.Expressions;
 using Wlniao;
-using Wlniao.Data;
 using Wlniao.i;
-using Wlniao.Log;
+using Log = Wlniao.Log.Loger;
+using System.Data;
 
 namespace App.Controllers
 {
-    /// <summary>
-    /// app对应的业务逻辑控制模块
-    /// </summary>
-    public partial class appController : iController
+    public partial class appController : Wlniao.i.iController
     {
-        public IActionResult feeorder()
+        /// <summary>
+        /// 跳转到安装页面
+        /// </summary>
+        public IActionResult index()
         {
+            return Redirect("/install");
+        }
+        /// <summary>
+        /// 学期管理
+        /// </summary>
+        public IActionResult term()
+        {
+            var id = GetRequestNoSecurity("id", "");
+            //编辑学期
+            if (method == "set")
+            {
+                if (Permission("School_Control_Term", ""))
+                {
+                    var year = GetRequestInt("year");
+                    var term = GetRequestInt("term");
+                    var remarks = GetRequest("remarks", "");
+                    if (year < 2000)
+                    {
+                        return Json(new n<string>("所属学年未选择，请选择"));
+                    }
+                    else if (term <= 0)
+                    {
+                        return Json(new n<string>("所属学期未选择，请选择"));
+                    }
+                    var _term = string.IsNullOrEmpty(id) ? null : db.Term.Where(a => a.wkey == _wkey && a.id == id).FirstOrDefault();
+                    if (_term == null)
+                    {
+                        if (string.IsNullOrEmpty(id))
+                        {
+                            _term = new Models.Term() { wkey = _wkey, state = 2, create = Wlniao.DateTools.GetUnix() };
+                        }
+                        else
+                        {
+                            return Json(new n<string>("提交失败，要编辑的记录无效"));
+                        }
+                    }
+                    _term.year = year;
+                    _term.term = term;
+                    _term.remarks = remarks;
+                    if (string.IsNullOrEmpty(_term.id))
+                    {
+                        _term.id = Models.MyContext.NewId();
+                        db.Add(_term);
+                    }
+                    else
+                    {
+                        db.Update(_term);
+                    }
+                    if (db.SaveChanges() > 0)
+                    {
+                        return Json(new u<bool, string>(true, "提交成功，数据已更新"));
+                    }
+                    else
+                    {
+                        return Json(new n<string>("提交失败，您的操作未保存"));
+                    }
+                }
+                else
+                {
+                    return NoPermission();
+                }
+            }
+            //查询学期
             if (method == "pager")
             {
-                string key = GetRequest("key", "");
-                string organ = GetRequest("organ", "");
-                string classes = GetRequest("classes", "");
-                string student = GetRequest("student", "");
-                int ispay = GetRequestInt("ispay");
-                var _row = new Pager<object>()
+                var key = GetRequest("key", "");
+                var pager = new Wlniao.Data.Pager<object>
                 {
                     page = GetRequestInt("page"),
                     size = GetRequestInt("rows")
                 };
-                if (String.IsNullOrEmpty(student) && String.IsNullOrEmpty(classes) && String.IsNullOrEmpty(organ))
+                try
                 {
-                    _row.message = "请先选择要管理的班级或学员";
+                    Expression<Func<Models.Term, bool>> where = c => c.wkey == _wkey && c.state >= 0;
+                    if (!string.IsNullOrEmpty(key))
+                    {
+                        where = where.And(c => c.remarks.Contains(key));
+                    }
+                    pager.total = db.Term.Where(where).Count();
+                    pager.rows = new List<object>();
+                    foreach (var row in db.Term.Where(where).OrderByDescending(c => c.year).ThenByDescending(c => c.term).Skip((pager.index - 1) * pager.size).Take(pager.size))
+                    {
+                        pager.rows.Add(new { id = row.id, year = row.year, term = row.term, state = row.state, remarks = row.remarks, create = Wlniao.DateTools.FormatUnix(row.create, "yyyy年MM月dd日") });
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Log.Error(ex.Message);
+                    pager.message = ex.Message;
+                }
+                return Json(pager);
+            }
+            //激活学期
+            else if (method == "use")
+            {
+                if (Permission("School_Control_Term", ""))
+                {
+                    var term = db.Term.Where(a => a.wkey == _wkey && a.id == id).FirstOrDefault();
+                    if (term == null)
+                    {
+                        return Json(new n<string>("要启用的记录无效"));
+                    }
+                    term.state = 1;
+                    db.Update(term);
+
+                    var terms = db.Term.Where(a => a.wkey == _wkey && a.state > 0 && a.id != id);
+                    foreach (var cur in terms)
+                    {
+                        cur.state = 0;
+                        db.Update(cur);
+                    }
+                    if (db.SaveChanges() > 0)
+                    {
+                        return Json(new u<bool, string>(true, "提交成功，已将此记录激活为当前学期"));
+                    }
+                    else
+                    {
+                        return Json(new n<string>("提交失败，当前学期激活失败"));
+                    }
+                }
+                else
+                {
+                    return NoPermission();
+                }
+            }
+            //删除学期
+            else if (method == "del")
+            {
+                if (Permission("School_Control_Term", ""))
+                {
+                    var term = db.Term.Where(a => a.wkey == _wkey && a.id == id).FirstOrDefault();
+                    if (term == null)
+                    {
+                        return Json(new n<string>("要删除的记录无效"));
+                    }
+                    else if (term.state == 1)
+                    {
+                        return Json(new n<string>("不能删除已激活的学期"));
+                    }
+                    term.state = -1;
+                    db.Update(term);
+                    if (db.SaveChanges() > 0)
+                    {
+                        return Json(new u<bool, string>(true, "提交成功，记录已删除"));
+                    }
+                    else
+                    {
+                        return Json(new n<string>("提交失败，记录未删除"));
+                    }
+                }
+                else
+                {
+                    return NoPermission();
+                }
+            }
+            //获取学期信息
+            else if (method == "get")
+            {
+                var term = db.Term.Where(a => a.wkey == _wkey && a.id == id).FirstOrDefault();
+                if (term == null)
+                {
+                    return JsonStr("");
+                }
+                else
+                {
+                    return Json(new { id = term.id, year = term.year, term = term.term, remarks = term.remarks, state = term.state });
+                }
+            }
+            //获取可用学年范围
+            else if (method == "year")
+            {
+                var years = new List<Hashtable>();
+                var year = DateTime.Now.Year + 2;
+                while (year > DateTime.Now.Year - 5)
+                {
+                    var item = new Hashtable();
+                    item.Add("value", year.ToString());
+                    item.Add("label", year.ToString() + "年");
+                    years.Add(item);
+                    year--;
+                }
+                return Json(new { years = years, noselect = DateTime.Now.Year.ToString() });
+            }
+            //获取学期列表
+            else if (method == "list")
+            {
+                var select = "";
+                var terms = new List<object>();
+                foreach (var cur in db.Term.Where(a => a.wkey == _wkey && a.state >= 0).OrderByDescending(c => c.year).ThenByDescending(c => c.term))
+                {
+                    if (cur.state == 1)
+                    {
+                        select = cur.id;
+                    }
+                    terms.Add(new { id = cur.id, name = cur.name, year = cur.year, term = cur.term,remarks= cur.remarks });
+                }
+                return Json(new { list = terms, select = select });
+            }
+            if (Permission("School_Control_Term", ""))
+            {
+                return View();
+            }
+            else
+            {
+                return NoPermission();
+            }
+        }
+        /// <summary>
+        /// 班级管理
+        /// </summary>
+        public IActionResult grade()
+        {
+            if (method == "set")
+            {
+                var term = GetRequest("term", "");
+                var grade = GetRequest("grade", "");
+                var classes = GetRequest("classes", "");
+
+                if (string.IsNullOrEmpty(term))
+                {
+                    return Json(new n<string>("所属学期未选择，请选择"));
+                }
+                else if (string.IsNullOrEmpty(classes))
+                {
+                    return Json(new n<string>("所属班级未选择，请选择"));
+                }
+                else if (string.IsNullOrEmpty(grade))
+                {
+                    return Json(new n<string>("所属年级未选择，请选择"));
+                }
+                else
+                {
+                    var _classes = db.Classes.Where(a => a.wkey == _wkey && a.id == classes).FirstOrDefault();
+                    if (_classes == null || string.IsNullOrEmpty(_classes.organ))
+                    {
+                        return Json(new n<string>("所选班级无效，请重新选择"));
+                    }
+                    if (string.IsNullOrEmpty(grade) || grade == "null")
+                    {
+                        grade = "";
+                    }
+                    var _grade = db.Grade.Where(a => a.wkey == _wkey && a.classes == _classes.id && a.term == term).FirstOrDefault();
+                    if (_grade == null)
+                    {
+                        db.Add(new Models.Grade() { id = Models.MyContext.NewId(), wkey = _wkey, term = term, organ = _classes.organ, classes = _classes.id, grade = grade, create = Wlniao.DateTools.GetUnix() });
+                    }
+                    else
+                    {
+                        _grade.grade = grade;
+                        db.Update(_grade);
+                    }
+                    if (db.SaveChanges() > 0)
+                    {
+                        return Json(new u<bool, string>(true, "提交成功，数据已更新"));
+                    }
+                    else
+                    {
+                        return Json(new n<string>("提交失败，您的操作未保存"));
+                    }
+                }
+            }
+            else if (method == "pager")
+            {
+                var key = GetRequest("key", "");
+                var term = GetRequest("term", "");
+                var school = GetRequest("school", "");
+                var pager = new Wlniao.Data.Pager<object>
+                {
+                    page = GetRequestInt("page"),
+                    size = GetRequestInt("rows")
+                };
+                if (string.IsNullOrEmpty(school))
+                {
+                    pager.message = "请选择需要管理的校园";
+                }
+                else if (string.IsNullOrEmpty(term))
+                {
+                    pager.message = "请选择需要管理的学期";
                 }
                 else
                 {
                     try
                     {
-                        var expr = ExpressionExtend.True<FeeOrder>();
-                        expr = expr.And(c => c.wkey == _wkey);
-                        if (ispay >= 0)
+                        var grades = Wlniao.i.Enum.GetList(icommon, "Grade");
+                        var _term = db.Term.Where(a => a.wkey == _wkey && a.id == term).FirstOrDefault();
+                        if (_term == null)
                         {
-                            expr = expr.And(c => c.ispay == ispay);
+                            pager.message = "您选择的学期无效";
                         }
-                        if (!String.IsNullOrEmpty(student))
+                        else if (grades == null || grades.Count == 0)
                         {
-                            expr = expr.And(c => c.student == student);
-                        }
-                        if (!String.IsNullOrEmpty(organ))
-                        {
-                            expr = expr.And(c => c.organ == organ);
-                        }
-                        if (!String.IsNullOrEmpty(classes))
-                        {
-                            expr = expr.And(c => c.classes == classes);
-                        }
-                        IQueryable<FeeOrder> models;
-                        if (String.IsNullOrEmpty(key))
-                        {
-                            models = db.FeeOrder.Where(expr);
+                            pager.message = "年级信息加载失败";
                         }
                         else
                         {
-                            //暂时只支持按学员的姓名直接进行模糊查询
-                            models = db.FeeOrder.Where(expr).Join(db.Student, e => e.student, s => s.id, (e, s) => new { e, s }).Where(a => a.s.del == 0 && a.s.name.Contains(key)).Select(a => a.e);
+                            foreach (var row in db.Classes.Where(c => c.wkey == _wkey && c.organ == school && c.state == 1).OrderByDescending(c => c.sort).ToList())
+                            {
+                                var items = new List<Hashtable>();
+                                var item = new Hashtable();
+                                item.Add("value", row.id + ":null");
+                                item.Add("label", "未开班");
+                                items.Add(item);
+                                foreach (var it in grades)
+                                {
+                                    var _item = new Hashtable();
+                                    _item.Add("value", row.id + ":" + it.key);
+                                    _item.Add("label", it.label);
+                                    items.Add(_item);
+                                }
+                                var grade = db.Grade.Where(a => a.wkey == row.wkey && a.term == term && a.classes == row.id).FirstOrDefault();
+                                var prev = grade == null || string.IsNullOrEmpty(grade.grade) ? null : db.Grade.Where(a => a.wkey == row.wkey && a.term != term && a.classes == row.id && a.create < grade.create).OrderBy(a => a.create).LastOrDefault();
+                                pager.rows.Add(new
+                                {
+                                    value = row.id + ":" + (grade == null || string.IsNullOrEmpty(grade.grade) ? "null" : grade.grade),
+                                    term = _term.name,
+                                    classes = row.name,
+                                    entrance = db.Entrance.Where(a => a.wkey == row.wkey && a.classes == row.id).Count(),
+                                    classesid = row.id,
+                                    prev = prev == null || string.IsNullOrEmpty(prev.grade) ? "" : db.Entrance.Where(a => a.wkey == row.wkey && a.classes == prev.classes && a.term == prev.term).Count().ToString(),
+                                    previd = prev == null || string.IsNullOrEmpty(prev.grade) ? "" : prev.id,
+                                    grades = items,
+                                    remarks = row.remarks
+                                });
+                            }
+                            if (pager.rows.Count == 0)
+                            {
+                                pager.message = "未获取到可用的班级信息";
+                            }
                         }
-                        _row.total = models.Count(expr);
-                        _row.rows = new List<object>();
-
-                        foreach (var row in models.OrderBy(c => c.ispay).ThenByDescending(c => c.create).Skip((_row.index - 1) * _row.size).Take(_row.size).ToList())
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Error(ex.Message);
+                        pager.message = ex.Message;
+                    }
+                }
+                return Json(pager);
+            }
+            else
+            {
+                return View();
+            }
+        }
+        /// <summary>
+        /// 教师管理
+        /// </summary>
+        public IActionResult staff()
+        {
+            var Id = GetRequestNoSecurity("Id", "");
+            if (method == "pager")
+            {
+                var key = GetRequest("key", "");
+                var school = GetRequest("school", "");
+                var pager = new Wlniao.Data.Pager<object>
+                {
+                    page = GetRequestInt("page"),
+                    size = GetRequestInt("rows")
+                };
+                if (string.IsNullOrEmpty(school))
+                {
+                    pager.message = "请选择需要管理的校园";
+                }
+                else
+                {
+                    try
+                    {
+                        var organname = Wlniao.i.Organ.GetFullName(icommon, school);
+                        Expression<Func<Models.Staff, bool>> where = c => c.wkey == _wkey && c.del == 0 && c.organ == school;
+                        if (!string.IsNullOrEmpty(key))
                         {
-                            var student_model = db.Student.Where(a => a.wkey == row.wkey && a.id == row.student).FirstOrDefault();
-                            double had_paid = row.ispay > 0 && row.monthly > 0 ? db.FeeOrderMonthly.Where(a => a.wkey == _wkey && a.orderid == row.id).Sum(a => a.amount) : 0;
-                            _row.rows.Add(new
+                            where = where.And(c => c.name.Contains(key));
+                        }
+                        pager.total = db.Staff.Where(where).Count();
+                        pager.rows = new List<object>();
+                        foreach (var row in db.Staff.Where(where).OrderBy(c => c.name).Skip((pager.index - 1) * pager.size).Take(pager.size))
+                        {
+                            pager.rows.Add(new
                             {
                                 id = row.id,
-                                student = row.student,
-                                studentid = student_model == null ? "" : student_model.studentid,
-                                studentname = student_model == null ? "" : student_model.name,
-                                fullprice = row.fullprice.ToString("F2"),
-                                discount = row.discount.ToString("F2"),
-                                price = (row.fullprice - row.discount).ToString("F2"),
-                                paid = row.ispay == 0 ? "" : row.paid.ToString("F2"),
-                                had_paid = row.ispay > 0 ? (row.monthly > 0 ? had_paid.ToString("F2") : "-") : "",
-                                rest_paid = row.ispay > 0 ? (row.monthly > 0 ? (row.fullprice - row.discount - had_paid).ToString("F2") : "-") : "",
-                                ispay = row.ispay,
-                                payid = row.payid,
-                                remarks = row.remarks,
-                                create = DateTools.FormatUnix(row.create, "yyyy-MM-dd"),
-                                pushstate = row.pushstate
+                                name = row.name,
+                                avatar = row.avatar,
+                                position = row.position,
+                                sex = row.sex == 1 ? "男" : (row.sex == 2 ? "女" : "-"),
+                                type = Wlniao.i.Enum.GetName(icommon, row.type),
+                                organ = row.organ == organname ? school : Wlniao.i.Organ.GetFullName(icommon, row.organ)
                             });
                         }
                     }
                     catch (Exception ex)
                     {
-                        Loger.Error(ex.Message);
-                        _row.message = ex.Message;
+                        Log.Error(ex.Message);
+                        pager.message = ex.Message;
                     }
                 }
-                return Json(_row);
+                return Json(pager);
             }
-            else if (method == "del")
+            else if (method == "set")
             {
-                var id = GetRequest("id", "");
-                var row = db.FeeOrder.Where(a => a.id == id).FirstOrDefault();
-                if (row == null)
+                var name = GetRequest("name", "");
+                var position = GetRequest("position", "");
+                var avatar = GetRequest("avatar", "");
+                var sex = GetRequest("sex", "");
+                var type = GetRequest("type", "");
+                var organ = GetRequest("organ", "");
+
+                if (string.IsNullOrEmpty(name))
                 {
-                    return Json(new { message = "要删除的记录无效" });
+                    return Json(new n<string>("名称不能为空，请填写"));
                 }
-                else if (row.ispay > 0)
+                else if (string.IsNullOrEmpty(sex))
                 {
-                    return Json(new { message = "禁止删除已缴费的记录" });
+                    return Json(new n<string>("教师性别未选择，请填选择"));
                 }
-                else if (PermissionOrgan(row.organ, "School_FeeOrder_Delete", _sid) == false)
+                else if (string.IsNullOrEmpty(type))
                 {
-                    return Json(new { message = "您暂无进行当前操作的权限" });
+                    return Json(new n<string>("人员类型未选择，请选择"));
+                }
+                else if (string.IsNullOrEmpty(organ))
+                {
+                    return Json(new n<string>("所属校园未选择，请选择"));
+                }
+                else if (!PermissionOrgan(organ, "School_Control_School", _sid))
+                {
+                    return Json(new n<string>("您暂无进行当前操作的权限"));
                 }
                 else
                 {
-                    var pay = db.Pay.Where(a => a.wkey == _wkey && a.from == "feeorder" && a.fromid == row.id).FirstOrDefault();
-                    if (pay != null)
+                    var curr = string.IsNullOrEmpty(Id) ? null : db.Staff.Where(a => a.wkey == _wkey && a.id == Id).FirstOrDefault();
+                    if (curr == null)
                     {
-                        if (pay.paytime > 0)
+                        if (string.IsNullOrEmpty(Id))
                         {
-                            return Json(new { message = "禁止删除已缴费的记录" });
+                            curr = new Models.Staff() { wkey = _wkey, del = 0 };
                         }
                         else
                         {
-                            db.Remove(pay);
+                            return Json(new n<string>("提交失败，要编辑的人员无效"));
                         }
                     }
-                    db.RemoveRange(db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == row.id));
-                    db.Remove(row);
+                    curr.name = name;
+                    curr.position = position;
+                    curr.avatar = avatar;
+                    curr.sex = System.Convert.ToInt32(sex);
+                    curr.type = type;
+                    curr.organ = organ;
+                    if (string.IsNullOrEmpty(curr.id))
+                    {
+                        curr.id = Models.MyContext.NewId();
+                        db.Add(curr);
+                    }
+                    else
+                    {
+                        db.Update(curr);
+                    }
                     if (db.SaveChanges() > 0)
                     {
-                        return Json(new { success = true, message = "提交成功，记录已删除" });
+                        Response.Cookies.Append("select_organ", curr.organ);
+                        return Json(new u<bool, string>(true, "提交成功，师资人员已更新"));
                     }
                     else
                     {
-                        return Json(new { message = "提交失败，记录未删除" });
+                        return Json(new n<string>("提交失败，您的操作未保存"));
                     }
                 }
             }
-            else if (method == "wxpush")
+            else if (method == "del")
             {
-                var id = GetRequest("id", "");
-                var row = db.FeeOrder.Where(a => a.wkey == _wkey && a.id == id).FirstOrDefault();
-                if (row == null)
+                var curr = db.Staff.Where(a => a.id == Id).FirstOrDefault();
+                if (curr == null)
                 {
-                    return Json(new { message = "要推送的记录无效" });
+                    return Json(new n<string>("要删除的人员信息无效"));
                 }
-                else if (row.ispay > 0)
+                else if (!PermissionOrgan(curr.organ, "School_Control_School", _sid))
                 {
-                    return Json(new { message = "禁止推送已缴费的记录" });
-                }
-                else if (PermissionOrgan(row.organ, "School_FeeOrder", _sid) == false)
-                {
-                    return Json(new { message = "您暂无进行当前操作的权限" });
+                    return Json(new n<string>("您暂无进行当前操作的权限"));
                 }
                 else
                 {
-                    var _push = row.WxPush(icommon, db);
-                    if (_push.success)
+                    curr.del = 1;
+                    db.Update(curr);
+                    if (db.SaveChanges() > 0)
                     {
-                        return Json(new { success = true, message = "缴费单推送成功" });
+                        return Json(new u<bool, string>(true, "提交成功，记录已删除"));
                     }
                     else
                     {
-                        return Json(new { message = _push.message });
+                        return Json(new n<string>("提交失败，记录未删除"));
                     }
                 }
             }
-            else if (Permission("School_Charge,School_FeeOrder,School_Retainer,School_Refund", ""))
+            else if (method == "get")
             {
-                string _student = GetRequest("student", "");
-                if (String.IsNullOrEmpty(_student))
+                var curr = db.Staff.Where(a => a.wkey == _wkey && a.id == Id).FirstOrDefault();
+                if (curr == null)
                 {
-                    ViewBag.Organ = GetRequest("organ", "");
+                    return JsonStr("");
                 }
                 else
                 {
-                    ViewBag.Organ = "";
-                    var student = db.Student.Where(a => a.wkey == _wkey && a.id == _student).FirstOrDefault();
-                    if (student == null || student.name == null)
-                    {
-                        errorMsg = "所选学员无效";
-                    }
-                    else
-                    {
-                        ViewBag.Student = _student;
-                        ViewBag.StudentName = student.name;
-                        ViewBag.StudentShow = student.name + (student.studentid == null || String.IsNullOrEmpty(student.studentid) ? "" : (":" + student.studentid)); ;
-                    }
+                    return Json(new { id = curr.id, name = curr.name, avatar = curr.avatar, position = curr.position, sex = curr.sex, type = curr.type, organ = curr.organ });
                 }
-                ViewBag.Label_studentid = icommon.GetLabel("studentid", "学号");
-                return View("~/Views/charge/feeorder.cshtml");
             }
             else
             {
-                return NoPermission(false);
+                return View();
+            }
+        }
+        /// <summary>
+        /// 学校设置
+        /// </summary>
+        public IActionResult control()
+        {
+            return View();
+        }
+        /// <summary>
+        /// 功能入口，执行支付
+        /// </summary>
+        public IActionResult topay()
+        {
+            var from = GetRequest("from", "");
+            var fromid = GetRequest("fromid", "");
+            var req = Models.Pay.ToPay(_wkey, from, fromid, icommon);
+            if (req.success)
+            {
+                return Json(new { success = true, message = "success", id = req.data.id, payway = req.data.payway, confirm = req.data.paytime > 0 });
+            }
+            else
+            {
+                return Json(new n<string>(req.message));
             }
         }
     }
