@@ -23,7 +23,7 @@ namespace App.Controllers
                 bool bel = GetRequest("balance", "") == "true";
                 if (string.IsNullOrEmpty(organ)&&string.IsNullOrEmpty(classes))
                 {
-                    return Json(new n<string>("未指定要获取的Organ"));
+                    return Json(new ApiResult<string>("未指定要获取的Organ"));
                 }
                 Pager<object> pager = new Pager<object>
                 {
@@ -123,19 +123,19 @@ namespace App.Controllers
                 double _price = 0;
                 if (string.IsNullOrEmpty(name))
                 {
-                    return Json(new n<string>("缴费项目不能为空，请填写"));
+                    return Json(new ApiResult<string>("缴费项目不能为空，请填写"));
                 }
                 else if (string.IsNullOrEmpty(organ))
                 {
-                    return Json(new n<string>("所属校园未选择，请选择"));
+                    return Json(new ApiResult<string>("所属校园未选择，请选择"));
                 }
                 else if (!double.TryParse(price, out _price))
                 {
-                    return Json(new n<string>("单价金额格式不对"));
+                    return Json(new ApiResult<string>("单价金额格式不对"));
                 }
                 else if (!PermissionOrgan(organ, "School_FeeScale_Editor",_sid))
                 {
-                    return Json(new n<string>("您暂无进行当前操作的权限"));
+                    return Json(new ApiResult<string>("您暂无进行当前操作的权限"));
                 }
                 else
                 {
@@ -148,12 +148,12 @@ namespace App.Controllers
                         }
                         else
                         {
-                            return Json(new n<string>("提交失败，要编辑的缴费项目无效"));
+                            return Json(new ApiResult<string>("提交失败，要编辑的缴费项目无效"));
                         }
                     }
                     else if (row.organ != organ)
                     {
-                        return Json(new n<string>("提交失败，禁止修改所属校园"));
+                        return Json(new ApiResult<string>("提交失败，禁止修改所属校园"));
                     }
                     row.name = name;
                     row.feenumber = feenumber;
@@ -171,11 +171,11 @@ namespace App.Controllers
                     if (db.SaveChanges() > 0)
                     {
                         Response.Cookies.Append("select_organ", row.organ);
-                        return Json(new u<bool, string>(true, "提交成功，缴费项目已更新"));
+                        return Json(new ApiResult<bool, string>(true, "提交成功，缴费项目已更新"));
                     }
                     else
                     {
-                        return Json(new n<string>("提交失败，您的操作未保存"));
+                        return Json(new ApiResult<string>("提交失败，您的操作未保存"));
                     }
                 }
             }
@@ -241,11 +241,11 @@ namespace App.Controllers
                 var row = db.FeeScale.Where(a => a.id == id).FirstOrDefault();
                 if (row == null)
                 {
-                    return Json(new n<string>("要删除的缴费项目无效"));
+                    return Json(new ApiResult<string>("要删除的缴费项目无效"));
                 }
                 else if (!PermissionOrgan(row.organ, "School_FeeScale_Delete", _sid))
                 {
-                    return Json(new n<string>("您暂无进行当前操作的权限"));
+                    return Json(new ApiResult<string>("您暂无进行当前操作的权限"));
                 }
                 else
                 {
@@ -253,11 +253,11 @@ namespace App.Controllers
                     db.Update(row);
                     if (db.SaveChanges() > 0)
                     {
-                        return Json(new u<bool, string>(true, "提交成功，缴费项目已删除"));
+                        return Json(new ApiResult<bool, string>(true, "提交成功，缴费项目已删除"));
                     }
                     else
                     {
-                        return Json(new n<string>("提交失败，缴费项目未删除"));
+                        return Json(new ApiResult<string>("提交失败，缴费项目未删除"));
                     }
                 }
             }

@@ -33,7 +33,7 @@ namespace App.Controllers
                 {
                     List <object> result = new List<object>();
                     List<FeeOrderMonthly> monthlys = db.FeeOrderMonthly.Where(a => a.wkey == _wkey && a.orderid == _id).OrderBy(a => a.create).ThenBy(a => a.year).ThenBy(a => a.month).ToList();
-                    var details = db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == _id).Select(a => new ap<string, string, string, double, double>(a.id, a.feescale, a.feescalename, a.amount, a.discount)).ToList();
+                    var details = db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == _id).Select(a => new { a.id, a.feescale, a.feescalename, a.amount, a.discount }).ToList();
                     var lefts = new Dictionary<string, double>();
                     foreach (var detail in details)
                     {
@@ -88,46 +88,46 @@ namespace App.Controllers
                     double scaleamount = 0;
                     if (string.IsNullOrEmpty(yearmonth) || yearmonth.Length != 7)
                     {
-                        return Json(new n<string>("请先选择要扣费的月份"));
+                        return Json(new ApiResult<string>("请先选择要扣费的月份"));
                     }
                     if (string.IsNullOrEmpty(detailid))
                     {
-                        return Json(new n<string>("请先选择要扣费的项目"));
+                        return Json(new ApiResult<string>("请先选择要扣费的项目"));
                     }
                     if (!double.TryParse(GetRequest("scalecount", ""), out scalecount) || scalecount <= 0)
                     {
-                        return Json(new n<string>("您填写的扣费数量无效"));
+                        return Json(new ApiResult<string>("您填写的扣费数量无效"));
                     }
                     if (!double.TryParse(GetRequest("scaleamount", ""), out scaleamount) || scaleamount <= 0)
                     {
-                        return Json(new n<string>("您填写的扣费金额无效"));
+                        return Json(new ApiResult<string>("您填写的扣费金额无效"));
                     }
                     int year = Wlniao.Convert.ToInt(yearmonth.Substring(0, 4));
                     int month = Wlniao.Convert.ToInt(yearmonth.Substring(5, 2));
                     if (year < 2000 || year > 3000 || month < 1 || month > 12)
                     {
-                        return Json(new n<string>("您选择的扣费月份无效"));
+                        return Json(new ApiResult<string>("您选择的扣费月份无效"));
                     }
                     var detail = db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == row.id && a.id == detailid).FirstOrDefault();
                     if (detail == null)
                     {
-                        return Json(new n<string>("您选择的缴费记录无效"));
+                        return Json(new ApiResult<string>("您选择的缴费记录无效"));
                     }
                     double otherscanlecount = db.FeeOrderMonthly.Where(a => a.wkey == _wkey && a.orderid == row.id && a.detailid == detailid && (a.year != year || a.month != month)).Sum(a => a.count);
                     double otherscanleamount = db.FeeOrderMonthly.Where(a => a.wkey == _wkey && a.orderid == row.id && a.detailid == detailid && (a.year != year || a.month != month)).Sum(a => a.amount);
                     if (detail.count < otherscanlecount + scalecount)
                     {
-                        return Json(new n<string>("您填写的扣费数量过大，可扣上限为：" + (detail.count - otherscanlecount).ToString("F2")));
+                        return Json(new ApiResult<string>("您填写的扣费数量过大，可扣上限为：" + (detail.count - otherscanlecount).ToString("F2")));
                     }
                     if(detail.amount - detail.discount < otherscanleamount + scaleamount)
                     {
-                        return Json(new n<string>("您填写的扣费金额过大，可扣上限为：" + (detail.amount - detail.discount - otherscanleamount).ToString("F2") + "元"));
+                        return Json(new ApiResult<string>("您填写的扣费金额过大，可扣上限为：" + (detail.amount - detail.discount - otherscanleamount).ToString("F2") + "元"));
                     }
                     if(detail.begintime.Length == 10 && detail.endtime.Length == 10)
                     {
                         if( yearmonth.CompareTo(detail.begintime.Substring(0, 7)) < 0 || yearmonth.CompareTo(detail.endtime.Substring(0, 7)) > 0)
                         {
-                            return Json(new n<string>("当前项目缴费期间为："+ detail.begintime + "至"+ detail.endtime + "，扣费月份必须在此之间"));
+                            return Json(new ApiResult<string>("当前项目缴费期间为："+ detail.begintime + "至"+ detail.endtime + "，扣费月份必须在此之间"));
                         }
                     }
                     FeeOrderMonthly monthly = db.FeeOrderMonthly.Where(a => a.wkey == _wkey && a.orderid == row.id && a.detailid == detailid && a.year == year && a.month == month).FirstOrDefault();
@@ -145,7 +145,7 @@ namespace App.Controllers
                     {
                         if (monthly.islock > 0)
                         {
-                            return Json(new n<string>("此项目本月已有扣费记录，请先解锁后再修改"));
+                            return Json(new ApiResult<string>("此项目本月已有扣费记录，请先解锁后再修改"));
                         }
                         monthly.price = (detail.amount - detail.discount) / detail.count;
                         monthly.count = scalecount;
@@ -161,11 +161,11 @@ namespace App.Controllers
                     }
                     if (db.SaveChanges() > 0)
                     {
-                        return Json(new u<bool,string>(true, "操作成功，扣费记录已保存"));
+                        return Json(new ApiResult<bool, string>(true, "操作成功，扣费记录已保存"));
                     }
                     else
                     {
-                        return Json(new n<string>("操作失败，扣费记录未保存"));
+                        return Json(new ApiResult<string>("操作失败，扣费记录未保存"));
                     }
                 }
                 else if (method == "remove")
@@ -174,20 +174,20 @@ namespace App.Controllers
                     var monthly = db.FeeOrderMonthly.Where(a => a.wkey == row.wkey && a.orderid == row.id && a.id == rowid).FirstOrDefault();
                     if (monthly == null)
                     {
-                        return Json(new n<string>("操作失败，要删除的记录无效"));
+                        return Json(new ApiResult<string>("操作失败，要删除的记录无效"));
                     }
                     if (monthly.islock>0)
                     {
-                        return Json(new n<string>("操作失败，禁止已审核的记录"));
+                        return Json(new ApiResult<string>("操作失败，禁止已审核的记录"));
                     }
                     db.Remove(monthly);
                     if (db.SaveChanges() > 0)
                     {
-                        return Json(new u<bool, string>(true, "操作成功，记录已删除"));
+                        return Json(new ApiResult<bool, string>(true, "操作成功，记录已删除"));
                     }
                     else
                     {
-                        return Json(new n<string>("操作失败，记录未删除"));
+                        return Json(new ApiResult<string>("操作失败，记录未删除"));
                     }
                 }
                 else if (method == "monthly")
@@ -203,11 +203,11 @@ namespace App.Controllers
                     db.Update(row);
                     if (db.SaveChanges() > 0)
                     {
-                        return Json(new u<bool, string>(true, "操作成功，结果已保存"));
+                        return Json(new ApiResult<bool, string>(true, "操作成功，结果已保存"));
                     }
                     else
                     {
-                        return Json(new n<string>("操作失败，结果未保存"));
+                        return Json(new ApiResult<string>("操作失败，结果未保存"));
                     }
                 }
                 else if (method == "lock")
@@ -216,7 +216,7 @@ namespace App.Controllers
                     var monthly = db.FeeOrderMonthly.Where(a => a.wkey == row.wkey && a.orderid == row.id && a.id == rowid).FirstOrDefault();
                     if (monthly == null)
                     {
-                        return Json(new n<string>("操作失败，要操作的记录无效"));
+                        return Json(new ApiResult<string>("操作失败，要操作的记录无效"));
                     }
                     if(monthly.islock>0)
                     {
@@ -229,11 +229,11 @@ namespace App.Controllers
                     db.Update(monthly);
                     if (db.SaveChanges() > 0)
                     {
-                        return Json(new u<bool, string>(true, "操作成功，结果已保存"));
+                        return Json(new ApiResult<bool, string>(true, "操作成功，结果已保存"));
                     }
                     else
                     {
-                        return Json(new n<string>("操作失败，结果未保存"));
+                        return Json(new ApiResult<string>("操作失败，结果未保存"));
                     }
                 }
                 else if (method == "details")

@@ -96,12 +96,12 @@ namespace App.Controllers
                     var fee = string.IsNullOrEmpty(feescale) ? null : db.FeeScale.Where(a => a.wkey == _wkey && a.id == feescale).FirstOrDefault();
                     if (fee == null || fee.organ != row.organ)
                     {
-                        return Json(new n<string>("请选择要添加的收费项目"));
+                        return Json(new ApiResult<string>("请选择要添加的收费项目"));
                     }
                     var pay = db.Pay.Where(a => a.wkey == _wkey && a.from == "feeorder" && a.fromid == row.id).FirstOrDefault();
                     if (pay != null && pay.paytime > 0)
                     {
-                        return Json(new n<string>("禁止删除已缴费的记录"));
+                        return Json(new ApiResult<string>("禁止删除已缴费的记录"));
                     }
                     var detail = db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == row.id && a.feescale == feescale).FirstOrDefault();
                     if (detail == null)
@@ -167,16 +167,16 @@ namespace App.Controllers
                         db.Add(detail);
                         if (db.SaveChanges() == 2)
                         {
-                            return Json(new u<bool, string>(true, "保存成功"));
+                            return Json(new ApiResult<bool, string>(true, "保存成功"));
                         }
                         else
                         {
-                            return Json(new n<string>("操作保存失败，请稍后再试"));
+                            return Json(new ApiResult<string>("操作保存失败，请稍后再试"));
                         }
                     }
                     else
                     {
-                        return Json(new n<string>("收费项目已存在，请直接编辑数量"));
+                        return Json(new ApiResult<string>("收费项目已存在，请直接编辑数量"));
                     }
                 }
                 else if (method == "picker")
@@ -185,23 +185,23 @@ namespace App.Controllers
                     var rm = string.IsNullOrEmpty(rowid) ? null : db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == row.id && a.id == rowid).FirstOrDefault();
                     if (rm == null)
                     {
-                        return Json(new n<string>("要编辑的项目无效"));
+                        return Json(new ApiResult<string>("要编辑的项目无效"));
                     }
                     var pay = db.Pay.Where(a => a.wkey == _wkey && a.from == "feeorder" && a.fromid == row.id).FirstOrDefault();
                     if (pay != null && pay.paytime > 0)
                     {
-                        return Json(new n<string>("禁止编辑已缴费的记录"));
+                        return Json(new ApiResult<string>("禁止编辑已缴费的记录"));
                     }
                     rm.begintime = GetRequest("begintime", "");
                     rm.endtime = GetRequest("endtime", "");
                     db.Update(rm);
                     if (db.SaveChanges() == 1)
                     {
-                        return Json(new u<bool, string>(true, "保存成功"));
+                        return Json(new ApiResult<bool, string>(true, "保存成功"));
                     }
                     else
                     {
-                        return Json(new n<string>("操作保存失败，请稍后再试"));
+                        return Json(new ApiResult<string>("操作保存失败，请稍后再试"));
                     }
                 }
                 else if (method == "count")
@@ -210,17 +210,17 @@ namespace App.Controllers
                     var count = Wlniao.Convert.ToDouble(GetRequest("count", ""));
                     if (count <= 0)
                     {
-                        return Json(new n<string>("您输入的数量无效，请重新输入"));
+                        return Json(new ApiResult<string>("您输入的数量无效，请重新输入"));
                     }
                     var detail = string.IsNullOrEmpty(rowid) ? null : db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == row.id && a.id == rowid).FirstOrDefault();
                     if (detail == null)
                     {
-                        return Json(new n<string>("要编辑的项目无效"));
+                        return Json(new ApiResult<string>("要编辑的项目无效"));
                     }
                     var pay = db.Pay.Where(a => a.wkey == _wkey && a.from == "feeorder" && a.fromid == row.id).FirstOrDefault();
                     if (pay != null && pay.paytime > 0)
                     {
-                        return Json(new n<string>("禁止编辑已缴费的记录"));
+                        return Json(new ApiResult<string>("禁止编辑已缴费的记录"));
                     }
                     row.fullprice = row.fullprice - detail.price * detail.count;
                     row.discount = row.discount - detail.discount;
@@ -266,11 +266,11 @@ namespace App.Controllers
                     db.Update(row);
                     if (db.SaveChanges() == 2)
                     {
-                        return Json(new u<bool, string>(true, "保存成功"));
+                        return Json(new ApiResult<bool, string>(true, "保存成功"));
                     }
                     else
                     {
-                        return Json(new n<string>("操作保存失败，请稍后再试"));
+                        return Json(new ApiResult<string>("操作保存失败，请稍后再试"));
                     }
                 }
                 else if (method == "remove")
@@ -279,16 +279,16 @@ namespace App.Controllers
                     var rm = string.IsNullOrEmpty(rowid) ? null : db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == row.id && a.id == rowid).FirstOrDefault();
                     if (rm == null)
                     {
-                        return Json(new n<string>("要移除的项目无效"));
+                        return Json(new ApiResult<string>("要移除的项目无效"));
                     }
                     if (db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == row.id).Count() <= 1)
                     {
-                        return Json(new n<string>("最后一项收费标准禁止移除，请直接删除缴费单"));
+                        return Json(new ApiResult<string>("最后一项收费标准禁止移除，请直接删除缴费单"));
                     }
                     var pay = db.Pay.Where(a => a.wkey == _wkey && a.from == "feeorder" && a.fromid == row.id).FirstOrDefault();
                     if (pay != null && pay.paytime > 0)
                     {
-                        return Json(new n<string>("禁止删除已缴费的记录"));
+                        return Json(new ApiResult<string>("禁止删除已缴费的记录"));
                     }
                     row.content = StringUtil.Join("、", db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == row.id && a.id != rowid).Select(a => a.feescalename).ToArray());
                     row.fullprice = row.fullprice - rm.price * rm.count;
@@ -298,11 +298,11 @@ namespace App.Controllers
                     db.Update(row);
                     if (db.SaveChanges() == 2)
                     {
-                        return Json(new u<bool, string>(true, "保存成功"));
+                        return Json(new ApiResult<bool, string>(true, "保存成功"));
                     }
                     else
                     {
-                        return Json(new n<string>("操作保存失败，请稍后再试"));
+                        return Json(new ApiResult<string>("操作保存失败，请稍后再试"));
                     }
                 }
                 else

@@ -36,11 +36,11 @@ namespace App.Controllers
                     var remarks = GetRequest("remarks", "");
                     if (year < 2000)
                     {
-                        return Json(new n<string>("所属学年未选择，请选择"));
+                        return Json(new ApiResult<string>("所属学年未选择，请选择"));
                     }
                     else if (term <= 0)
                     {
-                        return Json(new n<string>("所属学期未选择，请选择"));
+                        return Json(new ApiResult<string>("所属学期未选择，请选择"));
                     }
                     var _term = string.IsNullOrEmpty(id) ? null : db.Term.Where(a => a.wkey == _wkey && a.id == id).FirstOrDefault();
                     if (_term == null)
@@ -51,7 +51,7 @@ namespace App.Controllers
                         }
                         else
                         {
-                            return Json(new n<string>("提交失败，要编辑的记录无效"));
+                            return Json(new ApiResult<string>("提交失败，要编辑的记录无效"));
                         }
                     }
                     _term.year = year;
@@ -68,11 +68,11 @@ namespace App.Controllers
                     }
                     if (db.SaveChanges() > 0)
                     {
-                        return Json(new u<bool, string>(true, "提交成功，数据已更新"));
+                        return Json(new ApiResult<bool, string>(true, "提交成功，数据已更新"));
                     }
                     else
                     {
-                        return Json(new n<string>("提交失败，您的操作未保存"));
+                        return Json(new ApiResult<string>("提交失败，您的操作未保存"));
                     }
                 }
                 else
@@ -118,7 +118,7 @@ namespace App.Controllers
                     var term = db.Term.Where(a => a.wkey == _wkey && a.id == id).FirstOrDefault();
                     if (term == null)
                     {
-                        return Json(new n<string>("要启用的记录无效"));
+                        return Json(new ApiResult<string>("要启用的记录无效"));
                     }
                     term.state = 1;
                     db.Update(term);
@@ -131,11 +131,11 @@ namespace App.Controllers
                     }
                     if (db.SaveChanges() > 0)
                     {
-                        return Json(new u<bool, string>(true, "提交成功，已将此记录激活为当前学期"));
+                        return Json(new ApiResult<bool, string>(true, "提交成功，已将此记录激活为当前学期"));
                     }
                     else
                     {
-                        return Json(new n<string>("提交失败，当前学期激活失败"));
+                        return Json(new ApiResult<string>("提交失败，当前学期激活失败"));
                     }
                 }
                 else
@@ -151,21 +151,21 @@ namespace App.Controllers
                     var term = db.Term.Where(a => a.wkey == _wkey && a.id == id).FirstOrDefault();
                     if (term == null)
                     {
-                        return Json(new n<string>("要删除的记录无效"));
+                        return Json(new ApiResult<string>("要删除的记录无效"));
                     }
                     else if (term.state == 1)
                     {
-                        return Json(new n<string>("不能删除已激活的学期"));
+                        return Json(new ApiResult<string>("不能删除已激活的学期"));
                     }
                     term.state = -1;
                     db.Update(term);
                     if (db.SaveChanges() > 0)
                     {
-                        return Json(new u<bool, string>(true, "提交成功，记录已删除"));
+                        return Json(new ApiResult<bool, string>(true, "提交成功，记录已删除"));
                     }
                     else
                     {
-                        return Json(new n<string>("提交失败，记录未删除"));
+                        return Json(new ApiResult<string>("提交失败，记录未删除"));
                     }
                 }
                 else
@@ -238,22 +238,22 @@ namespace App.Controllers
 
                 if (string.IsNullOrEmpty(term))
                 {
-                    return Json(new n<string>("所属学期未选择，请选择"));
+                    return Json(new ApiResult<string>("所属学期未选择，请选择"));
                 }
                 else if (string.IsNullOrEmpty(classes))
                 {
-                    return Json(new n<string>("所属班级未选择，请选择"));
+                    return Json(new ApiResult<string>("所属班级未选择，请选择"));
                 }
                 else if (string.IsNullOrEmpty(grade))
                 {
-                    return Json(new n<string>("所属年级未选择，请选择"));
+                    return Json(new ApiResult<string>("所属年级未选择，请选择"));
                 }
                 else
                 {
                     var _classes = db.Classes.Where(a => a.wkey == _wkey && a.id == classes).FirstOrDefault();
                     if (_classes == null || string.IsNullOrEmpty(_classes.organ))
                     {
-                        return Json(new n<string>("所选班级无效，请重新选择"));
+                        return Json(new ApiResult<string>("所选班级无效，请重新选择"));
                     }
                     if (string.IsNullOrEmpty(grade) || grade == "null")
                     {
@@ -271,11 +271,11 @@ namespace App.Controllers
                     }
                     if (db.SaveChanges() > 0)
                     {
-                        return Json(new u<bool, string>(true, "提交成功，数据已更新"));
+                        return Json(new ApiResult<bool, string>(true, "提交成功，数据已更新"));
                     }
                     else
                     {
-                        return Json(new n<string>("提交失败，您的操作未保存"));
+                        return Json(new ApiResult<string>("提交失败，您的操作未保存"));
                     }
                 }
             }
@@ -425,23 +425,23 @@ namespace App.Controllers
 
                 if (string.IsNullOrEmpty(name))
                 {
-                    return Json(new n<string>("名称不能为空，请填写"));
+                    return Json(new ApiResult<string>("名称不能为空，请填写"));
                 }
                 else if (string.IsNullOrEmpty(sex))
                 {
-                    return Json(new n<string>("教师性别未选择，请填选择"));
+                    return Json(new ApiResult<string>("教师性别未选择，请填选择"));
                 }
                 else if (string.IsNullOrEmpty(type))
                 {
-                    return Json(new n<string>("人员类型未选择，请选择"));
+                    return Json(new ApiResult<string>("人员类型未选择，请选择"));
                 }
                 else if (string.IsNullOrEmpty(organ))
                 {
-                    return Json(new n<string>("所属校园未选择，请选择"));
+                    return Json(new ApiResult<string>("所属校园未选择，请选择"));
                 }
                 else if (!PermissionOrgan(organ, "School_Control_School", _sid))
                 {
-                    return Json(new n<string>("您暂无进行当前操作的权限"));
+                    return Json(new ApiResult<string>("您暂无进行当前操作的权限"));
                 }
                 else
                 {
@@ -454,7 +454,7 @@ namespace App.Controllers
                         }
                         else
                         {
-                            return Json(new n<string>("提交失败，要编辑的人员无效"));
+                            return Json(new ApiResult<string>("提交失败，要编辑的人员无效"));
                         }
                     }
                     curr.name = name;
@@ -475,11 +475,11 @@ namespace App.Controllers
                     if (db.SaveChanges() > 0)
                     {
                         Response.Cookies.Append("select_organ", curr.organ);
-                        return Json(new u<bool, string>(true, "提交成功，师资人员已更新"));
+                        return Json(new ApiResult<bool, string>(true, "提交成功，师资人员已更新"));
                     }
                     else
                     {
-                        return Json(new n<string>("提交失败，您的操作未保存"));
+                        return Json(new ApiResult<string>("提交失败，您的操作未保存"));
                     }
                 }
             }
@@ -488,11 +488,11 @@ namespace App.Controllers
                 var curr = db.Staff.Where(a => a.id == Id).FirstOrDefault();
                 if (curr == null)
                 {
-                    return Json(new n<string>("要删除的人员信息无效"));
+                    return Json(new ApiResult<string>("要删除的人员信息无效"));
                 }
                 else if (!PermissionOrgan(curr.organ, "School_Control_School", _sid))
                 {
-                    return Json(new n<string>("您暂无进行当前操作的权限"));
+                    return Json(new ApiResult<string>("您暂无进行当前操作的权限"));
                 }
                 else
                 {
@@ -500,11 +500,11 @@ namespace App.Controllers
                     db.Update(curr);
                     if (db.SaveChanges() > 0)
                     {
-                        return Json(new u<bool, string>(true, "提交成功，记录已删除"));
+                        return Json(new ApiResult<bool, string>(true, "提交成功，记录已删除"));
                     }
                     else
                     {
-                        return Json(new n<string>("提交失败，记录未删除"));
+                        return Json(new ApiResult<string>("提交失败，记录未删除"));
                     }
                 }
             }
@@ -546,7 +546,7 @@ namespace App.Controllers
             }
             else
             {
-                return Json(new n<string>(req.message));
+                return Json(new ApiResult<string>(req.message));
             }
         }
     }

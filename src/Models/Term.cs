@@ -48,10 +48,10 @@ namespace Models
                 var termname = "";
                 if (year > 0)
                 {
-                    SwithCaseExtend.Default<int, string>(SwithCaseExtend.Case<int, string>(SwithCaseExtend.Case<int, string>(SwithCaseExtend.Case<int, string>(SwithCaseExtend.Case<int, string>(SwithCaseExtend.Switch<int, string>(term, (s) =>
+                    term.Switch<int, string>((s) =>
                     {
                         termname = year + "年" + s;
-                    }), 1, "春"), 2, "夏"), 3, "秋"), 4, "冬"), "");
+                    }).Case(1, "春").Case(2, "夏").Case(3, "秋").Case(4, "冬").Default("");
                 }
                 return termname;
             }

@@ -13,11 +13,6 @@ namespace Wlniao
 
 namespace Wlniao.i
 {
-    public class n<T> : ApiResult<T>
-    {
-        public n(string message) : base(message) { }
-    }
-
     public class Result<T> : ApiResult<T>
     {
         public Result(string message) : base(message) { }
@@ -28,11 +23,6 @@ namespace Wlniao.i
         public T1 success { get; set; }
         public T2 message { get; set; }
         public Result(T1 success, T2 message) { this.success = success; this.message = message; }
-    }
-
-    public class u<T1, T2> : Result<T1, T2>
-    {
-        public u(T1 success, T2 message) : base(success, message) { }
     }
 
     public class ApiResult<T1, T2> : Result<T1, T2>
