@@ -29,7 +29,6 @@ public class Program
         }
         iCommon.SetToken("test.example", "YOUR_TOKEN_SECRET");
         var host = new WebHostBuilder()
-            .UseKestrel()
             .UseContentRoot(Directory.GetCurrentDirectory())
             .UseKestrel(o => {
                 o.Listen(IPAddress.Any, XCore.ListenPort);
