@@ -20,30 +20,30 @@ namespace App.Controllers
             //标题
             table += "<tr><td colspan=\"" + colspan + "\" style=\"font-weight:bolder;font-size:18pt;line-height:30pt;border:" + borderStyle + "\">" + title + "</td></tr>";
             //时间行
-            var begintime = "日期：" + start.ToString("yyyy-MM-dd");
+            var dateRange = "日期：" + start.ToString("yyyy-MM-dd");
             if (start.ToString("yyyy-MM-dd") != end.ToString("yyyy-MM-dd"))
             {
-                var it = start.AddMonths(1);
-                it = it.AddDays(-1);
-                if (it.ToString("yyyy-MM-dd") == end.ToString("yyyy-MM-dd"))
+                var periodEnd = start.AddMonths(1);
+                periodEnd = periodEnd.AddDays(-1);
+                if (periodEnd.ToString("yyyy-MM-dd") == end.ToString("yyyy-MM-dd"))
                 {
-                    begintime = "时间：" + start.ToString("yyyy-MM") + "月";
+                    dateRange = "时间：" + start.ToString("yyyy-MM") + "月";
                 }
                 else
                 {
-                    it = start.AddYears(1);
-                    it = it.AddDays(-1);
-                    if (it.ToString("yyyy-MM-dd") == end.ToString("yyyy-MM-dd"))
+                    periodEnd = start.AddYears(1);
+                    periodEnd = periodEnd.AddDays(-1);
+                    if (periodEnd.ToString("yyyy-MM-dd") == end.ToString("yyyy-MM-dd"))
                     {
-                        begintime = "时间：" + start.ToString("yyyy") + "年";
+                        dateRange = "时间：" + start.ToString("yyyy") + "年";
                     }
                     else
                     {
-                        begintime = "时间：" + start.ToString("yyyy-MM-dd") + " 至 " + end.ToString("yyyy-MM-dd");
+                        dateRange = "时间：" + start.ToString("yyyy-MM-dd") + " 至 " + end.ToString("yyyy-MM-dd");
                     }
                 }
             }
-            table += "<tr><td colspan=\"" + colspan + "\" style=\"text-align:left;border:" + borderStyle + "\">&nbsp;" + begintime + "</td></tr>";
+            table += "<tr><td colspan=\"" + colspan + "\" style=\"text-align:left;border:" + borderStyle + "\">&nbsp;" + dateRange + "</td></tr>";
             //表头
             string head = "<tr style=\"\">";
             head += "<td style=\"font-weight:bolder;width:30pt;border:" + borderStyle + "\">" + "序号" + "</td>";

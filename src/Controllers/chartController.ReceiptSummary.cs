@@ -14,18 +14,18 @@ namespace App.Controllers
         {
             bool payway1 = icommon.Setting("payway1", "true") == "true"; //现金
             bool payway2 = icommon.Setting("payway2", "true") == "true"; //刷卡
-            int deleteCols = 10;
+            int columnCount = 10;
             if (payway1)
             {
-                deleteCols++;
+                columnCount++;
             }
             if (payway2)
             {
-                deleteCols++;
+                columnCount++;
             }
             string Table = "";
-            string thead = Wlniao.i.Organ.GetFullName(icommon, organ) + "收款汇总表";
-            Table += "<tr><td colspan=\"" + deleteCols + "\" style=\"font-weight:bolder;font-size:18pt;line-height:30pt;border:" + borderStyle + "\">" + thead + "</td></tr>";
+            string title = Wlniao.i.Organ.GetFullName(icommon, organ) + "收款汇总表";
+            Table += "<tr><td colspan=\"" + columnCount + "\" style=\"font-weight:bolder;font-size:18pt;line-height:30pt;border:" + borderStyle + "\">" + title + "</td></tr>";
             string dtime = "日期：" + start.ToString("yyyy-MM-dd");
             if (start.ToString("yyyy-MM-dd") != end.ToString("yyyy-MM-dd"))
             {
@@ -47,7 +47,7 @@ namespace App.Controllers
                     }
                 }
             }
-            Table += "<tr><td colspan=\"" + deleteCols + "\" style=\"text-align:left;border:" + borderStyle + "\">&nbsp;" + dtime  + "</td></tr>";
+            Table += "<tr><td colspan=\"" + columnCount + "\" style=\"text-align:left;border:" + borderStyle + "\">&nbsp;" + dtime  + "</td></tr>";
             string tr = "<tr style=\"\">";
             tr += "<td style=\"font-weight:bolder;width:30pt;border:" + borderStyle + "\">序号</td>";
             tr += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">" + icommon.GetLabel("feenumber", "缴费代码") + "</td>";
@@ -92,12 +92,12 @@ namespace App.Controllers
                     c.payamount
                 }).Where(a => a.paytime >= start.GetUnix() && a.paytime <= end.GetUnix()).ToList();
 
-            foreach (var tmp in list.OrderBy(a => a.feescale).Select(a => a.feescale).Distinct())
+            foreach (var scaleId in list.OrderBy(a => a.feescale).Select(a => a.feescale).Distinct())
             {
                 tr = "<tr>";
-                var Scales = list.Where(a => a.feescale == tmp).ToList();
+                var Scales = list.Where(a => a.feescale == scaleId).ToList();
                 double amount = Scales.Sum(a => a.discount);
-                FeeScale scale = db.FeeScale.Where(a => a.wkey == _wkey && a.id == tmp).FirstOrDefault();
+                FeeScale scale = db.FeeScale.Where(a => a.wkey == _wkey && a.id == scaleId).FirstOrDefault();
                 if (scale == null)
                 {
                     scale = new FeeScale() {name = "其他",feenumber="",price=0};

@@ -60,7 +60,7 @@ namespace App.Controllers
                 r.paytime,
                 r.payway,
                 r.payamount
-            }).Where(a => a.paytime >= Wlniao.DateTools.GetUnix(start) && a.paytime<= Wlniao.DateTools.GetUnix(end)).
+            }).Where(a => a.paytime >= start.GetUnix() && a.paytime<= end.GetUnix()).
             ToList();
             if (start.ToString("yyyy-MM-dd") != end.ToString("yyyy-MM-dd"))
             {

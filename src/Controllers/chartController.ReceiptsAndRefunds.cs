@@ -20,10 +20,10 @@ namespace App.Controllers
         /// <returns></returns>
         public IActionResult stkmx()
         {
-            int iLength = 13;
+            int columnCount = 13;
             string sHTML = "";
             string sFee = string.Concat(HtmlText(Wlniao.i.Organ.GetFullName(icommon, organ)), "收退款明细表");
-            sHTML += "<tr><td colspan=\"" + iLength + "\" style=\"font-weight:bolder;font-size:18pt;line-height:30pt;border:" + borderStyle + "\">" + sFee + "</td></tr>";
+            sHTML += "<tr><td colspan=\"" + columnCount + "\" style=\"font-weight:bolder;font-size:18pt;line-height:30pt;border:" + borderStyle + "\">" + sFee + "</td></tr>";
             sFee = "日期：" + start.ToString("yyyy-MM-dd");
             if (start.ToString("yyyy-MM-dd") != end.ToString("yyyy-MM-dd"))
             {
@@ -40,7 +40,7 @@ namespace App.Controllers
                     sFee = "时间：" + start.ToString("yyyy-MM-dd") + " 至 " + end.ToString("yyyy-MM-dd");
                 }
             }
-            sHTML += "<tr><td colspan=\"" + iLength + "\" style=\"text-align:left;border:" + borderStyle + "\">&nbsp;" + sFee + "</td></tr>";
+            sHTML += "<tr><td colspan=\"" + columnCount + "\" style=\"text-align:left;border:" + borderStyle + "\">&nbsp;" + sFee + "</td></tr>";
             sFee = "<tr style=\"\">";
             sFee += "<td style=\"font-weight:bolder;width:30pt;border:" + borderStyle + "\">序号</td>";
             sFee += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">" + icommon.GetLabel("feenumber", "缴费代码") + "</td>";
@@ -63,10 +63,10 @@ namespace App.Controllers
                 ExpFod = ExpFod.And(a => a.organ == organ);
             }
             int index = 0;
-            var scalels = db.FeeScale.Where(a => a.wkey == _wkey).ToList();
-            var pays = db.FeeOrderDetail.Where(ExpFod).Join(db.FeeOrder, l => l.feeorder, r => r.id, (l, r) => new { l.feescale, l.feeorder, l.count, l.amount, l.discount, l.begintime, l.endtime, r.ispay, r.payid }).Where(a => a.ispay == 1).Join(db.FeeOrder, l => l.feeorder, r => r.id, (l, r) => new { l.feeorder, l.feescale, l.count, l.amount, l.discount, l.begintime, l.endtime, l.payid, r.student }).Join(db.Pay, l => l.payid, r => r.id, (l, r) => new { l.feescale, l.count, l.amount, l.discount, l.begintime, l.endtime, l.student, r.paytime, r.payway }).Where(a => a.paytime >= DateTools.GetUnix(start) && a.paytime <= DateTools.GetUnix(end)).ToList<dynamic>();
+            var scales = db.FeeScale.Where(a => a.wkey == _wkey).ToList();
+            var pays = db.FeeOrderDetail.Where(ExpFod).Join(db.FeeOrder, l => l.feeorder, r => r.id, (l, r) => new { l.feescale, l.feeorder, l.count, l.amount, l.discount, l.begintime, l.endtime, r.ispay, r.payid }).Where(a => a.ispay == 1).Join(db.FeeOrder, l => l.feeorder, r => r.id, (l, r) => new { l.feeorder, l.feescale, l.count, l.amount, l.discount, l.begintime, l.endtime, l.payid, r.student }).Join(db.Pay, l => l.payid, r => r.id, (l, r) => new { l.feescale, l.count, l.amount, l.discount, l.begintime, l.endtime, l.student, r.paytime, r.payway }).Where(a => a.paytime >= start.GetUnix() && a.paytime <= end.GetUnix()).ToList<dynamic>();
             //退款明细
-            Expression<Func<Refund, bool>> ExpRef = c => c.wkey == _wkey && c.state == 3 && c.create >= DateTools.GetUnix(start) && c.create <= DateTools.GetUnix(end);
+            Expression<Func<Refund, bool>> ExpRef = c => c.wkey == _wkey && c.state == 3 && c.create >= start.GetUnix() && c.create <= end.GetUnix();
             if (!string.IsNullOrEmpty(organ))
             {
                 ExpRef = ExpRef.And(a => a.organ == organ);
@@ -79,10 +79,10 @@ namespace App.Controllers
             foreach (var item in pays.OrderBy(a => a.paytime))
             {
                 string payway = "";
-                Wlniao.SwithCaseExtend.Default(((int)item.payway).Switch<int, string>(v => payway = v).Case<int, string>(1, "现金").Case<int, string>(2, "刷卡").Case<int, string>(3, "微信").Case<int, string>(4, "支付宝").Case<int, string>(5, "转账代扣").Case<int, string>(6, "预缴抵扣").Case<int, string>(-1, "退费"), "其他");
+                ((int)item.payway).Switch<int, string>(v => payway = v).Case(1, "现金").Case(2, "刷卡").Case(3, "微信").Case(4, "支付宝").Case(5, "转账代扣").Case(6, "预缴抵扣").Case(-1, "退费").Default("其他");
                 string sid = (string)item.student;
                 Student stu = db.Student.Where(a => a.wkey == _wkey && a.id == sid).FirstOrDefault();
-                FeeScale fee = scalels.Where(a => a.id == (string)item.feescale).FirstOrDefault();
+                FeeScale fee = scales.Where(a => a.id == (string)item.feescale).FirstOrDefault();
                 if (fee == null)
                 {
                     fee = new FeeScale { name = "其他", feenumber = "", price = 0 };

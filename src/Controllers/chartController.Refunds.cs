@@ -47,7 +47,7 @@ namespace App.Controllers
             header += "</tr>";
             table += header;
 
-            Expression<Func<Models.Refund, bool>> expression = a => a.wkey == _wkey && a.state == 3 && a.create >= DateTools.GetUnix(start) && a.create <= DateTools.GetUnix(end);
+            Expression<Func<Models.Refund, bool>> expression = a => a.wkey == _wkey && a.state == 3 && a.create >= start.GetUnix() && a.create <= end.GetUnix();
             if (!string.IsNullOrEmpty(organ))
             {
                 expression = expression.And(a => a.organ == organ);
