@@ -133,14 +133,14 @@ namespace App.Controllers
                                 statuscolor = "#2ab6f5";
                                 tiptext = row.discount > 0 ? "原价：" + row.fullprice.ToString("F2") : "";
                             }
-                            var dbset = db.Student.Where(a => a.wkey == row.wkey && a.id == row.student).FirstOrDefault();
+                            var stu = db.Student.Where(a => a.wkey == row.wkey && a.id == row.student).FirstOrDefault();
 
                             pager.rows.Add(new
                             {
                                 id = row.id,
                                 student = row.student,
-                                stunum = dbset.studentid,
-                                name = dbset.name,
+                                stunum = stu.studentid,
+                                name = stu.name,
                                 paid = (row.fullprice - row.discount).ToString("F2"),
                                 content = row.content,
                                 amount = row.ispay == 0 ? "" : row.paid.ToString("F2"),
@@ -194,7 +194,7 @@ namespace App.Controllers
                     string status = "";
                     string statucolor = "";
                     string payway = "";
-                    string ToPay = "";
+                    string payUrl = "";
                     string pay_time = DateTools.FormatUnix(row.create, "yyyy-MM-dd");
                     var pay = db.Pay.Where(a => a.wkey == _wkey && a.from == "feeorder" && a.fromid == row.id).FirstOrDefault();
                     if (pay != null)
@@ -236,24 +236,24 @@ namespace App.Controllers
                             if (pay_return.success)
                             {
                                 pay = pay_return.data;
-                                ToPay = "/wx/pay/" + pay.id;
+                                payUrl = "/wx/pay/" + pay.id;
                             }
                         }
                         else
                         {
-                            ToPay = "/wx/pay/" + pay.id;
+                            payUrl = "/wx/pay/" + pay.id;
                         }
                     }
-                    var dbset = db.Student.Where(a => a.wkey == row.wkey && a.id == row.student).FirstOrDefault();
+                    var stu = db.Student.Where(a => a.wkey == row.wkey && a.id == row.student).FirstOrDefault();
                     this.ViewBag.Amount = (row.fullprice - row.discount).ToString("F2");
                     this.ViewBag.Discount = row.discount > 0 ? "已优惠 " + row.discount.ToString("F2") + " 元" : "";
                     this.ViewBag.Payway = payway;
                     this.ViewBag.Step = status;
                     this.ViewBag.Color = statucolor;
                     this.ViewBag.Student = row.student;
-                    this.ViewBag.StudentId = dbset.studentid;
-                    this.ViewBag.StudentName = dbset.name;
-                    this.ViewBag.WePayUrl = ToPay;
+                    this.ViewBag.StudentId = stu.studentid;
+                    this.ViewBag.StudentName = stu.name;
+                    this.ViewBag.WePayUrl = payUrl;
                     this.ViewBag.OrganName = Organ.GetFullName(icommon, row.organ);
                     this.ViewBag.Create = DateTools.FormatUnix(row.create, "yyyy-MM-dd HH:mm:ss");
                 }
@@ -324,20 +324,20 @@ namespace App.Controllers
                     else
                     {
                         string html = "";
-                        string studentid = GetRequest("student", "");
+                        string selectedId = GetRequest("student", "");
                         string num_lable = icommon.GetLabel("studentid", "学号");
-                        if (string.IsNullOrEmpty(studentid))
+                        if (string.IsNullOrEmpty(selectedId))
                         {
-                            studentid = base.GetCookies("student");
+                            selectedId = base.GetCookies("student");
                         }
                         foreach (var student in list)
                         {
                             var _class = string.IsNullOrEmpty(student.classes) ? null : db.Classes.Where(a => a.wkey == student.wkey && a.id == student.classes).FirstOrDefault();
                             string avatar = string.IsNullOrEmpty(student.avatar) ? "/img/avatar.svg" : student.avatar;
-                            if (string.IsNullOrEmpty(studentid) || studentid == student.id)
+                            if (string.IsNullOrEmpty(selectedId) || selectedId == student.id)
                             {
 
-                                studentid = student.id;
+                                selectedId = student.id;
                                 this.ViewBag.Avatar = avatar;
                                 this.ViewBag.Student = student.id;
                                 this.ViewBag.StudentName = student.name;
@@ -399,8 +399,8 @@ namespace App.Controllers
                     return Json(new { errMsg = "充值金额必须大于零" });
                 }
 
-                var dbset = db.Student.Where(a => a.wkey == _wkey && a.id == _student).FirstOrDefault();
-                if (null == dbset || string.IsNullOrEmpty(dbset.name))
+                var stu = db.Student.Where(a => a.wkey == _wkey && a.id == _student).FirstOrDefault();
+                if (null == stu || string.IsNullOrEmpty(stu.name))
                 {
                     return Json(new { errMsg = "提交失败，要编辑的记录无效" });
                 }
@@ -409,7 +409,7 @@ namespace App.Controllers
                 {
                     id = MyContext.NewId(),
                     wkey = _wkey,
-                    organ = dbset.organ,
+                    organ = stu.organ,
                     student = _student,
                     create = DateTools.GetUnix(),
                     paytime = 0,
@@ -508,10 +508,10 @@ namespace App.Controllers
                         }
                         else if (Request.Headers.ContainsKey("x-forwarded-for"))
                         {
-                            var ips = Request.Headers["x-forwarded-for"].ToString().Split(new char[] { ',', ':' })[0];
-                            if (!string.IsNullOrEmpty(ips))
+                            var forwardedIp = Request.Headers["x-forwarded-for"].ToString().Split(new char[] { ',', ':' })[0];
+                            if (!string.IsNullOrEmpty(forwardedIp))
                             {
-                                ip = ips;
+                                ip = forwardedIp;
                             }
                         }
                         string iAppUrl = Program.iAppUrl;
