@@ -36,8 +36,8 @@ namespace App.Controllers
         public IActionResult tree()
         {
             string term = GetRequest("term", "");
-            string select_term = GetCookies("select_tree");
-            bool termSelected = false;
+            string select_tree = GetCookies("select_tree");
+            bool treeSelected = false;
             List<object> termList = new List<object>();
             foreach (var m in db.Term.Where(a => a.wkey == _wkey && a.state >= 0).OrderByDescending(c => c.year).ThenByDescending(c => c.term))
             {
@@ -67,21 +67,21 @@ namespace App.Controllers
                 }
                 foreach (var school in organlist)
                 {
-                    var schools = db.Classes.Where(a => a.wkey == _wkey && a.organ == school.id && a.state == 1).ToList();
-                    if (schools.Count > 0)
+                    var classList = db.Classes.Where(a => a.wkey == _wkey && a.organ == school.id && a.state == 1).ToList();
+                    if (classList.Count > 0)
                     {
                         List<object> infos = new List<object>();
-                        var classids = schools.Select(a => { return a.id; });
+                        var classids = classList.Select(a => { return a.id; });
                         foreach (var grade in grades)
                         {
                             List<object> items = new List<object>();
-                            foreach (var i in db.Grade.Where(a => classids.Contains(a.classes) && a.term == term && a.grade == grade.key))
+                            foreach (var gradeRow in db.Grade.Where(a => classids.Contains(a.classes) && a.term == term && a.grade == grade.key))
                             {
-                                string name = schools.Where(a => a.id == i.classes).Select(a => a.name).FirstOrDefault();
-                                items.Add(new { id = i.id, text = name, c1 = school.name + "/" + grade.label + "/" + name, level = new string[] { school.id, school.id + "-" + grade.key, i.id } });
-                                if (i.id == select_term)
+                                string name = classList.Where(a => a.id == gradeRow.classes).Select(a => a.name).FirstOrDefault();
+                                items.Add(new { id = gradeRow.id, text = name, c1 = school.name + "/" + grade.label + "/" + name, level = new string[] { school.id, school.id + "-" + grade.key, gradeRow.id } });
+                                if (gradeRow.id == select_tree)
                                 {
-                                    termSelected = true;
+                                    treeSelected = true;
                                 }
                             }
                             if (items.Count > 0)
@@ -96,7 +96,7 @@ namespace App.Controllers
                     }
                 }
             }
-            return Json(new { success = true, errmsg = "success", term = term, terms = termList, titles = titles, select = termSelected ? select_term : "" });
+            return Json(new { success = true, errmsg = "success", term = term, terms = termList, titles = titles, select = treeSelected ? select_tree : "" });
         }
         public IActionResult classes()
         {
@@ -130,14 +130,14 @@ namespace App.Controllers
             List<object> titles = new List<object>();
             foreach (var school in organlist)
             {
-                var schools = db.Classes.Where(a => a.wkey == _wkey && a.organ == school.id && a.state == 1).ToList();
-                if (schools.Count > 0)
+                var classList = db.Classes.Where(a => a.wkey == _wkey && a.organ == school.id && a.state == 1).ToList();
+                if (classList.Count > 0)
                 {
                     List<object> items = new List<object>();
-                    foreach (var grade in schools)
+                    foreach (var cls in classList)
                     {
-                        items.Add(new { id = grade.id, text = grade.name, c1 = school.name + "/" + grade.name, level = new string[] { school.id, grade.id } });
-                        if (grade.id == select_classes)
+                        items.Add(new { id = cls.id, text = cls.name, c1 = school.name + "/" + cls.name, level = new string[] { school.id, cls.id } });
+                        if (cls.id == select_classes)
                         {
                             classesSelected = true;
                         }
@@ -174,7 +174,7 @@ namespace App.Controllers
                 Expression<Func<Models.Student, bool>> pwhere = a => a.wkey == _wkey && a.organ == organ && a.state < 2 && a.del == 0;
                 if (!string.IsNullOrEmpty(key))
                 {
-                    pwhere = ExpressionExtend.And(pwhere, a => a.name.Contains(key));
+                    pwhere = pwhere.And(a => a.name.Contains(key));
                 }
                 var students = db.Student.Where(pwhere);
                 var rows = students.OrderByDescending(c => c.classes).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
@@ -234,7 +234,7 @@ namespace App.Controllers
                 }
                 else
                 {
-                    pwhere = ExpressionExtend.And(pwhere, c => c.name.Contains(key) || c.studentid.Contains(key) || c.pinying.Replace(" ", "").Contains(key.ToUpper()));
+                    pwhere = pwhere.And(c => c.name.Contains(key) || c.studentid.Contains(key) || c.pinying.Replace(" ", "").Contains(key.ToUpper()));
                     foreach (var row in db.Student.Where(pwhere).Take(20).ToList())
                     {
                         rows.Add(new { id = row.id, c1 = row.name, x1 = row.pinying, c2 = row.studentid });
