@@ -20,7 +20,7 @@ namespace App.Controllers
                 string key = GetRequest("key", ""); 
                 string organ = GetRequest("organ", ""); 
                 string classes = GetRequest("classes", ""); 
-                bool bel = GetRequest("balance", "") == "true";
+                bool balance = GetRequest("balance", "") == "true";
                 if (string.IsNullOrEmpty(organ)&&string.IsNullOrEmpty(classes))
                 {
                     return Json(new ApiResult<string>("未指定要获取的Organ"));
@@ -39,18 +39,18 @@ namespace App.Controllers
                     {
                         conditon = conditon.And(a => a.name.Contains(key));
                     }
-                    var tempPager = db.Student.Where(conditon).OrderByDescending(c => c.classes).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
+                    var pageRows = db.Student.Where(conditon).OrderByDescending(c => c.classes).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
                     pager.total = db.Student.Where(conditon).Count();
-                    string[] _classids = tempPager.Where(a => !string.IsNullOrEmpty(a.classes)).Select(a => a.classes).ToArray();
+                    string[] _classids = pageRows.Where(a => !string.IsNullOrEmpty(a.classes)).Select(a => a.classes).ToArray();
                     var classes_names = db.Classes.Where(a => a.wkey == _wkey && _classids.Contains(a.id)).Select(a => new { a.id, a.name }).ToList();
-                    foreach (var row in tempPager)
+                    foreach (var row in pageRows)
                     {
                         //缴费总金额
                         double mount = db.FeeOrder.Where(a => a.wkey == _wkey && a.student == row.id && a.ispay > 0 && a.monthly > 0).Sum(a => (a.fullprice - a.discount));
                         //账目均摊总金额
                         double mounta = db.FeeOrderMonthly.Join( db.FeeOrder,a => a.orderid,b => b.id,(a,b) =>new {a,b})
                                 .Where(a=>a.a.wkey == _wkey && a.b.wkey == _wkey && a.b.student == row.id && a.b.ispay > 0 && a.b.monthly > 0).Sum(a=>a.a.amount);
-                        string retainer = bel ? db.RetainerFee.Where(a => a.wkey == _wkey && a.student == row.id && a.ispay == 1).Sum(a => a.amount).ToString("F2") : "";
+                        string retainer = balance ? db.RetainerFee.Where(a => a.wkey == _wkey && a.student == row.id && a.ispay == 1).Sum(a => a.amount).ToString("F2") : "";
                         pager.rows.Add(new
                         {
                             id = row.id,
@@ -76,8 +76,8 @@ namespace App.Controllers
                         tempQuery = db.Entrance.Where(a=>a.wkey == _wkey && a.classes == classes).Join(db.Student,e => e.student,s => s.id,(e, s) => new { e, s }).Where(a => a.s.del == 0 && a.s.name.Contains(key)).Select(a => a.e);
                     }
                     pager.total = tempQuery.Count();
-                    var tempPager = tempQuery.OrderByDescending(c => c.create).Skip(pager.skip).Take(pager.size).ToList();
-                    foreach (var row in tempPager)
+                    var pageRows = tempQuery.OrderByDescending(c => c.create).Skip(pager.skip).Take(pager.size).ToList();
+                    foreach (var row in pageRows)
                     {
                         var student = db.Student.Where(a=>a.wkey == _wkey && a.id == row.student).FirstOrDefault();
                         if (student == null)
@@ -91,7 +91,7 @@ namespace App.Controllers
                         //账目均摊总金额
                         double mounta = db.FeeOrderMonthly.Join( db.FeeOrder,a => a.orderid,b => b.id,(a,b) =>new {a,b})
                                 .Where(a=>a.a.wkey == _wkey && a.b.wkey == _wkey && a.b.student == row.student && a.b.ispay > 0 && a.b.monthly > 0).Sum(a=>a.a.amount);
-                        string retainer = bel ? db.RetainerFee.Where(a => a.wkey == _wkey && a.student == row.student && a.ispay == 1).Sum(a => a.amount).ToString("F2") : "";
+                        string retainer = balance ? db.RetainerFee.Where(a => a.wkey == _wkey && a.student == row.student && a.ispay == 1).Sum(a => a.amount).ToString("F2") : "";
                         pager.rows.Add(new
                         {
                             id = student.id,

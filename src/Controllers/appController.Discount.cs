@@ -26,7 +26,7 @@ namespace App.Controllers
             {
                 string organ = GetRequest("organ", "");
                 string student = GetRequest("student", "");
-                string scale = GetRequest("feescale", "");
+                string scaleId = GetRequest("feescale", "");
                 string mode = GetRequest("mode", "");
                 string quotiety = GetRequest("quotiety", "");
                 string reasons = GetRequest("reasons", "");
@@ -41,7 +41,7 @@ namespace App.Controllers
                 {
                     return Json(new { message = "所属校园未选择，请选择" });
                 }
-                else if (string.IsNullOrEmpty(scale))
+                else if (string.IsNullOrEmpty(scaleId))
                 {
                     return Json(new { message = "缴费项目未选择，请选择" });
                 }
@@ -82,7 +82,7 @@ namespace App.Controllers
                             createsid = _sid,
                         };
                         row.reasons = reasons;
-                        row.feescale = scale;
+                        row.feescale = scaleId;
                         row.mode = Wlniao.Convert.ToInt(mode);
                         row.quotiety = Wlniao.Convert.ToDouble(quotiety);
                         row.times = 1;

@@ -24,16 +24,16 @@ namespace App.Controllers
 
                 try
                 {
-                    System.Linq.Expressions.Expression<Func<Discount, bool>> wher = c => c.wkey == _wkey;
+                    System.Linq.Expressions.Expression<Func<Discount, bool>> predicate = c => c.wkey == _wkey;
                     if (!String.IsNullOrEmpty(key))
                     {
-                        wher = wher.And(c => c.studentname.Contains(key) || c.reasons.Contains(key));
+                        predicate = predicate.And(c => c.studentname.Contains(key) || c.reasons.Contains(key));
                     }
-                    pager.total = db.Discount.Count(wher);
-                    var rows = db.Discount.Where(wher).OrderByDescending(c => c.create).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
+                    pager.total = db.Discount.Count(predicate);
+                    var rows = db.Discount.Where(predicate).OrderByDescending(c => c.create).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
 
                     var ids = rows.Select(a => a.feescale).Distinct().ToArray();
-                    var FeeScales = db.FeeScale.Where(c => c.wkey == _wkey && ids.Contains(c.id)).ToList();
+                    var scales = db.FeeScale.Where(c => c.wkey == _wkey && ids.Contains(c.id)).ToList();
 
                     foreach (var row in rows)
                     {
@@ -55,7 +55,7 @@ namespace App.Controllers
                             content = string.Format("{0}元", row.quotiety.ToString("F2"));
                         }
 
-                        var FeeScale = FeeScales.Where(c => c.id == row.feescale).FirstOrDefault();
+                        var scale = scales.Where(c => c.id == row.feescale).FirstOrDefault();
 
                         pager.rows.Add(new
                         {
@@ -64,8 +64,8 @@ namespace App.Controllers
                             student = row.student,
                             studentname = row.studentname,
                             feescale = row.feescale,
-                            feenumber = FeeScale == null ? "" : FeeScale.feenumber,
-                            feename = FeeScale == null ? "" : FeeScale.name,
+                            feenumber = scale == null ? "" : scale.feenumber,
+                            feename = scale == null ? "" : scale.name,
                             mode = mode,
                             content = content,
                             reasons = row.reasons,

@@ -25,14 +25,14 @@ namespace App.Controllers
                 string classes = GetRequest("classes", "");
                 string student = GetRequest("student", "");
                 int ispay = GetRequestInt("ispay");
-                var _row = new Pager<object>()
+                var page = new Pager<object>()
                 {
                     page = GetRequestInt("page"),
                     size = GetRequestInt("rows")
                 };
                 if (String.IsNullOrEmpty(student) && String.IsNullOrEmpty(classes) && String.IsNullOrEmpty(organ))
                 {
-                    _row.message = "请先选择要管理的班级或学员";
+                    page.message = "请先选择要管理的班级或学员";
                 }
                 else
                 {
@@ -66,14 +66,14 @@ namespace App.Controllers
                             //暂时只支持按学员的姓名直接进行模糊查询
                             models = db.FeeOrder.Where(expr).Join(db.Student, e => e.student, s => s.id, (e, s) => new { e, s }).Where(a => a.s.del == 0 && a.s.name.Contains(key)).Select(a => a.e);
                         }
-                        _row.total = models.Count(expr);
-                        _row.rows = new List<object>();
+                        page.total = models.Count(expr);
+                        page.rows = new List<object>();
 
-                        foreach (var row in models.OrderBy(c => c.ispay).ThenByDescending(c => c.create).Skip((_row.index - 1) * _row.size).Take(_row.size).ToList())
+                        foreach (var row in models.OrderBy(c => c.ispay).ThenByDescending(c => c.create).Skip((page.index - 1) * page.size).Take(page.size).ToList())
                         {
                             var student_model = db.Student.Where(a => a.wkey == row.wkey && a.id == row.student).FirstOrDefault();
                             double had_paid = row.ispay > 0 && row.monthly > 0 ? db.FeeOrderMonthly.Where(a => a.wkey == _wkey && a.orderid == row.id).Sum(a => a.amount) : 0;
-                            _row.rows.Add(new
+                            page.rows.Add(new
                             {
                                 id = row.id,
                                 student = row.student,
@@ -96,10 +96,10 @@ namespace App.Controllers
                     catch (Exception ex)
                     {
                         Loger.Error(ex.Message);
-                        _row.message = ex.Message;
+                        page.message = ex.Message;
                     }
                 }
-                return Json(_row);
+                return Json(page);
             }
             else if (method == "del")
             {
@@ -174,22 +174,22 @@ namespace App.Controllers
             }
             else if (Permission("School_Charge,School_FeeOrder,School_Retainer,School_Refund", ""))
             {
-                string _student = GetRequest("student", "");
-                if (String.IsNullOrEmpty(_student))
+                string stuid = GetRequest("student", "");
+                if (String.IsNullOrEmpty(stuid))
                 {
                     ViewBag.Organ = GetRequest("organ", "");
                 }
                 else
                 {
                     ViewBag.Organ = "";
-                    var student = db.Student.Where(a => a.wkey == _wkey && a.id == _student).FirstOrDefault();
+                    var student = db.Student.Where(a => a.wkey == _wkey && a.id == stuid).FirstOrDefault();
                     if (student == null || student.name == null)
                     {
                         errorMsg = "所选学员无效";
                     }
                     else
                     {
-                        ViewBag.Student = _student;
+                        ViewBag.Student = stuid;
                         ViewBag.StudentName = student.name;
                         ViewBag.StudentShow = student.name + (student.studentid == null || String.IsNullOrEmpty(student.studentid) ? "" : (":" + student.studentid)); ;
                     }

@@ -113,15 +113,15 @@ namespace App.Controllers
                     {
                         return Json(new ApiResult<string>("您选择的缴费记录无效"));
                     }
-                    double otherscanlecount = db.FeeOrderMonthly.Where(a => a.wkey == _wkey && a.orderid == row.id && a.detailid == detailid && (a.year != year || a.month != month)).Sum(a => a.count);
-                    double otherscanleamount = db.FeeOrderMonthly.Where(a => a.wkey == _wkey && a.orderid == row.id && a.detailid == detailid && (a.year != year || a.month != month)).Sum(a => a.amount);
-                    if (detail.count < otherscanlecount + scalecount)
+                    double otherscalecount = db.FeeOrderMonthly.Where(a => a.wkey == _wkey && a.orderid == row.id && a.detailid == detailid && (a.year != year || a.month != month)).Sum(a => a.count);
+                    double otherscaleamount = db.FeeOrderMonthly.Where(a => a.wkey == _wkey && a.orderid == row.id && a.detailid == detailid && (a.year != year || a.month != month)).Sum(a => a.amount);
+                    if (detail.count < otherscalecount + scalecount)
                     {
-                        return Json(new ApiResult<string>("您填写的扣费数量过大，可扣上限为：" + (detail.count - otherscanlecount).ToString("F2")));
+                        return Json(new ApiResult<string>("您填写的扣费数量过大，可扣上限为：" + (detail.count - otherscalecount).ToString("F2")));
                     }
-                    if(detail.amount - detail.discount < otherscanleamount + scaleamount)
+                    if(detail.amount - detail.discount < otherscaleamount + scaleamount)
                     {
-                        return Json(new ApiResult<string>("您填写的扣费金额过大，可扣上限为：" + (detail.amount - detail.discount - otherscanleamount).ToString("F2") + "元"));
+                        return Json(new ApiResult<string>("您填写的扣费金额过大，可扣上限为：" + (detail.amount - detail.discount - otherscaleamount).ToString("F2") + "元"));
                     }
                     if(detail.begintime.Length == 10 && detail.endtime.Length == 10)
                     {

@@ -34,16 +34,16 @@ namespace App.Controllers
                     var data = GetRequest("data", "").SplitBy("##");
                     var scales = new List<FeeScale>();
                     double fullprice = 0;
-                    foreach (var _data in data)
+                    foreach (var item in data)
                     {
-                        var datas = _data.SplitBy("#");
-                        var scale = db.FeeScale.Where(a => a.wkey == _wkey && a.id == datas[0]).FirstOrDefault();
+                        var fields = item.SplitBy("#");
+                        var scale = db.FeeScale.Where(a => a.wkey == _wkey && a.id == fields[0]).FirstOrDefault();
                         if (scale == null || scale.state < 1)
                         {
                             return Json(new { error = "您选择了未启用的收费项，请返回修改" });
                         }
-                        scale.count = Wlniao.Convert.ToDouble(datas[1]);
-                        scale.date = datas[2];
+                        scale.count = Wlniao.Convert.ToDouble(fields[1]);
+                        scale.date = fields[2];
                         scales.Add(scale);
                         fullprice += scale.count * scale.price;
                     }
@@ -54,7 +54,7 @@ namespace App.Controllers
                     var students = GetRequest("students", "").SplitBy(",");
                     var orders = new List<FeeOrder>();
                     var details = new List<FeeOrderDetail>();
-                    foreach (var stu in students)
+                    foreach (var studentId in students)
                     {
                         var order = new FeeOrder
                         {
@@ -63,7 +63,7 @@ namespace App.Controllers
                             term = term.id,
                             organ = organ,
                             classes = classes,
-                            student = stu,
+                            student = studentId,
                             paid = 0,
                             ispay = 0,
                             payid = "",

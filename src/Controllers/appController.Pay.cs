@@ -58,8 +58,7 @@ namespace App.Controllers
                                         if (!string.IsNullOrEmpty(ptime))
                                         {
                                             var today = Wlniao.DateTools.Format("yyyy-MM-dd");
-                                            var pd = Wlniao.DateTools.Convert(ptime + " 10:00:00");
-                                            var pu = Wlniao.DateTools.GetUnix(pd);
+                                            var pu = Wlniao.DateTools.Convert(ptime + " 10:00:00").GetUnix();
                                             if (pu > row.paytime && today != ptime)
                                             {
                                                 return Json(new ApiResult<string>("您选择的日期无效，不能大于当前日期"));

@@ -77,22 +77,22 @@ namespace App.Controllers
                 {
                     return Json(new ApiResult<string>("所选日期不能大于当前时间"));
                 }
-                var ot = db.Student.Where(a => a.wkey == _wkey && a.id == student).FirstOrDefault();
-                if (ot == null || string.IsNullOrEmpty(ot.name))
+                var stu = db.Student.Where(a => a.wkey == _wkey && a.id == student).FirstOrDefault();
+                if (stu == null || string.IsNullOrEmpty(stu.name))
                 {
                     return Json(new ApiResult<string>("提交失败，要编辑的记录无效"));
                 }
-                if (!PermissionOrgan(ot.organ, "School_Refund_Editor", _sid))
+                if (!PermissionOrgan(stu.organ, "School_Refund_Editor", _sid))
                 {
                     return Json(new ApiResult<string>("您暂无进行当前操作的权限"));
                 }
                 //赋值
-                var row = new Refund { id = MyContext.NewId(), wkey = _wkey, organ = ot.organ, student = student, create = DateTools.GetUnix(), state = 0, createsid = _sid };
+                var row = new Refund { id = MyContext.NewId(), wkey = _wkey, organ = stu.organ, student = student, create = DateTools.GetUnix(), state = 0, createsid = _sid };
                 row.reasons = reasons;
                 row.feescale = feescale;
                 row.count = count;
                 row.amount = amount;
-                if (create > DateTime.MinValue) { row.create = DateTools.GetUnix(create); }
+                if (create > DateTime.MinValue) { row.create = create.GetUnix(); }
 
                 //检查收费项目是否有效
                 var fsr = db.FeeScale.Where(a => a.wkey == _wkey && a.organ == row.organ && a.id == row.feescale).FirstOrDefault();
@@ -159,12 +159,12 @@ namespace App.Controllers
                         Skip(((page.index - 1) * page.size)).
                         Take(page.size).ToList())
                     {
-                        var ot = db.Student.Where(a => a.wkey == _wkey && a.id == row.student).FirstOrDefault();
+                        var stu = db.Student.Where(a => a.wkey == _wkey && a.id == row.student).FirstOrDefault();
                         page.rows.Add(new
                         {
                             id = row.id,
                             student = row.student,
-                            stuname = ot == null ? "失效学员" : ot.name,
+                            stuname = stu == null ? "失效学员" : stu.name,
                             feescale = row.feescale,
                             feescalename = row.feescalename,
                             count = row.count.ToString("F2") == "0.00" ? "" : row.count.ToString("F2"),
@@ -326,13 +326,13 @@ namespace App.Controllers
                         Skip(((page.index - 1) * page.size)).
                         Take(page.size).ToList())
                     {
-                        var ot = db.Student.Where(a => a.wkey == _wkey && a.id == row.student).FirstOrDefault();
+                        var stu = db.Student.Where(a => a.wkey == _wkey && a.id == row.student).FirstOrDefault();
                         page.rows.Add(new
                         {
                             id = row.id,
                             organ = Wlniao.i.Organ.GetName(icommon, row.organ),
                             student = row.student,
-                            stuname = ot == null ? "失效学员" : ot.name,
+                            stuname = stu == null ? "失效学员" : stu.name,
                             feescale = row.feescale,
                             feescalename = row.feescalename,
                             count = row.count.ToString("F2") == "0.00" ? "" : row.count.ToString("F2"),

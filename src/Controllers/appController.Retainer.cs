@@ -23,12 +23,12 @@ namespace App.Controllers
                 #region 预缴费设置
                 string organ = GetRequest("organ", "");
                 string student = GetRequest("student", "");
-                string bfl = GetRequest("amount", "");
+                string amountText = GetRequest("amount", "");
                 int type = GetRequestInt("type");
                 string purpose = GetRequest("purpose", "");
                 string remarks = GetRequest("remarks", "");
                 double amount = 0;
-                var _s = db.Student.Where(a => a.wkey == _wkey && a.id == student).FirstOrDefault();
+                var stu = db.Student.Where(a => a.wkey == _wkey && a.id == student).FirstOrDefault();
                 if (string.IsNullOrEmpty(student))
                 {
                     return Json(new { message = "缴费学员未选择，请选择" });
@@ -41,11 +41,11 @@ namespace App.Controllers
                 {
                     return Json(new { message = "预缴类型未选择，请选择" });
                 }
-                else if (string.IsNullOrEmpty(bfl))
+                else if (string.IsNullOrEmpty(amountText))
                 {
                     return Json(new { message = "预缴金额未填写，请填写" });
                 }
-                else if (!double.TryParse(bfl, out amount))
+                else if (!double.TryParse(amountText, out amount))
                 {
                     return Json(new { message = "金额格式不对" });
                 }
@@ -57,7 +57,7 @@ namespace App.Controllers
                 {
                     return Json(new { message = "预缴资金用途未选择，请选择 " });
                 }
-                else if (!PermissionOrgan(_s == null ? organ : _s.organ, "School_Retainer_Editor", _sid))
+                else if (!PermissionOrgan(stu == null ? organ : stu.organ, "School_Retainer_Editor", _sid))
                 {
                     return Json(new { message = "您暂无进行当前操作的权限" });
                 }
@@ -65,7 +65,7 @@ namespace App.Controllers
                 {
                     id = MyContext.NewId(),
                     wkey = _wkey,
-                    organ = _s.organ,
+                    organ = stu.organ,
                     student = student,
                     create = Wlniao.DateTools.GetUnix(),
                     paytime = 0,
@@ -93,10 +93,10 @@ namespace App.Controllers
                 #region 退款
                 string organ = GetRequest("organ", "");
                 string student = GetRequest("student", "");
-                string bfl = GetRequest("amount", "");
+                string amountText = GetRequest("amount", "");
                 string remarks = GetRequest("remarks", "");
                 double amount = 0;
-                var _s = db.Student.Where(a => a.wkey == _wkey && a.id == student).FirstOrDefault();
+                var stu = db.Student.Where(a => a.wkey == _wkey && a.id == student).FirstOrDefault();
                 if (string.IsNullOrEmpty(student))
                 {
                     return Json(new { message = "退款学员未选择，请选择" });
@@ -105,11 +105,11 @@ namespace App.Controllers
                 {
                     return Json(new { message = "所属校园未选择，请选择" });
                 }
-                else if (string.IsNullOrEmpty(bfl))
+                else if (string.IsNullOrEmpty(amountText))
                 {
                     return Json(new { message = "退款金额未填写，请填写" });
                 }
-                else if (!double.TryParse(bfl, out amount))
+                else if (!double.TryParse(amountText, out amount))
                 {
                     return Json(new { message = "金额格式不对" });
                 }
@@ -117,7 +117,7 @@ namespace App.Controllers
                 {
                     return Json(new { message = "退款金额不能小于零" });
                 }
-                else if (!PermissionOrgan(_s == null ? organ : _s.organ, "School_Retainer_Editor", _sid))
+                else if (!PermissionOrgan(stu == null ? organ : stu.organ, "School_Retainer_Editor", _sid))
                 {
                     return Json(new { message = "您暂无进行当前操作的权限" });
                 }
@@ -125,7 +125,7 @@ namespace App.Controllers
                 {
                     id = MyContext.NewId(),
                     wkey = _wkey,
-                    organ = _s.organ,
+                    organ = stu.organ,
                     student = student,
                     create = Wlniao.DateTools.GetUnix(),
                     paytime = 0,

@@ -119,11 +119,11 @@ namespace App.Controllers
                 if (string.IsNullOrEmpty(obj.id))
                 {
                     obj.id = MyContext.NewId();
-                    db.Add<Classes>(obj);
+                    db.Add(obj);
                 }
                 else
                 {
-                    db.Update<Classes>(obj);
+                    db.Update(obj);
                 }
                 if (db.SaveChanges() > 0)
                 {
@@ -150,7 +150,7 @@ namespace App.Controllers
                     return Json(new FailResult("您暂无进行当前操作的权限"));
                 }
                 obj.state = -1;
-                db.Update<Classes>(obj);
+                db.Update(obj);
                 if (db.SaveChanges() > 0)
                 {
                     return Json(new Result<bool, string>(true, "提交成功，班级信息已删除"));
@@ -252,8 +252,8 @@ namespace App.Controllers
                             }
                         }
                     }
-                    List<Student> list2 = db.Student.Where(a => a.wkey == term.wkey && _ids.Contains(a.id)).ToList();
-                    foreach (var row in list2)
+                    List<Student> students = db.Student.Where(a => a.wkey == term.wkey && _ids.Contains(a.id)).ToList();
+                    foreach (var row in students)
                     {
                         if (row.classes != classes.id || row.state < 1)
                         {
@@ -328,7 +328,7 @@ namespace App.Controllers
                     return Json(new FailResult("您暂无进行当前操作的权限"));
                 }
                 row.islock = 1;
-                db.Update<Entrance>(row);
+                db.Update(row);
                 if (db.SaveChanges() > 0)
                 {
                     return Json(new Result<bool, string>(true, "提交成功，记录已上锁"));
@@ -378,9 +378,7 @@ namespace App.Controllers
                             expression = expression.And(c => c.classes == classes);
                         }
 
-                        var ent = db.Entrance.Where(expression);
-                        var stu = db.Student;
-                        var obj = ent.Join(stu, a => a.student, b => b.id, (a, b) => new
+                        var obj = db.Entrance.Where(expression).Join(db.Student, a => a.student, b => b.id, (a, b) => new
                         {
                             a.id,
                             a.entertime,

@@ -116,11 +116,11 @@ namespace App.Controllers
                     if (string.IsNullOrEmpty(model.id))
                     {
                         model.id = Models.MyContext.NewId();
-                        db.Add<Models.Student>(model);
+                        db.Add(model);
                     }
                     else
                     {
-                        db.Update<Models.Student>(model);
+                        db.Update(model);
                     }
                     if (db.SaveChanges() > 0)
                     {
@@ -162,15 +162,15 @@ namespace App.Controllers
                         return Json(new Result<string>("入学时间未选择，请选择"));
                     }
                     {
-                        var model = db.Classes.Where(a => a.wkey == _wkey && a.id == classes).FirstOrDefault();
-                        if (model == null || string.IsNullOrEmpty(model.organ))
+                        var classModel = db.Classes.Where(a => a.wkey == _wkey && a.id == classes).FirstOrDefault();
+                        if (classModel == null || string.IsNullOrEmpty(classModel.organ))
                         {
                             return Json(new Result<string>("您选择的班级无效，请重新选择"));
                         }
-                        var query = db.Entrance.Where(a => a.wkey == model.wkey && a.term == term && ids.Contains(a.student));
+                        var query = db.Entrance.Where(a => a.wkey == classModel.wkey && a.term == term && ids.Contains(a.student));
                         foreach (var id in ids)
                         {
-                            var student = db.Student.Where(a => a.wkey == model.wkey && a.id == id).FirstOrDefault();
+                            var student = db.Student.Where(a => a.wkey == classModel.wkey && a.id == id).FirstOrDefault();
                             if (student == null)
                             {
                                 return Json(new Result<string>("您选择了无效学员，请重新选择"));
@@ -183,23 +183,23 @@ namespace App.Controllers
                                 enter.wkey = student.wkey;
                                 enter.student = student.id;
                                 enter.term = term;
-                                enter.classes = model.id;
-                                enter.organ = model.organ;
+                                enter.classes = classModel.id;
+                                enter.organ = classModel.organ;
                                 enter.entertime = entertime;
                                 enter.islock = 0;
                                 enter.create = DateTools.GetUnix();
                                 student.state = 1;
-                                student.classes = model.id;
-                                db.Update<Models.Student>(student);
-                                db.Add<Models.Entrance>(enter);
+                                student.classes = classModel.id;
+                                db.Update(student);
+                                db.Add(enter);
                             }
                             else
                             {
-                                if (enter.classes == model.id)
+                                if (enter.classes == classModel.id)
                                 {
                                     student.state = 1;
-                                    student.classes = model.id;
-                                    db.Update<Models.Student>(student);
+                                    student.classes = classModel.id;
+                                    db.Update(student);
                                 }
                                 else
                                 {
@@ -238,7 +238,7 @@ namespace App.Controllers
                     else
                     {
                         model.del = 1;
-                        db.Update<Models.Student>(model);
+                        db.Update(model);
                         if (db.SaveChanges() > 0)
                         {
                             return Json(new Result<bool, string>(true, "提交成功，记录已删除"));
@@ -271,7 +271,7 @@ namespace App.Controllers
                     {
                         model.islock = 0;
                     }
-                    db.Update<Models.Student>(model);
+                    db.Update(model);
                     if (db.SaveChanges() > 0)
                     {
                         return Json(new Result<bool, string>(true, "提交成功，记录已上锁"));
@@ -318,9 +318,9 @@ namespace App.Controllers
                         var query = db.Student.Where(expression);
                         var param = Expression.Parameter(typeof(Models.Student), "c");
                         var cstudentid = Expression.Property(param, typeof(Models.Student).GetMethod("get_studentid", new Type[] { }));
-                        var expr6 = Expression.Call(cstudentid, typeof(string).GetMethod("PadLeft", new[] { typeof(int), typeof(char) }), new Expression[] { Expression.Constant(6, typeof(int)), Expression.Constant('0', typeof(char)) });
-                        Expression<Func<Models.Student, string>> lambdascore = Expression.Lambda<Func<Models.Student, string>>(expr6, new[] { param });
-                        var list = query.OrderByDescending(lambdascore).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
+                        var paddedStudentId = Expression.Call(cstudentid, typeof(string).GetMethod("PadLeft", new[] { typeof(int), typeof(char) }), new Expression[] { Expression.Constant(6, typeof(int)), Expression.Constant('0', typeof(char)) });
+                        Expression<Func<Models.Student, string>> orderByStudentId = Expression.Lambda<Func<Models.Student, string>>(paddedStudentId, new[] { param });
+                        var list = query.OrderByDescending(orderByStudentId).Skip((pager.index - 1) * pager.size).Take(pager.size).ToList();
                         foreach (var row in list)
                         {
                             var _class = string.IsNullOrEmpty(row.classes) ? null : db.Classes.Where(a => a.wkey == row.wkey && a.id == row.classes).FirstOrDefault();

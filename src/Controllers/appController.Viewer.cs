@@ -182,8 +182,8 @@ namespace App.Controllers
                 else if (method == "picker")
                 {
                     var rowid = GetRequest("rowid", "");
-                    var rm = string.IsNullOrEmpty(rowid) ? null : db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == row.id && a.id == rowid).FirstOrDefault();
-                    if (rm == null)
+                    var detail = string.IsNullOrEmpty(rowid) ? null : db.FeeOrderDetail.Where(a => a.wkey == _wkey && a.feeorder == row.id && a.id == rowid).FirstOrDefault();
+                    if (detail == null)
                     {
                         return Json(new ApiResult<string>("要编辑的项目无效"));
                     }
@@ -192,9 +192,9 @@ namespace App.Controllers
                     {
                         return Json(new ApiResult<string>("禁止编辑已缴费的记录"));
                     }
-                    rm.begintime = GetRequest("begintime", "");
-                    rm.endtime = GetRequest("endtime", "");
-                    db.Update(rm);
+                    detail.begintime = GetRequest("begintime", "");
+                    detail.endtime = GetRequest("endtime", "");
+                    db.Update(detail);
                     if (db.SaveChanges() == 1)
                     {
                         return Json(new ApiResult<bool, string>(true, "保存成功"));
