@@ -20,7 +20,7 @@ namespace App.Controllers
         public IActionResult ticket()
         {
             var id = GetRequest("id", "");
-            var lnc = "2px solid #111111";
+            var borderCss = "2px solid #111111";
             if (string.IsNullOrEmpty(id))
             {
                 errorMsg = "未指定要查看的单据";
@@ -72,13 +72,13 @@ namespace App.Controllers
                                 }
                                 index++;
                                 list += "<tr>";
-                                list += "  <td style=\"border:" + lnc + ";border-top:none\">" + index + "</td>";
-                                list += "  <td style=\"border:" + lnc + ";border-top:none;border-left:none\">" + System.Net.WebUtility.HtmlEncode(detail.feescalename) + "</td>";
-                                list += "  <td style=\"border:" + lnc + ";border-top:none;border-left:none\">" + datestr + "</td>";
-                                list += "  <td style=\"border:" + lnc + ";border-top:none;border-left:none\">" + detail.price.ToString("F2") + "</td>";
-                                list += "  <td style=\"border:" + lnc + ";border-top:none;border-left:none\">" + detail.count.ToString("F2").Replace(".00", "") + "</td>";
-                                list += "  <td style=\"border:" + lnc + ";border-top:none;border-left:none\">" + (detail.discount > 0 ? detail.discount.ToString("F2").Replace(".00", "") : "") + "</td>";
-                                list += "  <td style=\"border:" + lnc + ";border-top:none;border-left:none\">" + (detail.amount - detail.discount).ToString("F2") + "</td>";
+                                list += "  <td style=\"border:" + borderCss + ";border-top:none\">" + index + "</td>";
+                                list += "  <td style=\"border:" + borderCss + ";border-top:none;border-left:none\">" + System.Net.WebUtility.HtmlEncode(detail.feescalename) + "</td>";
+                                list += "  <td style=\"border:" + borderCss + ";border-top:none;border-left:none\">" + datestr + "</td>";
+                                list += "  <td style=\"border:" + borderCss + ";border-top:none;border-left:none\">" + detail.price.ToString("F2") + "</td>";
+                                list += "  <td style=\"border:" + borderCss + ";border-top:none;border-left:none\">" + detail.count.ToString("F2").Replace(".00", "") + "</td>";
+                                list += "  <td style=\"border:" + borderCss + ";border-top:none;border-left:none\">" + (detail.discount > 0 ? detail.discount.ToString("F2").Replace(".00", "") : "") + "</td>";
+                                list += "  <td style=\"border:" + borderCss + ";border-top:none;border-left:none\">" + (detail.amount - detail.discount).ToString("F2") + "</td>";
                                 list += "</tr>";
                                 total += detail.amount - detail.discount;
                             }
@@ -96,24 +96,24 @@ namespace App.Controllers
                             index++;
                             name = db.Student.Where(a => a.wkey == _wkey && a.id == ret.student).Select(a => a.name).FirstOrDefault();
                             list += "<tr>";
-                            list += "  <td style=\"border:" + lnc + ";border-top:none\">" + index + "</td>";
+                            list += "  <td style=\"border:" + borderCss + ";border-top:none\">" + index + "</td>";
                             if (ret.type == 0)
-                                list += "  <td style=\"border:" + lnc + ";border-top:none;border-left:none\">费用抵扣</td>";
+                                list += "  <td style=\"border:" + borderCss + ";border-top:none;border-left:none\">费用抵扣</td>";
                             else if (ret.type == 1)
-                                list += "  <td style=\"border:" + lnc + ";border-top:none;border-left:none\">预缴费用</td>";
+                                list += "  <td style=\"border:" + borderCss + ";border-top:none;border-left:none\">预缴费用</td>";
                             else if (ret.type == 2)
-                                list += "  <td style=\"border:" + lnc + ";border-top:none;border-left:none\">预缴定金</td>";
+                                list += "  <td style=\"border:" + borderCss + ";border-top:none;border-left:none\">预缴定金</td>";
                             else if (ret.type == 3)
-                                list += "  <td style=\"border:" + lnc + ";border-top:none;border-left:none\">退费入账</td>";
+                                list += "  <td style=\"border:" + borderCss + ";border-top:none;border-left:none\">退费入账</td>";
                             else if (ret.type == 4)
-                                list += "  <td style=\"border:" + lnc + ";border-top:none;border-left:none\">退款提现</td>";
+                                list += "  <td style=\"border:" + borderCss + ";border-top:none;border-left:none\">退款提现</td>";
                             else
-                                list += "  <td style=\"border:" + lnc + ";border-top:none;border-left:none\">其他</td>";
-                            list += "<td style=\"border:" + lnc + ";border-top:none;border-left:none\"></td>";
-                            list += "<td style=\"border:" + lnc + ";border-top:none;border-left:none\"></td>";
-                            list += "<td style=\"border:" + lnc + ";border-top:none;border-left:none\"></td>";
-                            list += "<td style=\"border:" + lnc + ";border-top:none;border-left:none\"></td>";
-                            list += "<td style=\"border:" + lnc + ";border-top:none;border-left:none\">" + pay.amount.ToString("F2") + "</td>";
+                                list += "  <td style=\"border:" + borderCss + ";border-top:none;border-left:none\">其他</td>";
+                            list += "<td style=\"border:" + borderCss + ";border-top:none;border-left:none\"></td>";
+                            list += "<td style=\"border:" + borderCss + ";border-top:none;border-left:none\"></td>";
+                            list += "<td style=\"border:" + borderCss + ";border-top:none;border-left:none\"></td>";
+                            list += "<td style=\"border:" + borderCss + ";border-top:none;border-left:none\"></td>";
+                            list += "<td style=\"border:" + borderCss + ";border-top:none;border-left:none\">" + pay.amount.ToString("F2") + "</td>";
                             list += "</tr>";
                             total += ret.amount;
                         }
@@ -125,13 +125,13 @@ namespace App.Controllers
                     while(index < 4)
                     {
                         index++;
-                        list += "<tr><td style=\"border:" + lnc + ";border-top:none\">" + index + "</td>";
-                        list += "<td style=\"border:" + lnc + ";border-top:none;border-left:none\"></td>";
-                        list += "<td style=\"border:" + lnc + ";border-top:none;border-left:none\"></td>";
-                        list += "<td style=\"border:" + lnc + ";border-top:none;border-left:none\"></td>";
-                        list += "<td style=\"border:" + lnc + ";border-top:none;border-left:none\"></td>";
-                        list += "<td style=\"border:" + lnc + ";border-top:none;border-left:none\"></td>";
-                        list += "<td style=\"border:" + lnc + ";border-top:none;border-left:none\"></td></tr>";
+                        list += "<tr><td style=\"border:" + borderCss + ";border-top:none\">" + index + "</td>";
+                        list += "<td style=\"border:" + borderCss + ";border-top:none;border-left:none\"></td>";
+                        list += "<td style=\"border:" + borderCss + ";border-top:none;border-left:none\"></td>";
+                        list += "<td style=\"border:" + borderCss + ";border-top:none;border-left:none\"></td>";
+                        list += "<td style=\"border:" + borderCss + ";border-top:none;border-left:none\"></td>";
+                        list += "<td style=\"border:" + borderCss + ";border-top:none;border-left:none\"></td>";
+                        list += "<td style=\"border:" + borderCss + ";border-top:none;border-left:none\"></td></tr>";
                     }
                     var totalstr = total.ToString("F2");
                     if (string.IsNullOrEmpty(org) || string.IsNullOrEmpty(name) || totalstr != pay.amount.ToString("F2"))
@@ -140,7 +140,7 @@ namespace App.Controllers
                     }
                     else
                     {
-                        ViewBag.Border = lnc;
+                        ViewBag.Border = borderCss;
                         ViewBag.HtmlList = list;
                         ViewBag.OrganName = org;
                         ViewBag.StudentName = name;

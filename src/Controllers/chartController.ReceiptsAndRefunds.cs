@@ -21,42 +21,42 @@ namespace App.Controllers
         public IActionResult stkmx()
         {
             int columnCount = 13;
-            string sHTML = "";
-            string sFee = string.Concat(HtmlText(Wlniao.i.Organ.GetFullName(icommon, organ)), "收退款明细表");
-            sHTML += "<tr><td colspan=\"" + columnCount + "\" style=\"font-weight:bolder;font-size:18pt;line-height:30pt;border:" + borderStyle + "\">" + sFee + "</td></tr>";
-            sFee = "日期：" + start.ToString("yyyy-MM-dd");
+            string tableHtml = "";
+            string fragment = string.Concat(HtmlText(Wlniao.i.Organ.GetFullName(icommon, organ)), "收退款明细表");
+            tableHtml += "<tr><td colspan=\"" + columnCount + "\" style=\"font-weight:bolder;font-size:18pt;line-height:30pt;border:" + borderStyle + "\">" + fragment + "</td></tr>";
+            fragment = "日期：" + start.ToString("yyyy-MM-dd");
             if (start.ToString("yyyy-MM-dd") != end.ToString("yyyy-MM-dd"))
             {
                 if (start.AddMonths(1).AddDays(-1).ToString("yyyy-MM-dd") == end.ToString("yyyy-MM-dd"))
                 {
-                    sFee = "时间：" + start.ToString("yyyy-MM") + "月";
+                    fragment = "时间：" + start.ToString("yyyy-MM") + "月";
                 }
                 else if (start.AddYears(1).AddDays(-1).ToString("yyyy-MM-dd") == end.ToString("yyyy-MM-dd"))
                 {
-                    sFee = "时间：" + start.ToString("yyyy") + "年";
+                    fragment = "时间：" + start.ToString("yyyy") + "年";
                 }
                 else
                 {
-                    sFee = "时间：" + start.ToString("yyyy-MM-dd") + " 至 " + end.ToString("yyyy-MM-dd");
+                    fragment = "时间：" + start.ToString("yyyy-MM-dd") + " 至 " + end.ToString("yyyy-MM-dd");
                 }
             }
-            sHTML += "<tr><td colspan=\"" + columnCount + "\" style=\"text-align:left;border:" + borderStyle + "\">&nbsp;" + sFee + "</td></tr>";
-            sFee = "<tr style=\"\">";
-            sFee += "<td style=\"font-weight:bolder;width:30pt;border:" + borderStyle + "\">序号</td>";
-            sFee += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">" + icommon.GetLabel("feenumber", "缴费代码") + "</td>";
-            sFee += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">费用名称</td>";
-            sFee += "<td style=\"font-weight:bolder;width:63pt;border:" + borderStyle + "\">缴款人姓名</td>";
-            sFee += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">" + icommon.GetLabel("studentid", "学号") + "</td>";
-            sFee += "<td style=\"font-weight:bolder;width:145pt;border:" + borderStyle + "\">缴费期间</td>";
-            sFee += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">单价（元）</td>";
-            sFee += "<td style=\"font-weight:bolder;width:40pt;border:" + borderStyle + "\">数量</td>";
-            sFee += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">优惠（元）</td>";
-            sFee += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">实收（元）</td>";
-            sFee += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">缴费方式</td>";
-            sFee += "<td style=\"font-weight:bolder;width:68pt;border:" + borderStyle + "\">缴费日期</td>";
-            sFee += "<td style=\"font-weight:bolder;width:78pt;border:" + borderStyle + "\">备注</td>";
-            sFee += "</tr>";
-            sHTML += sFee;
+            tableHtml += "<tr><td colspan=\"" + columnCount + "\" style=\"text-align:left;border:" + borderStyle + "\">&nbsp;" + fragment + "</td></tr>";
+            fragment = "<tr style=\"\">";
+            fragment += "<td style=\"font-weight:bolder;width:30pt;border:" + borderStyle + "\">序号</td>";
+            fragment += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">" + icommon.GetLabel("feenumber", "缴费代码") + "</td>";
+            fragment += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">费用名称</td>";
+            fragment += "<td style=\"font-weight:bolder;width:63pt;border:" + borderStyle + "\">缴款人姓名</td>";
+            fragment += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">" + icommon.GetLabel("studentid", "学号") + "</td>";
+            fragment += "<td style=\"font-weight:bolder;width:145pt;border:" + borderStyle + "\">缴费期间</td>";
+            fragment += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">单价（元）</td>";
+            fragment += "<td style=\"font-weight:bolder;width:40pt;border:" + borderStyle + "\">数量</td>";
+            fragment += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">优惠（元）</td>";
+            fragment += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">实收（元）</td>";
+            fragment += "<td style=\"font-weight:bolder;width:58pt;border:" + borderStyle + "\">缴费方式</td>";
+            fragment += "<td style=\"font-weight:bolder;width:68pt;border:" + borderStyle + "\">缴费日期</td>";
+            fragment += "<td style=\"font-weight:bolder;width:78pt;border:" + borderStyle + "\">备注</td>";
+            fragment += "</tr>";
+            tableHtml += fragment;
             Expression<Func<FeeOrderDetail, bool>> ExpFod = c => c.wkey == _wkey;
             if (!string.IsNullOrEmpty(organ))
             {
@@ -87,60 +87,60 @@ namespace App.Controllers
                 {
                     fee = new FeeScale { name = "其他", feenumber = "", price = 0 };
                 }
-                sFee = "<tr>";
-                sFee += "<td style=\"border:" + borderStyle + "\">" + (++index) + "</td>";
-                sFee += "<td style=\"border:" + borderStyle + "\">" + HtmlText(fee.feenumber) + "</td>";
-                sFee += "<td style=\"border:" + borderStyle + "\">" + HtmlText(fee.name) + "</td>";
-                sFee += "<td style=\"border:" + borderStyle + "\">" + HtmlText(stu.name) + "</td>";
-                sFee += "<td style=\"border:" + borderStyle + "\">" + HtmlText(stu.studentid) + "</td>";
-                sFee += "<td style=\"border:" + borderStyle + "\">" + HtmlText((object)item.begintime) + " - " + HtmlText((object)item.endtime) + "</td>";
-                sFee += "<td style=\"text-align:right;border:" + borderStyle + "\">" + ((fee.price > 0) ? fee.price.ToString("F2") : "") + "</td>";
-                sFee += "<td style=\"border:" + borderStyle + "\">" + ((double)item.count).ToString("F2").Replace(".00", "") + "</td>";
-                sFee += "<td style=\"text-align:right;border:" + borderStyle + "\">" + ((double)item.discount).ToString("F2") + "</td>";
-                sFee += "<td style=\"text-align:right;border:" + borderStyle + "\">" + (((double)item.amount) - ((double)item.discount)).ToString("F2") + "</td>";
-                sFee += "<td style=\"border:" + borderStyle + "\">" + payway + "</td>";
-                sFee += "<td style=\"border:" + borderStyle + "\">" + DateTools.FormatUnix(item.paytime, "yyyy-MM-dd") + "</td>";
-                sFee += "<td style=\"border:" + borderStyle + "\"></td>";
-                sFee += "</tr>";
-                sHTML += sFee.Replace(">0.00</td>", "></td>");
+                fragment = "<tr>";
+                fragment += "<td style=\"border:" + borderStyle + "\">" + (++index) + "</td>";
+                fragment += "<td style=\"border:" + borderStyle + "\">" + HtmlText(fee.feenumber) + "</td>";
+                fragment += "<td style=\"border:" + borderStyle + "\">" + HtmlText(fee.name) + "</td>";
+                fragment += "<td style=\"border:" + borderStyle + "\">" + HtmlText(stu.name) + "</td>";
+                fragment += "<td style=\"border:" + borderStyle + "\">" + HtmlText(stu.studentid) + "</td>";
+                fragment += "<td style=\"border:" + borderStyle + "\">" + HtmlText((object)item.begintime) + " - " + HtmlText((object)item.endtime) + "</td>";
+                fragment += "<td style=\"text-align:right;border:" + borderStyle + "\">" + ((fee.price > 0) ? fee.price.ToString("F2") : "") + "</td>";
+                fragment += "<td style=\"border:" + borderStyle + "\">" + ((double)item.count).ToString("F2").Replace(".00", "") + "</td>";
+                fragment += "<td style=\"text-align:right;border:" + borderStyle + "\">" + ((double)item.discount).ToString("F2") + "</td>";
+                fragment += "<td style=\"text-align:right;border:" + borderStyle + "\">" + (((double)item.amount) - ((double)item.discount)).ToString("F2") + "</td>";
+                fragment += "<td style=\"border:" + borderStyle + "\">" + payway + "</td>";
+                fragment += "<td style=\"border:" + borderStyle + "\">" + DateTools.FormatUnix(item.paytime, "yyyy-MM-dd") + "</td>";
+                fragment += "<td style=\"border:" + borderStyle + "\"></td>";
+                fragment += "</tr>";
+                tableHtml += fragment.Replace(">0.00</td>", "></td>");
             }
             if (index > 0)
             {
-                sFee = "<tr>";
-                sFee += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
-                sFee += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
-                sFee += "<td style=\"" + summarStyle + "border:" + borderStyle + "\">合计</td>";
-                sFee += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
-                sFee += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
-                sFee += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
-                sFee += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
-                sFee += "<td style=\"" + summarStyle + "border:" + borderStyle + "\">" + pays.Sum(a => (double)a.count).ToString("F2").Replace(".00", "") + "</td>";
-                sFee += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + pays.Sum(a => (double)a.discount).ToString("F2") + "</td>";
-                sFee += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + pays.Sum(a => ((double)a.amount - (double)a.discount)).ToString("F2") + "</td>";
-                sFee += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
-                sFee += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
-                sFee += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
-                sFee += "</tr>";
-                sHTML += sFee.Replace(">0.00</td>", "></td>");
+                fragment = "<tr>";
+                fragment += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                fragment += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                fragment += "<td style=\"" + summarStyle + "border:" + borderStyle + "\">合计</td>";
+                fragment += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                fragment += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                fragment += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                fragment += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                fragment += "<td style=\"" + summarStyle + "border:" + borderStyle + "\">" + pays.Sum(a => (double)a.count).ToString("F2").Replace(".00", "") + "</td>";
+                fragment += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + pays.Sum(a => (double)a.discount).ToString("F2") + "</td>";
+                fragment += "<td style=\"" + summarStyle + "text-align:right;border:" + borderStyle + "\">" + pays.Sum(a => ((double)a.amount - (double)a.discount)).ToString("F2") + "</td>";
+                fragment += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                fragment += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                fragment += "<td style=\"" + summarStyle + "border:" + borderStyle + "\"></td>";
+                fragment += "</tr>";
+                tableHtml += fragment.Replace(">0.00</td>", "></td>");
             }
-            sFee = "<tr>";
-            sFee += "<td style=\"border:0\"></td>";
-            sFee += "<td style=\"border:0;text-align:left;\">制表：</td>";
-            sFee += "<td style=\"border:0\"></td>";
-            sFee += "<td style=\"border:0\"></td>";
+            fragment = "<tr>";
+            fragment += "<td style=\"border:0\"></td>";
+            fragment += "<td style=\"border:0;text-align:left;\">制表：</td>";
+            fragment += "<td style=\"border:0\"></td>";
+            fragment += "<td style=\"border:0\"></td>";
 
-            sFee += "<td style=\"border:0\"></td>";
-            sFee += "<td style=\"border:0\"></td>";
-            sFee += "<td style=\"border:0\"></td>";
-            sFee += "<td style=\"border:0;text-align:left;\">审核：</td>";
-            sFee += "<td style=\"border:0\"></td>";
-            sFee += "<td style=\"border:0\"></td>";
-            sFee += "<td style=\"border:0;text-align:left;\">财务：</td>";
-            sFee += "<td style=\"border:0\"></td>";
-            sFee += "<td style=\"border:0\"></td>";
-            sFee += "</tr>";
-            sHTML += sFee;
-            ViewBag.Table = sHTML;
+            fragment += "<td style=\"border:0\"></td>";
+            fragment += "<td style=\"border:0\"></td>";
+            fragment += "<td style=\"border:0\"></td>";
+            fragment += "<td style=\"border:0;text-align:left;\">审核：</td>";
+            fragment += "<td style=\"border:0\"></td>";
+            fragment += "<td style=\"border:0\"></td>";
+            fragment += "<td style=\"border:0;text-align:left;\">财务：</td>";
+            fragment += "<td style=\"border:0\"></td>";
+            fragment += "<td style=\"border:0\"></td>";
+            fragment += "</tr>";
+            tableHtml += fragment;
+            ViewBag.Table = tableHtml;
             return View("~/Views/_chart.cshtml");
         }
 
