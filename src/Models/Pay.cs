@@ -121,7 +121,7 @@ namespace Models
                 if (queryRes.success && queryRes.data != null && queryRes.data.ContainsKey("ispay") && queryRes.data["ispay"].ToString().ToLower() == "true")
                 {
                     MyContext db = new MyContext();
-                    payway = 3;
+                    payway = (int)PayInType.微信支付;
                     paytime = queryRes.data.ContainsKey("paytime") ? Wlniao.Convert.ToLong(queryRes.data["paytime"]) : Wlniao.DateTools.GetUnix();
                     payamount = queryRes.data.ContainsKey("payamount") ? Wlniao.Convert.ToDouble(queryRes.data["payamount"].ToString()) : 0;
                     payorder = queryRes.data.ContainsKey("payorder") ? queryRes.data["payorder"].ToString() : "";
