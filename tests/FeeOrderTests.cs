@@ -142,6 +142,10 @@ public class FeeOrderTests
         Assert.Contains("name=\"begintime\" value=\"2100-09-01\"", page);
         Assert.Contains("name=\"endtime\" value=\"2101-01-31\"", page);
         var extra = app.NewFeeScale(40);
+        Assert.True((bool)app.Call("/discount", "set", new() { ["organ"] = AppFixture.School, ["student"] = student, ["feescale"] = extra, ["mode"] = "2", ["quotiety"] = "10", ["reasons"] = "家庭困难" })["success"]);
+        string discount;
+        using (var db = AppFixture.Db()) discount = db.Discount.Single(a => a.student == student).id;
+        foreach (var step in new[] { "sendto", "verify" }) Assert.True((bool)app.Call("/discount", step, new() { ["id"] = discount })["success"]);
         Assert.True((bool)app.Call("/viewer", "append", new() { ["id"] = order, ["feescale"] = extra, ["begintime"] = "2100-09-01", ["endtime"] = "2100-09-30" })["success"]);
         Assert.Equal("收费项目已存在，请直接编辑数量", (string)app.Call("/viewer", "append", new() { ["id"] = order, ["feescale"] = extra })["message"]);
         var list = JArray.Parse(app.Send("/viewer", AppFixture.Admin, new() { ["method"] = "list", ["id"] = order, ["first"] = "true" }));
@@ -149,12 +153,14 @@ public class FeeOrderTests
         var extraRow = (string)list.Single(r => (string)r["price"] == "40.00")["id"];
         var mainRow = (string)list.Single(r => (string)r["price"] == "100.00")["id"];
 
+        Assert.True((bool)app.Call("/discount", "deleteverify", new() { ["id"] = discount })["success"]);
         Assert.Equal("您输入的数量无效，请重新输入", (string)app.Call("/viewer", "count", new() { ["id"] = order, ["rowid"] = extraRow, ["count"] = "0" })["message"]);
         Assert.True((bool)app.Call("/viewer", "count", new() { ["id"] = order, ["rowid"] = extraRow, ["count"] = "3" })["success"]);
         Assert.True((bool)app.Call("/viewer", "picker", new() { ["id"] = order, ["rowid"] = mainRow, ["begintime"] = "2100-10-01", ["endtime"] = "2100-12-31" })["success"]);
         using (var db = AppFixture.Db())
         {
-            Assert.Equal(220, db.FeeOrder.Single(a => a.id == order).fullprice);
+            Assert.Equal((220.0, 0.0), (db.FeeOrder.Single(a => a.id == order).fullprice, db.FeeOrder.Single(a => a.id == order).discount));
+            Assert.Equal((0.0, ""), (db.FeeOrderDetail.Single(a => a.id == extraRow).discount, db.FeeOrderDetail.Single(a => a.id == extraRow).remark));
             Assert.Equal("2100-10-01", db.FeeOrderDetail.Single(a => a.id == mainRow).begintime);
         }
         Assert.True((bool)app.Call("/viewer", "remove", new() { ["id"] = order, ["rowid"] = extraRow })["success"]);

@@ -226,6 +226,9 @@ namespace App.Controllers
                     row.discount = row.discount - detail.discount;
                     detail.count = count;
                     detail.amount = detail.price * count;
+                    detail.discountid = "";
+                    detail.discount = 0;
+                    detail.remark = "";
                     //计算优惠金额
                     var discount = db.Discount.Where(a => a.wkey == _wkey && a.student == row.student && a.state == 3 && a.times > 0 && a.feescale == detail.feescale).FirstOrDefault();
                     if (discount != null)
