@@ -61,6 +61,8 @@ public class PaymentTests
         var student = app.NewStudent();
         var form = new Dictionary<string, string> { ["organ"] = AppFixture.School, ["student"] = student, ["type"] = "1", ["amount"] = "10", ["purpose"] = "tuition" };
         Assert.Equal("缴费学员未选择，请选择", (string)app.Call("/retainer", "set", new(form) { ["student"] = "" })["message"]);
+        Assert.Equal("缴费学员未选择，请选择", (string)app.Call("/retainer", "set", new(form) { ["student"] = "nobody" })["message"]);
+        Assert.Equal("退款学员未选择，请选择", (string)app.Call("/retainer", "refund", new(form) { ["student"] = "nobody" })["message"]);
         Assert.Equal("预缴类型未选择，请选择", (string)app.Call("/retainer", "set", new(form) { ["type"] = "" })["message"]);
         Assert.Equal("金额格式不对", (string)app.Call("/retainer", "set", new(form) { ["amount"] = "abc" })["message"]);
         Assert.Equal("缴费金额不能小于零", (string)app.Call("/retainer", "set", new(form) { ["amount"] = "-1" })["message"]);

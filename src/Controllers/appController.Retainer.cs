@@ -29,7 +29,7 @@ namespace App.Controllers
                 string remarks = GetRequest("remarks", "");
                 double amount = 0;
                 var stu = db.Student.Where(a => a.wkey == _wkey && a.id == student).FirstOrDefault();
-                if (string.IsNullOrEmpty(student))
+                if (stu == null)
                 {
                     return Json(new { message = "缴费学员未选择，请选择" });
                 }
@@ -57,7 +57,7 @@ namespace App.Controllers
                 {
                     return Json(new { message = "预缴资金用途未选择，请选择 " });
                 }
-                else if (!PermissionOrgan(stu == null ? organ : stu.organ, "School_Retainer_Editor", _sid))
+                else if (!PermissionOrgan(stu.organ, "School_Retainer_Editor", _sid))
                 {
                     return Json(new { message = "您暂无进行当前操作的权限" });
                 }
@@ -97,7 +97,7 @@ namespace App.Controllers
                 string remarks = GetRequest("remarks", "");
                 double amount = 0;
                 var stu = db.Student.Where(a => a.wkey == _wkey && a.id == student).FirstOrDefault();
-                if (string.IsNullOrEmpty(student))
+                if (stu == null)
                 {
                     return Json(new { message = "退款学员未选择，请选择" });
                 }
@@ -117,7 +117,7 @@ namespace App.Controllers
                 {
                     return Json(new { message = "退款金额不能小于零" });
                 }
-                else if (!PermissionOrgan(stu == null ? organ : stu.organ, "School_Retainer_Editor", _sid))
+                else if (!PermissionOrgan(stu.organ, "School_Retainer_Editor", _sid))
                 {
                     return Json(new { message = "您暂无进行当前操作的权限" });
                 }
