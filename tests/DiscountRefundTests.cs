@@ -243,6 +243,9 @@ public class DiscountRefundTests
         Assert.Equal(Denied, (string)SetRefund(elsewhere, scale, "300", today, "退费")["message"]);
         using var db = AppFixture.Db();
         Assert.False(db.Refund.Any(a => a.student == student || a.student == elsewhere));
+        var dated = app.Call("/refund?create=2020-01-05", "set", new() { ["organ"] = AppFixture.School, ["student"] = student, ["feescale"] = scale, ["amount"] = "300", ["reasons"] = "退费" });
+        Assert.True(Ok(dated), dated.ToString());
+        Assert.Equal(new DateTime(2020, 1, 5), DateTimeOffset.FromUnixTimeSeconds(db.Refund.Single(a => a.student == student).create).LocalDateTime);
     }
 
     [Fact]

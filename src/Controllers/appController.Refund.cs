@@ -69,7 +69,7 @@ namespace App.Controllers
                 {
                     return Json(new ApiResult<string>("申请原因未填写，请填写"));
                 }
-                if (!Request.Query.ContainsKey("create"))
+                if (Request.Query.ContainsKey("create"))
                 {
                     create = DateTools.Convert(GetRequest("create", ""));
                 }
