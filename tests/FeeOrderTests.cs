@@ -188,8 +188,11 @@ public class FeeOrderTests
     [Fact]
     public void MonthlyAllocatesPaidOrderByMonth()
     {
-        var (_, _, order) = Order(100, 3);
+        var (_, scale, order) = Order(100, 3);
         Assert.Contains("操作无效，缴费清单未支付", app.Page("/monthly?id=" + order));
+        var orphan = app.NewFeeOrder("nobody", scale);
+        app.PayAtDesk("feeorder", orphan, 1, 100);
+        Assert.Contains("学号", app.Page("/monthly?id=" + orphan));
         app.PayAtDesk("feeorder", order, 1, 300);
         Assert.Contains("学号", app.Page("/monthly?id=" + order));
         var detail = Rows("/monthly", "details", order)[0];

@@ -32,6 +32,8 @@ public class ReportTests
         string paid = app.NewStudent(), unpaid = app.NewStudent();
         app.PayAtDesk("feeorder", app.NewFeeOrder(paid, scale, 2), 1, 200);
         app.NewFeeOrder(unpaid, scale);
+        app.NewFeeOrder("nobody", scale);
+        app.PayAtDesk("feeorder", app.NewFeeOrder("nobody", scale), 1, 100);
         var retainer = app.Call("/retainer", "set", new() { ["organ"] = AppFixture.School, ["student"] = paid, ["type"] = "2", ["amount"] = "55", ["purpose"] = "保教费" });
         app.PayAtDesk("retainer", (string)retainer["data"], 1, 55);
         Assert.True((bool)app.Call("/refund", "set", new() { ["organ"] = AppFixture.School, ["student"] = paid, ["feescale"] = scale, ["count"] = "1", ["amount"] = "30", ["reasons"] = "退学退费", ["create"] = Today })["success"]);

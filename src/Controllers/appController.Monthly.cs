@@ -263,8 +263,8 @@ namespace App.Controllers
                     ViewBag.Organ = row.organ;
                     ViewBag.Monthly = row.monthly;
                     ViewBag.Classes = row.classes;
-                    ViewBag.StudentId = student.studentid;
-                    ViewBag.StudentName = student.name;
+                    ViewBag.StudentId = student?.studentid;
+                    ViewBag.StudentName = student?.name;
                     ViewBag.Label_StudentId = icommon.GetLabel("studentid", "学号");
                     ViewBag.YearMonth = DateTools.Format("yyyy-MM");
                }

@@ -106,8 +106,8 @@ namespace App.Controllers
                 line += "<td style=\"border:" + borderStyle + "\">" + number + "</td>";
                 line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(scale.feenumber) + "</td>";
                 line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(scale.name) + "</td>";
-                line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(student.name) + "</td>";
-                line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(student.studentid) + "</td>";
+                line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(student?.name) + "</td>";
+                line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(student?.studentid) + "</td>";
                 //欠费时间
                 line += "<td style=\"border:" + borderStyle + "\">" + WebUtility.HtmlEncode(item.begintime + " - " + item.endtime) + "</td>";
                 line += "<td style=\"text-align:right;border:" + borderStyle + "\">" + (scale.price > 0 ? scale.price.ToString("F2") : "") + "</td>";

@@ -91,8 +91,8 @@ namespace App.Controllers
                 fragment += "<td style=\"border:" + borderStyle + "\">" + (++index) + "</td>";
                 fragment += "<td style=\"border:" + borderStyle + "\">" + HtmlText(fee.feenumber) + "</td>";
                 fragment += "<td style=\"border:" + borderStyle + "\">" + HtmlText(fee.name) + "</td>";
-                fragment += "<td style=\"border:" + borderStyle + "\">" + HtmlText(stu.name) + "</td>";
-                fragment += "<td style=\"border:" + borderStyle + "\">" + HtmlText(stu.studentid) + "</td>";
+                fragment += "<td style=\"border:" + borderStyle + "\">" + HtmlText(stu?.name) + "</td>";
+                fragment += "<td style=\"border:" + borderStyle + "\">" + HtmlText(stu?.studentid) + "</td>";
                 fragment += "<td style=\"border:" + borderStyle + "\">" + HtmlText((object)item.begintime) + " - " + HtmlText((object)item.endtime) + "</td>";
                 fragment += "<td style=\"text-align:right;border:" + borderStyle + "\">" + ((fee.price > 0) ? fee.price.ToString("F2") : "") + "</td>";
                 fragment += "<td style=\"border:" + borderStyle + "\">" + ((double)item.count).ToString("F2").Replace(".00", "") + "</td>";

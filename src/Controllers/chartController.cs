@@ -186,8 +186,8 @@ namespace App.Controllers
                 var data = db.Student.Where(a => a.wkey == _wkey && a.id == item.student).FirstOrDefault();
                 var row = "<tr>";
                 row += "<td style=\"border:" + borderStyle + "\">" + (++n) + "</td>";
-                row += "<td style=\"border:" + borderStyle + "\">" + System.Net.WebUtility.HtmlEncode(data.name) + "</td>";
-                row += "<td style=\"border:" + borderStyle + "\">" + System.Net.WebUtility.HtmlEncode(data.studentid) + "</td>";
+                row += "<td style=\"border:" + borderStyle + "\">" + System.Net.WebUtility.HtmlEncode(data?.name) + "</td>";
+                row += "<td style=\"border:" + borderStyle + "\">" + System.Net.WebUtility.HtmlEncode(data?.studentid) + "</td>";
                 row += "<td style=\"text-align:center;border:" + borderStyle + "\">" + DateTools.FormatUnix(item.paytime, "yyyy-MM-dd") + "</td>";
                 row += "<td style=\"text-align:right;border:" + borderStyle + "\">" + ((item.amount > 0) ? item.amount.ToString("F2") : "") + "</td>";
                 row += "<td style=\"text-align:right;border:" + borderStyle + "\">" + ((item.amount < 0) ? item.amount.ToString("F2") : "") + "</td>";
