@@ -38,6 +38,7 @@ public class WxTests
         Assert.Contains("金额：240.00", view);
         var other = app.NewFeeOrder(app.NewStudent(), app.NewFeeScale(50));
         Assert.Contains("缴费清单无效", app.Page("/wx/orderview?id=" + other, AppFixture.Parent));
+        Assert.Contains("缴费清单无效", app.Page("/wx/orderview?id=none", AppFixture.Parent));
         var pay = Regex.Match(view, "/wx/pay/([0-9a-f-]+)").Groups[1].Value;
         Assert.Contains("请在微信内访问此页面", app.Page("/wx/pay/" + pay, AppFixture.Parent));
         Assert.Contains("金额：240.00", app.Page("/wx/pay/" + pay + "?toolkitId=openid-1", AppFixture.Parent));

@@ -297,7 +297,7 @@ namespace App.Controllers
                     }
                     this.ViewBag.HtmlList = html;
                 }
-                else
+                else if (row != null)
                 {
                     errorMsg = "订单详情加载失败";
                 }
@@ -508,7 +508,11 @@ namespace App.Controllers
                         }
                         else if (Request.Headers.ContainsKey("x-forwarded-for"))
                         {
-                            var forwardedIp = Request.Headers["x-forwarded-for"].ToString().Split(new char[] { ',', ':' })[0];
+                            var forwardedIp = Request.Headers["x-forwarded-for"].ToString().Split(',')[0].Trim();
+                            if (System.Net.IPEndPoint.TryParse(forwardedIp, out var forwardedEndPoint))
+                            {
+                                forwardedIp = forwardedEndPoint.Address.ToString();
+                            }
                             if (!string.IsNullOrEmpty(forwardedIp))
                             {
                                 ip = forwardedIp;
