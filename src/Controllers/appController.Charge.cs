@@ -232,7 +232,7 @@ namespace App.Controllers
                             });
                         }
                     }
-                    catch { }
+                    catch (Exception ex) { Loger.Error(ex.Message); }
                 }
                 return Json(rows);
             }
