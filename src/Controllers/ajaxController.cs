@@ -13,6 +13,11 @@ namespace App.Controllers
     public class ajaxController : iController
     {
         protected Models.MyContext db = new Models.MyContext();  
+        protected override void Dispose(bool disposing)
+        {
+            db.Dispose();
+            base.Dispose(disposing);
+        }
         public override void OnActionExecuting(ActionExecutingContext filterContext)
         {
             base.OnActionExecuting(filterContext);

@@ -14,6 +14,11 @@ namespace App.Controllers
     public partial class appController : iController
     {
         protected MyContext db = new MyContext();
+        protected override void Dispose(bool disposing)
+        {
+            db.Dispose();
+            base.Dispose(disposing);
+        }
 
         /// <summary>
         /// 班级设置

@@ -119,6 +119,11 @@ namespace App.Controllers
         private DateTime end = DateTime.MinValue;
         private string organ = "";
         protected Models.MyContext db = new Models.MyContext();
+        protected override void Dispose(bool disposing)
+        {
+            db.Dispose();
+            base.Dispose(disposing);
+        }
         public chartController()
         {
         }

@@ -14,6 +14,11 @@ namespace App.Controllers
     public class wxController : ucController
     {
         protected MyContext db = new MyContext();
+        protected override void Dispose(bool disposing)
+        {
+            db.Dispose();
+            base.Dispose(disposing);
+        }
         /// <summary>
         /// 全局接口预处理
         /// </summary>
@@ -203,7 +208,7 @@ namespace App.Controllers
                         {
                             //如果对应的缴费订单未支付成功，查询是否已经支付完成
                             pay.PayCheck(icommon);
-                            row = new MyContext().FeeOrder.Where(a => a.wkey == _wkey && a.id == id).FirstOrDefault();
+                            db.Entry(row).Reload();
                         }
                     }
                     if (row.ispay > 0)

@@ -216,7 +216,7 @@ namespace App.Controllers
         {
             if (!string.IsNullOrEmpty(id))
             {
-                MyContext mc = new MyContext();
+                using MyContext mc = new MyContext();
                 var item = mc.Pay.Where(e => e.id == id).OrderBy(e => e.create).LastOrDefault();
                 if (null != item)
                 {

@@ -43,9 +43,10 @@ namespace Models
             {
                 return "";
             }
+            using var owned = db == null ? new MyContext() : null;
             if (db == null)
             {
-                db = new MyContext();
+                db = owned;
             }
             var model = db.Classes.Where(a => a.wkey == wkey && a.id == id).FirstOrDefault();
             if (model != null)

@@ -52,9 +52,10 @@ namespace Models
         public void updateFrom(MyContext db = null)
         {
             bool mydb = db == null;
+            using var owned = mydb ? new MyContext() : null;
             if (mydb)
             {
-                db = new MyContext();
+                db = owned;
             }
             if (from == "feeorder" && db.FeeOrder.Any(a => a.wkey == wkey && a.id == fromid && a.ispay == 0))
             {
@@ -120,7 +121,7 @@ namespace Models
                 ApiResult<Hashtable> queryRes = icommon.QueryWxPay(payid);
                 if (queryRes.success && queryRes.data != null && queryRes.data.ContainsKey("ispay") && queryRes.data["ispay"].ToString().ToLower() == "true")
                 {
-                    MyContext db = new MyContext();
+                    using MyContext db = new MyContext();
                     payway = (int)PayInType.微信支付;
                     paytime = queryRes.data.ContainsKey("paytime") ? Wlniao.Convert.ToLong(queryRes.data["paytime"]) : Wlniao.DateTools.GetUnix();
                     payamount = queryRes.data.ContainsKey("payamount") ? Wlniao.Convert.ToDouble(queryRes.data["payamount"].ToString()) : 0;
@@ -148,7 +149,7 @@ namespace Models
                 return Result;
             }
             bool newpay = false;
-            MyContext db = new MyContext();
+            using MyContext db = new MyContext();
             Result.data = db.Pay.Where(a => a.wkey == wkey && a.from == from && a.fromid == fromid).FirstOrDefault();
             if (Result.data == null || String.IsNullOrEmpty(Result.data.id))
             {

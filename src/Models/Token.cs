@@ -30,9 +30,10 @@ namespace Models
         /// </summary>
         public static void Init(Models.MyContext db = null)
         {
+            using var owned = db == null ? new MyContext() : null;
             if (db == null)
             {
-                db = new MyContext();
+                db = owned;
             }
             List<KeyValuePair<string, string>> Args = new List<KeyValuePair<string, string>>();
             foreach (var token in db.Token.Where(a => !String.IsNullOrEmpty(a.token)).ToList())
@@ -50,7 +51,7 @@ namespace Models
             {
                 if (save)
                 {
-                    var db = new Models.MyContext();
+                    using var db = new Models.MyContext();
                     var info = db.Token.Where(a => a.key == key).FirstOrDefault();
                     if (info == null)
                     {
@@ -96,9 +97,10 @@ namespace Models
         {
             if (!String.IsNullOrEmpty(wkey))
             {
+                using var owned = db == null ? new MyContext() : null;
                 if (db == null)
                 {
-                    db = new MyContext();
+                    db = owned;
                 }
                 var info = db.Token.Where(a => a.wkey == wkey && !String.IsNullOrEmpty(a.token)).OrderByDescending(a => a.update).FirstOrDefault();
                 if (info == null)
