@@ -159,8 +159,10 @@ public class FeeOrderTests
         Assert.True((bool)app.Call("/viewer", "picker", new() { ["id"] = order, ["rowid"] = mainRow, ["begintime"] = "2100-10-01", ["endtime"] = "2100-12-31" })["success"]);
         using (var db = AppFixture.Db())
         {
-            Assert.Equal((220.0, 0.0), (db.FeeOrder.Single(a => a.id == order).fullprice, db.FeeOrder.Single(a => a.id == order).discount));
-            Assert.Equal((0.0, ""), (db.FeeOrderDetail.Single(a => a.id == extraRow).discount, db.FeeOrderDetail.Single(a => a.id == extraRow).remark));
+            var saved = db.FeeOrder.Single(a => a.id == order);
+            Assert.Equal((220.0, 0.0), (saved.fullprice, saved.discount));
+            var extraDetail = db.FeeOrderDetail.Single(a => a.id == extraRow);
+            Assert.Equal((0.0, ""), (extraDetail.discount, extraDetail.remark));
             Assert.Equal("2100-10-01", db.FeeOrderDetail.Single(a => a.id == mainRow).begintime);
         }
         Assert.True((bool)app.Call("/viewer", "remove", new() { ["id"] = order, ["rowid"] = extraRow })["success"]);
